@@ -1,0 +1,6 @@
+namespace CylaTix.Core
+{
+    public static partial class EnglishWords
+    {
+    }
+}
