@@ -15,7 +15,7 @@ public static class Theming
     /// <summary>
     /// Startup value, used until the first Refresh.
     /// </summary>
-    public static ColorwayPalette Palette { get; private set; } = Colorways.ResolvedPalette(Colorway.Default, systemPrefersDark: true);
+    public static ColorwayPalette Palette { get; private set; } = Colorways.ResolvedPalette(Colorway.Default, darkMode: true);
 
     public static event Action? Changed;
 

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using Windowing;
+using static CylaTix.Core.Windowing;
 
 namespace CylaTix.Core;
 

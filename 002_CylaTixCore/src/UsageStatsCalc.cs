@@ -41,7 +41,7 @@ public static class UsageStatsCalc
             cursor = cursor.AddDays(-1);
         }
 
-        return new UsageStatsResult(TotalWords: totalWords, Dictations: entries.Count, AvgWpm: avgWpm, Days: daysWithUse.Count, Streak: streak);
+        return new UsageStatsResult(TotalWords: totalWords, TotalDictations: entries.Count, AverageWordsPerMinute: avgWpm, TotalDaysUsed: daysWithUse.Count, CurrentStreakDays: streak);
     }
 
     public static DateTime? ParseDate(string iso)
