@@ -54,6 +54,13 @@ public static class DiagnosticAudioStore
     /// <summary>Path of a stored clip. Never null, but may point at a file the ring has since rolled off.</summary>
     public static string WavPath(string stem) => Path.Combine(Directory_, stem + ".wav");
 
+    /// <summary>A stored clip's length in seconds, from its file size (16 kHz mono 16-bit after the
+    /// 44-byte header).</summary>
+    public static double ClipSeconds(string stem) => (new FileInfo(WavPath(stem)).Length - 44) / 32000.0;
+
+    /// <summary>Path of a clip's karaoke sidecar, beside its audio and raw transcript.</summary>
+    public static string SidecarPath(string stem) => Path.Combine(Directory_, stem + ".karaoke.json");
+
     /// <summary>Deletes a clip together with its History entry.</summary>
     public static void Delete(string stem)
     {
@@ -61,6 +68,7 @@ public static class DiagnosticAudioStore
         {
             File.Delete(Path.Combine(Directory_, stem + ".wav"));
             File.Delete(Path.Combine(Directory_, stem + ".txt"));
+            File.Delete(SidecarPath(stem));
             DiagLog.Log($"diagnostics: deleted clip {stem} with its History entry");
         }
         catch
@@ -86,6 +94,7 @@ public static class DiagnosticAudioStore
             {
                 File.Delete(Path.Combine(Directory_, stems[i] + ".wav"));
                 File.Delete(Path.Combine(Directory_, stems[i] + ".txt"));
+                File.Delete(SidecarPath(stems[i]));
             }
             catch { }
         }

@@ -42,6 +42,17 @@ public static class PasteLogic
     ];
 
     /// <summary>
+    /// The focus wake's quiet time after a posted paste: inside it the wake's
+    /// typed letter could land after the paste and erase it.
+    /// </summary>
+    public const double WakeQuietAfterPostSeconds = 5;
+
+    /// <summary>
+    /// The focus wake for a second card runs at most once a minute.
+    /// </summary>
+    public const double SecondCardWakeIntervalSeconds = 60;
+
+    /// <summary>
     /// The card a verdict renders as: none once the paste is confirmed,
     /// ProvableFailure for a failed paste, Gentle for everything else.
     /// </summary>
@@ -127,6 +138,50 @@ public static class PasteLogic
     /// </summary>
     public static int PollTicksFor(bool textPatternReadable, bool demoted)
         => !textPatternReadable || demoted ? 10 : 40;
+
+    /// <summary>
+    /// Records a card shown now and drops cards older than the window.
+    /// True when an earlier card is still inside the window, so this is
+    /// the second card within it.
+    /// </summary>
+    public static bool IsSecondCardWithinWindow(List<DateTime> recent, DateTime now, double windowSeconds)
+    {
+        recent.RemoveAll(t => (now - t).TotalSeconds > windowSeconds);
+        recent.Add(now);
+        return recent.Count >= 2;
+    }
+
+    /// <summary>
+    /// The second-card wake may run when none ran yet or the last one is at
+    /// least a minute old.
+    /// </summary>
+    public static bool SecondCardWakeAllowed(DateTime? lastWake, DateTime now)
+        => lastWake is not DateTime last || (now - last).TotalSeconds >= SecondCardWakeIntervalSeconds;
+
+    /// <summary>
+    /// The focus wake is allowed only once the quiet time after the last
+    /// posted paste has passed.
+    /// </summary>
+    public static bool WakeAllowedAfterPost(double secondsSincePost)
+        => secondsSincePost >= WakeQuietAfterPostSeconds;
+
+    /// <summary>
+    /// True when the wake's typed 'a' is still in front of the caret: the
+    /// text before the caret after the wake is the text before it plus "a".
+    /// The read may be a window of fixed width, where the letter shifts it
+    /// by one, so the earlier read need only end with what precedes the "a".
+    /// Either read missing gives false.
+    /// </summary>
+    public static bool StrayLetterLeft(string? before, string? beforeAfterWake)
+        => before is not null && beforeAfterWake is not null && beforeAfterWake != before
+           && beforeAfterWake.EndsWith('a') && before.EndsWith(beforeAfterWake[..^1], StringComparison.Ordinal);
+
+    /// <summary>
+    /// True when the field is shorter after the wake than before it. Either
+    /// length unknown gives false.
+    /// </summary>
+    public static bool WakeLostText(int? lengthBefore, int? lengthAfter)
+        => lengthBefore is int b && lengthAfter is int a && a < b;
 
     /// <summary>
     /// The insert-at-caret fallback runs only for a writable value whose

@@ -22,6 +22,13 @@ public static class RollingCadence
     public const int WitnessToleranceSamples = 160;
 
     /// <summary>
+    /// One session owns the microphone: a session is superseded when the
+    /// holder holds a different session. Nothing held supersedes nothing.
+    /// </summary>
+    public static bool SessionSuperseded<T>(T? held, T self) where T : class
+        => held is not null && !ReferenceEquals(held, self);
+
+    /// <summary>
     /// The seam witness's center: 2 s after the newer window's start.
     /// </summary>
     public static int SeamWitnessCenter(int newerWindowStart) => newerWindowStart + 32000;

@@ -208,14 +208,7 @@ public static class VoiceProfileLedger
             if (ah.Length >= 2 && ah.Length <= 4 && ca.Length >= 1 && ca.Length <= 4
                 && !ah.SequenceEqual(ca))
             {
-                int prefix = 0;
-                while (prefix < ah.Length && prefix < ca.Length && ah[prefix] == ca[prefix]) prefix++;
-                int suffix = 0;
-                // The suffix stops before reaching the shared prefix, so no word is counted on
-                // both ends. Example: "the red cat" against "the rid cat" gives prefix 1 and
-                // suffix 1, leaving "red" and "rid" to compare.
-                while (suffix < ah.Length - prefix && suffix < ca.Length - prefix
-                       && ah[ah.Length - 1 - suffix] == ca[ca.Length - 1 - suffix]) suffix++;
+                var (prefix, suffix) = SharedEdges(ah, ca);
                 // With no shared word at either end the phrase is treated as a different phrase,
                 // not a misheard word inside a familiar one, and falls through to the dictionary.
                 if (prefix + suffix > 0)
@@ -231,6 +224,89 @@ public static class VoiceProfileLedger
             }
         }
         return "dictionary-candidates";
+    }
+
+    /// <summary>How many words two word lists share at their start and at
+    /// their end, compared ignoring case.</summary>
+    private static (int Prefix, int Suffix) SharedEdges(string[] ah, string[] ca)
+    {
+        int prefix = 0;
+        while (prefix < ah.Length && prefix < ca.Length && string.Equals(ah[prefix], ca[prefix], StringComparison.OrdinalIgnoreCase)) prefix++;
+        int suffix = 0;
+        // The suffix stops before reaching the shared prefix, so no word is counted on
+        // both ends. Example: "the red cat" against "the rid cat" gives prefix 1 and
+        // suffix 1, leaving "red" and "rid" to compare.
+        while (suffix < ah.Length - prefix && suffix < ca.Length - prefix
+               && string.Equals(ah[ah.Length - 1 - suffix], ca[ca.Length - 1 - suffix], StringComparison.OrdinalIgnoreCase)) suffix++;
+        return (prefix, suffix);
+    }
+
+    /// <summary>The part of a correction worth learning: the words both sides
+    /// share at their start and end are trimmed off, so "the red cat" → "the
+    /// rid cat" is learned as "red" → "rid". The kept words keep their case.
+    /// Null when a side is left empty (words were only added or dropped).</summary>
+    public static (string Heard, string Corrected)? LearnableCore(string heard, string corrected)
+    {
+        var ah = heard.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var ca = corrected.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var (prefix, suffix) = SharedEdges(ah, ca);
+        string h = string.Join(" ", ah.Skip(prefix).Take(ah.Length - suffix - prefix));
+        string c = string.Join(" ", ca.Skip(prefix).Take(ca.Length - suffix - prefix));
+        return h.Length > 0 && c.Length > 0 ? (h, c) : null;
+    }
+
+    /// <summary>A learned token pair: one token on each side (no spaces, at
+    /// least one letter or digit), differing in more than case. Only such
+    /// corrections feed the token lanes.</summary>
+    public static bool LearnedTokenPair(string heard, string corrected)
+    {
+        static bool Token(string s) => s.Length > 0 && !s.Any(char.IsWhiteSpace) && s.Any(char.IsLetterOrDigit);
+        string h = heard.Trim(), c = corrected.Trim();
+        return Token(h) && Token(c) && !string.Equals(h, c, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Takes back a correction recorded through the same route as
+    /// the voice-profile store records it (destination, learnable core): the
+    /// pair's evidence drops by the times it was counted (at least one, never
+    /// below zero), and a pair left with no evidence and no enrollment is
+    /// removed. A correction that was never recorded leaves the list as it
+    /// is.</summary>
+    public static List<VoicePair> RetractEvidence(IEnumerable<VoicePair> pairs, string heard, string corrected, int times)
+    {
+        var list = pairs.ToList();
+        if (Destination(heard, corrected) != "voice-profile") return list;
+        if (LearnableCore(heard, corrected) is { } core) (heard, corrected) = core;
+        string key = heard.ToLowerInvariant() + "→" + corrected.ToLowerInvariant(); // Id
+        int i = list.FindIndex(p => p.Id == key);
+        if (i < 0) return list;
+        list[i].EvidenceCount = Math.Max(0, list[i].EvidenceCount - Math.Max(1, times));
+        if (list[i].EvidenceCount == 0 && (list[i].EnrollmentSightings ?? 0) <= 0) list.RemoveAt(i);
+        return list;
+    }
+
+    /// <summary>The raw transcript's words where the pasted text has
+    /// <paramref name="heard"/>: the two texts' words are aligned, and the raw
+    /// words between the matched neighbours of the heard span are taken as
+    /// written in the raw text. Null when heard is not in the pasted text,
+    /// the raw side has no words there, or it reads the same as heard.</summary>
+    public static string? RawCounterpart(string heard, string pasted, string rawText)
+    {
+        var hw = AccentEnrollment.Words(heard);
+        var pw = AccentEnrollment.Words(pasted);
+        var rw = AccentEnrollment.Words(rawText);
+        int s = Enumerable.Range(0, Math.Max(0, pw.Count - hw.Count + 1))
+            .FirstOrDefault(i => pw.Skip(i).Take(hw.Count).SequenceEqual(hw), -1);
+        if (hw.Count == 0 || s < 0) return null;
+        int e = s + hw.Count - 1;
+        // The raw span runs from after the last match before the heard words to before the
+        // first match after them.
+        var matches = AccentEnrollment.MatchedPairs(pw, rw);
+        int from = matches.Where(m => m.A < s).Select(m => m.B + 1).DefaultIfEmpty(0).Max();
+        int to = matches.Where(m => m.A > e).Select(m => m.B - 1).DefaultIfEmpty(rw.Count - 1).Min();
+        if (from > to) return null;
+        var ranges = AccentEnrollment.WordRanges(rawText).ToList();
+        string raw = rawText[ranges[from].Start..(ranges[to].Start + ranges[to].Length)];
+        return AccentEnrollment.Words(raw).SequenceEqual(hw) ? null : raw;
     }
 
     public static int SkeletonDistance(string a, string b)
