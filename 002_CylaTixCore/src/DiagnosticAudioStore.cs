@@ -94,7 +94,7 @@ public static class DiagnosticAudioStore
             {
                 File.Delete(Path.Combine(Directory_, stems[i] + ".wav"));
                 File.Delete(Path.Combine(Directory_, stems[i] + ".txt"));
-                File.Delete(SidecarPath(stems[i]));
+                File.Delete(SidecarPath(stems[i]!));
             }
             catch { }
         }

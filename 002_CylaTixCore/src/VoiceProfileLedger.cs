@@ -285,10 +285,11 @@ public static class VoiceProfileLedger
     }
 
     /// <summary>The raw transcript's words where the pasted text has
-    /// <paramref name="heard"/>: the two texts' words are aligned, and the raw
-    /// words between the matched neighbours of the heard span are taken as
-    /// written in the raw text. Null when heard is not in the pasted text,
-    /// the raw side has no words there, or it reads the same as heard.</summary>
+    /// <paramref name="heard"/>: the two texts' words are aligned; a heard word
+    /// the raw text also has stands for itself, one it does not have stands for
+    /// the raw words between its matched neighbours. The span is taken as
+    /// written in the raw text. Null when heard is not in the pasted text, the
+    /// raw side has no words there, or it reads the same as heard.</summary>
     public static string? RawCounterpart(string heard, string pasted, string rawText)
     {
         var hw = AccentEnrollment.Words(heard);
@@ -297,12 +298,18 @@ public static class VoiceProfileLedger
         int s = Enumerable.Range(0, Math.Max(0, pw.Count - hw.Count + 1))
             .FirstOrDefault(i => pw.Skip(i).Take(hw.Count).SequenceEqual(hw), -1);
         if (hw.Count == 0 || s < 0) return null;
-        int e = s + hw.Count - 1;
-        // The raw span runs from after the last match before the heard words to before the
-        // first match after them.
         var matches = AccentEnrollment.MatchedPairs(pw, rw);
-        int from = matches.Where(m => m.A < s).Select(m => m.B + 1).DefaultIfEmpty(0).Max();
-        int to = matches.Where(m => m.A > e).Select(m => m.B - 1).DefaultIfEmpty(rw.Count - 1).Min();
+        int from = int.MaxValue, to = -1;
+        for (int i = s; i < s + hw.Count; i++)
+        {
+            int lo = matches.Where(m => m.A < i).Select(m => m.B + 1).DefaultIfEmpty(0).Max();
+            int hi = matches.Where(m => m.A > i).Select(m => m.B - 1).DefaultIfEmpty(rw.Count - 1).Min();
+            int k = matches.FindIndex(m => m.A == i);
+            if (k >= 0) lo = hi = matches[k].B;
+            if (lo > hi) continue;
+            from = Math.Min(from, lo);
+            to = Math.Max(to, hi);
+        }
         if (from > to) return null;
         var ranges = AccentEnrollment.WordRanges(rawText).ToList();
         string raw = rawText[ranges[from].Start..(ranges[to].Start + ranges[to].Length)];
