@@ -72,8 +72,8 @@ public sealed class App : Avalonia.Application
             if (firstRun)
             {
                 var onboarding = new OnboardingWindow(
-                    onStartPipeline: StartPipelineIfReady,
-                    onFinished: () =>
+                    ensurePipelineStarted: StartPipelineIfReady,
+                    completed: () =>
                     {
                         StartPipelineIfReady();
                         _pill?.Notice($"Ready — hold {HotkeyOptions.DisplayName(WinSettings.Hotkey)} and speak", 5);
@@ -293,7 +293,7 @@ public sealed class App : Avalonia.Application
         // taken from that list.
         _pill?.Notice(code.Length == 0
             ? "Country conventions off"
-            : "Country conventions: " + CountryPacks.Available.First(p => p.Code == code).EnglishName, 2.5);
+            : "Country conventions: " + CountryPacks.Available.First(p => p.Code == code).Label, 2.5);
     }
 
     // ── Account ──

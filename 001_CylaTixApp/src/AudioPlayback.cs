@@ -21,6 +21,20 @@ internal static class AudioPlayback
     public static string? CurrentKey { get { lock (Lock) return _key; } }
     public static bool IsPaused { get { lock (Lock) return _paused; } }
 
+    /// <summary>Seconds played so far across the concatenated clips (the output device's own
+    /// position, so it holds still while paused); 0 when nothing is loaded.</summary>
+    public static double PositionSeconds
+    {
+        get
+        {
+            lock (Lock)
+            {
+                if (_output == null) return 0;
+                return (double)_output.GetPosition() / _output.OutputWaveFormat.AverageBytesPerSecond;
+            }
+        }
+    }
+
     public static State Toggle(string key, IReadOnlyList<string> wavPaths, Action resetLabel)
     {
         if (!OperatingSystem.IsWindows()) return State.Stopped; // NAudio.Wasapi targets Windows only

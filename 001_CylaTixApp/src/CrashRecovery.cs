@@ -40,7 +40,7 @@ public static class CrashRecovery
     {
         var localeID = Core.Languages.Normalize(journal.Meta.LocaleID);
         var language = Core.Languages.UsesSenseVoice(localeID)
-            ? DictationLanguage.Italian : DictationLanguage.German;
+            ? DictationLanguage.Chinese : DictationLanguage.English;
         var sessionCode = Core.Languages.CleanerCode(localeID);
         // Missing audio becomes an empty array, so only journaled text can be recovered.
         var pcm = Core.CrashJournal.ReadAudio16k(journal) ?? Array.Empty<float>();
@@ -101,12 +101,12 @@ public static class CrashRecovery
         var entries = Core.CountryPacks.Merged(UserDictionary.Entries, Core.WinSettings.CountryPack);
         // Parts with no locale don't count here. In the mixed path they fall back to the session
         // code.
-        var distinct = parts.Where(p => p.Locale != null).Select(p => p.Locale!).Distinct().ToList();
+        var distinct = parts.Where(p => p.Lang != null).Select(p => p.Lang!).Distinct().ToList();
         string verified;
         if (distinct.Count > 1)
         {
             var items = parts.Select(p => (p.Text,
-                Core.MixedLanguageRouting.CleaningLocaleID(p.Locale ?? sessionCode, sessionCode, localeID))).ToList();
+                Core.MixedLanguageRouting.CleaningLocaleID(p.Lang ?? sessionCode, sessionCode, localeID))).ToList();
             verified = Core.TextCleaner.CleanMixed(items, Core.WinSettings.RemoveFillers, entries,
                 Core.WinSettings.RemoveRepeats, Core.WinSettings.RemoveStutters);
         }

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using CylaTix.Core;
-using CylaTix.Core.Windowing;
+using static CylaTix.Core.Windowing;
 
 namespace CylaTix.App;
 
@@ -67,7 +67,7 @@ public sealed class DictationController : IDisposable
 
         // The resident keeper runs only on the high memory tier; it fires every five minutes,
         // starting five minutes after launch.
-        if (WarmEarPolicy.TierFor((ulong)Math.Max(0L, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)) == WarmEarPolicy.Tier.High)
+        if (WarmEarPolicy.TierFor((ulong)Math.Max(0L, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)) == WarmEarPolicy.Tier.AlwaysWarm)
         {
             _residentKeeper = new Timer(_ =>
             {
@@ -324,7 +324,7 @@ public sealed class DictationController : IDisposable
     {
         if (_recording)
         {
-            if (WinSettings.Trigger == DictationTrigger.TapToToggle) FinishCapture();
+            if (WinSettings.Trigger == DictationTrigger.Toggle) FinishCapture();
             return;
         }
         BeginCapture(handsFree: false);
@@ -398,7 +398,7 @@ public sealed class DictationController : IDisposable
         if (!_recording) return;
         // In hands-free or tap-to-toggle mode key release never stops capture; the next press,
         // chord or Escape does.
-        if (_handsFree || WinSettings.Trigger == DictationTrigger.TapToToggle) return;
+        if (_handsFree || WinSettings.Trigger == DictationTrigger.Toggle) return;
         FinishCapture(allowTapCancel: true);
     }
 
@@ -604,7 +604,7 @@ public sealed class DictationController : IDisposable
                         else _pill.SetState(PillState.Idle);
                         break;
                     case TextInserter.Delivery.WrongWindow:
-                        ShowRecoveryCard(text, RecoveryCardClass.PasteFailed, target, endingUnclear);
+                        ShowRecoveryCard(text, RecoveryCardClass.ProvableFailure, target, endingUnclear);
                         break;
                     case TextInserter.Delivery.NowhereToGo:
                         _pill.Notice("Didn't land? Press Ctrl+V — your text is on the clipboard", 6.0);

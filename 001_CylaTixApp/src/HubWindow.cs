@@ -533,7 +533,7 @@ public sealed class HubWindow : Window
         // Show at most 200 cards, with a note when results are hidden.
         foreach (var entry in filtered.Take(200))
         {
-            _historyList.Children.Add(HistoryCard(entry));
+            _historyList.Children.Add(HistoryCard(entry, compact: false));
         }
         // For example, 350 matches show 200 cards followed by "Showing the latest 200 of 350
         // matches".
@@ -1428,9 +1428,9 @@ public sealed class HubWindow : Window
         shortcutBody.Children.Add(SectionTitle("Shortcut"));
         var hotkeys = new[]
         {
-            HotkeyChoice.WinControlAlt,
-            HotkeyChoice.ControlAlt,
-            HotkeyChoice.WinAlt,
+            HotkeyChoice.RightCtrl,
+            HotkeyChoice.RightAlt,
+            HotkeyChoice.F13,
         };
         var hotkeyPicker = new ComboBox
         {
@@ -1450,7 +1450,7 @@ public sealed class HubWindow : Window
 
         var triggers = new[]
         {
-            DictationTrigger.HoldToDictate,
+            DictationTrigger.Hold,
             DictationTrigger.Toggle,
         };
         var triggerPicker = new ComboBox
@@ -1502,7 +1502,7 @@ public sealed class HubWindow : Window
 
         // Index 0 is the empty path meaning "None", and labels and paths stay aligned by index. An
         // unknown saved pack shows as None.
-        var packs = new[] { "" }.Concat(CountryPacks.Available.Select(p => p.Path)).ToArray();
+        var packs = new[] { "" }.Concat(CountryPacks.Available.Select(p => p.Code)).ToArray();
         var packPicker = new ComboBox
         {
             ItemsSource = new[] { "None" }.Concat(CountryPacks.Available.Select(p => p.Label)).ToArray(),

@@ -13,7 +13,7 @@ public sealed class PillControl : Control
     public string? NoticeText;
     public string? LiveLine;
     public string? CardText;
-    public RecoveryCardClass CardClass = RecoveryCardClass.Uncertain;
+    public RecoveryCardClass CardClass = RecoveryCardClass.Gentle;
     public bool CardUnclearEnding;
     public event Action<CardHitKind>? CardHit;
     private readonly float[] _levels = new float[28];
@@ -116,7 +116,7 @@ public sealed class PillControl : Control
         { MaxTextWidth = _cardRect.Width - 56, MaxTextHeight = 58, Trimming = TextTrimming.CharacterEllipsis };
         context.DrawText(text, new Point(_cardRect.X + 16, _cardRect.Y + 14));
 
-        var prompt = CardClass == RecoveryCardClass.Blocked
+        var prompt = CardClass == RecoveryCardClass.ProvableFailure
             ? "The text didn't land — click to paste it"
             : "If the text didn't appear, click into the text box so the cursor is blinking, then click here to paste";
         // When the ending is unclear, the block starts 18 px higher to fit the hint line above the

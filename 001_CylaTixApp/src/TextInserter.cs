@@ -52,7 +52,7 @@ public static class TextInserter
         // Recovery-card click = "put it here" (item 155): skip the chase to a
         // possibly dead remembered target, paste at the current cursor — but
         // only when there IS a writable element to paste into.
-        if (fromRecoveryCard && target == PasteLogic.PrePasteRoute.Insert && focus is not null)
+        if (fromRecoveryCard && target == PasteLogic.PrePasteRoute.Proceed && focus is not null)
         {
             DiagLog.Log("insert: card click — pasting at the current cursor, skipping the remembered-target chase (item 155)");
             // A zero window skips the foreground restore below, so the paste goes wherever focus
@@ -78,7 +78,7 @@ public static class TextInserter
             target = PasteLogic.RouteFor(focus is not null, focus?.ControlType ?? 0);
         }
 
-        if (target == PasteLogic.PrePasteRoute.NoField)
+        if (target == PasteLogic.PrePasteRoute.NowhereToGo)
         {
             // 8.6: a control that can never hold text (Button/Image/...) is not
             // "can't read focus" — send nothing.
@@ -126,7 +126,7 @@ public static class TextInserter
         // back, provably content-checked (no keystroke ever sent). Skipped
         // when the app's recent history says it's a silent no-op
         // (item 140: the silent no-op + Ctrl+V double is the worst outcome).
-        if (target == PasteLogic.PrePasteRoute.Insert && focus is not null && focus.ValueWritable)
+        if (target == PasteLogic.PrePasteRoute.Proceed && focus is not null && focus.ValueWritable)
         {
             // A process that has already exited maps to "unknown", so all such apps share one
             // memory entry.
@@ -193,7 +193,7 @@ public static class TextInserter
         // verification runs in the background and never re-sends Ctrl+V.
         int? lengthBefore = focus?.TextLength;
         // An untrustworthy focus skips the length poll entirely in Verify.
-        var focusUntrustworthy = target == PasteLogic.PrePasteRoute.Untrustworthy;
+        var focusUntrustworthy = target == PasteLogic.PrePasteRoute.ProceedFocusUntrustworthy;
         // Pid source in order: focused element, then target window, then 0.
         var targetPid = focus is not null
             ? focus.ProcessId

@@ -23,10 +23,10 @@ public sealed class WarmEar : IDisposable
     /// Meaningful only while _second is non-null.
     /// </summary>
     private DictationLanguage _secondModel = DictationLanguage.Chinese;
-    // The memory tier, computed at every RefreshAndApply. Balanced: warm hold
+    // The memory tier, computed at every RefreshAndApply. WarmWithIdleRelease: warm hold
     // with idle release, re-warmed at the next capture start. Other tiers:
     // hold warm, no release.
-    private WarmEarPolicy.Tier _tier = WarmEarPolicy.Tier.Balanced;
+    private WarmEarPolicy.Tier _tier = WarmEarPolicy.Tier.WarmWithIdleRelease;
     /// <summary>
     /// Set on capture start, on a session change and after a load; the idle release measures from
     /// it.
@@ -53,7 +53,7 @@ public sealed class WarmEar : IDisposable
         WarmEarPolicy.SecondEarFor(_session == DictationLanguage.Chinese);
     /// <summary>The model the second ear holds for this session.</summary>
     private DictationLanguage EarModel =>
-        SessionEar == WarmEarPolicy.SecondEar.Sensevoice
+        SessionEar == WarmEarPolicy.SecondEar.SenseVoice
             ? DictationLanguage.Chinese : DictationLanguage.English;
 
     /// <summary>Read the fleet config — the cached copy first, then live,
@@ -170,11 +170,11 @@ public sealed class WarmEar : IDisposable
         }
         // The 60 s period only sets how often idleness is checked. ShouldRelease decides the
         // threshold.
-        if (_tier == WarmEarPolicy.Tier.Balanced)
+        if (_tier == WarmEarPolicy.Tier.WarmWithIdleRelease)
             _idleTimer = new System.Threading.Timer(_ => ReleaseIfIdle(), null,
                 TimeSpan.FromSeconds(60),
                 TimeSpan.FromSeconds(60));
-        var tierLine = _tier == WarmEarPolicy.Tier.Lean
+        var tierLine = _tier == WarmEarPolicy.Tier.AlwaysWarm
             ? "held warm always (16 GB+ machine)"
             : "warm with idle release (~10 min; re-warms at each capture start)";
         var need = EarModel;
@@ -228,7 +228,7 @@ public sealed class WarmEar : IDisposable
     {
         // A later refresh can change the tier while an old callback is in flight, so both gates
         // are rechecked here.
-        if (!_keepWarm || _tier != WarmEarPolicy.Tier.Balanced) return;
+        if (!_keepWarm || _tier != WarmEarPolicy.Tier.WarmWithIdleRelease) return;
         var idleSeconds = (DateTime.UtcNow - _lastActivity).TotalSeconds;
         if (!WarmEarPolicy.ShouldRelease(_tier, idleSeconds)) return;
         // The release is time-only; the one extra gate is a span decode that

@@ -1,0 +1,3 @@
+namespace CylaTix.App;
+
+public enum DictationLanguage { English, Chinese }
