@@ -39,10 +39,11 @@ public sealed class PillWindow : Window
     }
 
     /// <summary>Centres the window horizontally on the primary screen's working area, its
-    /// bottom edge on the working area's bottom (above the taskbar).</summary>
+    /// bottom edge on the working area's bottom (above the taskbar). An X server that names no
+    /// primary output (Xvfb) gives its first screen.</summary>
     public void PositionBottomCenter() => Dispatcher.UIThread.Post(() =>
     {
-        var screen = Screens.Primary;
+        var screen = Screens.Primary ?? Screens.All.FirstOrDefault();
         if (screen is null) return;
         var area = screen.WorkingArea;
         int width = (int)(Width * screen.Scaling);
