@@ -7,7 +7,7 @@ namespace CylaTix.Core;
 
 /// <summary>
 /// Spoken-language cleanup after decoding: fillers ("um", "uh"), stutters ("c… customer",
-/// "k-k-capable", "ba bake"), restart repeats ("that was… that was okay" — deliberate repeats such
+/// "k-k-capable", "ba… bake"), restart repeats ("that was… that was okay" — deliberate repeats such
 /// as "very very", "had had" and "if it works, it works" stay), spoken punctuation ("comma",
 /// "question mark") and, last, the user dictionary. Rules are keyed by the two-letter cleaner code
 /// (<see cref="Languages.CleanerCode"/>): English gets them all; other languages get the
@@ -103,7 +103,7 @@ public static class TextCleaner
         if (removeFillers && english)
             for (int i = 0; i < t.Count; i++)
             {
-                if (!IsFiller(Bare(t[i]))) continue;
+                if (!InflectionAdjudicator.FillerWords.Contains(Bare(t[i]))) continue;
                 // A sentence mark on the filler moves to the word before it; a comma pair around
                 // it ("We, um, should") closes up.
                 string trail = Trail(t[i]);
@@ -123,7 +123,8 @@ public static class TextCleaner
                 // A lone letter is a stutter only when it is visibly broken off ("c… customer"):
                 // deliberate letters ("vitamin c content") stay.
                 bool stray = f.Length == 1 && broken && SameOnset(f, w);
-                // A half word: the start of the next word that is no word itself ("ba bake").
+                // A half word: the start of the next word, broken off ("ba… bake") or, in English,
+                // no word itself ("cust customer"; "car carpet" stays).
                 bool half = f.Length >= 2 && w.StartsWith(f, StringComparison.Ordinal) && (broken || english && !Known(f));
                 if (stray || half) Drop(t, i);
             }
@@ -190,12 +191,7 @@ public static class TextCleaner
         if (capital && i < t.Count) t[i] = Capitalized(t[i]);
     }
 
-    /// <summary>An exact filler, or one with its last letter drawn out ("umm", "uhh") that is no
-    /// word ("err" stays).</summary>
-    private static bool IsFiller(string bare) =>
-        InflectionAdjudicator.FillerWords.Contains(bare)
-        || InflectionAdjudicator.FillerWords.Contains(Regex.Replace(bare, @"(\p{L})\1+$", "$1")) && !Known(bare);
-
+    /// <summary>Known to the word lists or to the living vocabulary.</summary>
     private static bool Known(string lower) => IsRealEnglishWord(lower) || LivingVocabulary?.Invoke(lower) == true;
 
     private static bool SameOnset(string fragment, string word) =>
