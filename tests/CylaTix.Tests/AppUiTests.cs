@@ -14,29 +14,14 @@ namespace CylaTix.Tests;
 [Collection("AppState")]
 public sealed class AppUiTests
 {
-    private static HeadlessUnitTestSession Session = null!;
-
-    /// <summary>Started, and Avalonia set up on its thread, as the test assembly loads: the headless
-    /// UI thread must own the dispatcher before any other test posts to it. (The first dispatch is
-    /// a framework method: code of this assembly could not run before this initializer ends.)</summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void StartSession()
-    {
-        Session = HeadlessUnitTestSession.StartNew(typeof(CylaTix.App.App), AvaloniaTestIsolationLevel.PerAssembly);
-        Session.Dispatch(Interlocked.MemoryBarrier, CancellationToken.None).GetAwaiter().GetResult();
-    }
-
     public AppUiTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("cylatix-ui-").FullName);
-        // Work that other tests posted without running the UI thread (a notice on a pill that was
-        // never built, say) runs and is dropped here, before this test's own.
-        Ui(() => { while (true) try { Dispatcher.UIThread.RunJobs(); return; } catch { } });
     }
 
-    private static T Ui<T>(Func<T> work) => Session.Dispatch(work, CancellationToken.None).GetAwaiter().GetResult();
+    private static T Ui<T>(Func<T> work) => HeadlessUi.Run(work);
 
-    private static void Ui(Action work) => Session.Dispatch(work, CancellationToken.None).GetAwaiter().GetResult();
+    private static void Ui(Action work) => HeadlessUi.Run(work);
 
     /// <summary>Runs the UI loop for a while, so dispatcher timers come due and fire.</summary>
     private static void Wait(double seconds) => Ui(() =>

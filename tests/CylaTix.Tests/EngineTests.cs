@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using CylaTix.App;
 using CylaTix.Core;
@@ -83,8 +82,7 @@ public class EngineTests
             pcm.SelectMany(s => BitConverter.GetBytes((short)(s * 32767f))).ToArray());
         File.WriteAllText(Path.Combine(dir, "lines.jsonl"), JsonSerializer.Serialize(
             new CrashJournal.Line { Kind = "segment", Start = 0, End = 16000, Text = "Um, hello team." }) + "\n");
-        // PillWindow.Notice only posts to the UI thread, which never runs here.
-        var pill = (PillWindow)RuntimeHelpers.GetUninitializedObject(typeof(PillWindow));
+        var pill = HeadlessUi.Run(() => new PillWindow());
 
         CrashRecovery.Run(pill);
 
