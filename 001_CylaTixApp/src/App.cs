@@ -72,7 +72,8 @@ public sealed class App : Avalonia.Application
             if (firstRun)
             {
                 var onboarding = new OnboardingWindow(
-                    ensurePipelineStarted: StartPipelineIfReady,
+                    // The locale picked in onboarding becomes the controller's before it starts.
+                    ensurePipelineStarted: () => { _controller?.ActivateLocale(WinSettings.LocaleID); StartPipelineIfReady(); },
                     completed: () =>
                     {
                         StartPipelineIfReady();

@@ -389,7 +389,9 @@ public sealed class OnboardingWindow : Window
         }
 
         // The dictation pipeline starts here, so the practice box below can receive text. This
-        // runs on every rebuild of this step.
+        // runs on every rebuild of this step. The language picked earlier is handed on through
+        // the settings, where the host's start reads it.
+        WinSettings.LocaleID = _localeId;
         _ensurePipelineStarted();
 
         var panel = new StackPanel { Spacing = 12 };

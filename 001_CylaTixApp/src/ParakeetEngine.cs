@@ -84,7 +84,9 @@ public sealed class ParakeetEngine : IDisposable
     public bool EndingUnclear { get; private set; }
 
     /// <summary>Loads the language's model (synchronous; throws when it is missing). The old model
-    /// serves until the new one is ready.</summary>
+    /// serves until the new one is ready. Loads run one at a time, so callers asking at once for
+    /// the same model (a pipeline start beside a language activation) build it once.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public void Load(DictationLanguage language)
     {
         lock (_lock) if (_recognizer is not null && _language == language) return;
