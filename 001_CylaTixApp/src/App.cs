@@ -109,8 +109,9 @@ public sealed class App : Avalonia.Application
         }
         else if (WinSettings.HasOnboarded)
         {
-            // Returning user whose model isn't on disk: fetch it.
-            DownloadThenActivate(_controller.Language, firstRun: true);
+            // Returning user whose model isn't on disk: fetch it, then land the stored locale
+            // (a locale sharing the English engine must not fall back to en-US).
+            DownloadThenActivate(_controller.Language, firstRun: true, localeId: WinSettings.LocaleID);
         }
     }
 
@@ -426,7 +427,7 @@ public sealed class App : Avalonia.Application
                     _controller?.Start();
                 }
 
-                // Hub language switch lands its locale; the tray switch / launch path
+                // Hub language switch and launch path land their locale; the tray switch
                 // activates the language.
                 if (localeId != null)
                 {
