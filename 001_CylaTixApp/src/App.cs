@@ -36,7 +36,7 @@ public sealed class App : Avalonia.Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            DiagLog.Log("launch: CylaTix for Windows win-3.6");
+            DiagLog.Log($"launch: CylaTix for Windows {DictationController.Version}");
 
             _pill = new PillWindow();
             _pill.Show();
@@ -77,6 +77,8 @@ public sealed class App : Avalonia.Application
                     completed: () =>
                     {
                         StartPipelineIfReady();
+                        // A sign-in made during onboarding shows in the tray's account item too.
+                        if (_accountItem != null) _accountItem.Header = AccountMenuLabel();
                         _pill?.Notice($"Ready — hold {HotkeyOptions.DisplayName(WinSettings.Hotkey)} and speak", 5);
                     });
                 onboarding.Show();
@@ -246,14 +248,14 @@ public sealed class App : Avalonia.Application
         transcriptItem.Click += (_, _) => OpenHub();
 
         // The app's version, named like a build, as a header line.
-        var versionItem = new NativeMenuItem("CylaTix win-3.6") { IsEnabled = false };
+        var versionItem = new NativeMenuItem($"CylaTix {DictationController.Version}") { IsEnabled = false };
 
         var quitItem = new NativeMenuItem("Quit CylaTix");
         quitItem.Click += (_, _) => desktop.Shutdown();
 
         var tray = new TrayIcon
         {
-            ToolTipText = $"CylaTix {"win-3.6"} — hold {HotkeyOptions.DisplayName(WinSettings.Hotkey)} to dictate",
+            ToolTipText = $"CylaTix {DictationController.Version} — hold {HotkeyOptions.DisplayName(WinSettings.Hotkey)} to dictate",
             Icon = icon,
             Menu = new NativeMenu
             {
