@@ -51,12 +51,17 @@ public sealed class PillWindow : Window
         Position = new PixelPoint(area.X + (area.Width - width) / 2, area.Bottom - height);
     });
 
-    /// <summary>A new state replaces any notice still up, so the level bars show at once.</summary>
+    /// <summary>A new state replaces any notice still up, so the level bars show at once. Back at
+    /// rest a notice keeps its time: the controller posts one (the punctuation tip) just before it
+    /// sets Idle after a paste.</summary>
     public void SetState(PillState state) => Dispatcher.UIThread.Post(() =>
     {
         _pill.State = state;
-        _pill.NoticeText = null;
-        _noticeGeneration++;
+        if (state != PillState.Idle)
+        {
+            _pill.NoticeText = null;
+            _noticeGeneration++;
+        }
         _pill.InvalidateVisual();
     });
 
