@@ -36,6 +36,9 @@ public sealed class PillWindow : Window
         Content = _pill;
         _pill.CardHit += kind =>
             (kind == PillControl.CardHitKind.Paste ? CardPasteClicked : CardDismissClicked)?.Invoke();
+        // ShowActivated only covers the showing: a click on the card would still activate the
+        // window and take the focus from the text box the card pastes into.
+        Opened += (_, _) => { if (OperatingSystem.IsWindows() && TryGetPlatformHandle() is { } handle) Win32.NoActivate(handle.Handle); };
     }
 
     /// <summary>Centres the window horizontally on the primary screen's working area, its
