@@ -29,9 +29,9 @@ public static class Telemetry
         [JsonPropertyName("collect_requested")] public bool? CollectRequested { get; set; }
     }
 
-    private const string BaseUrl = "https://telemetry-project.example/rest/v1/rpc/";
+    private static string BaseUrl => ProjectUrl + "/rest/v1/rpc/";
 
-    public const string ProjectUrl = "https://telemetry-project.example";
+    public static string ProjectUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v : "https://telemetry-project.example";
     public const string PublicAnonKey = "YOUR_ANON_KEY";
     private const string AnonKey = PublicAnonKey;
 
@@ -155,7 +155,7 @@ public static class Telemetry
             var content = new ByteArrayContent(zip);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
             var response = await http.PostAsync(
-                "https://telemetry-project.example/storage/v1/object/tester-bundles/" + path, content);
+                ProjectUrl + "/storage/v1/object/tester-bundles/" + path, content);
             // False covers both a rejected upload and a network error.
             return response.IsSuccessStatusCode;
         }
