@@ -1,0 +1,107 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using CylaTix.App;
+using CylaTix.Core;
+using CylaTix.Server;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace CylaTix.Tests;
+
+/// <summary>The stand-in server, started in-process on a free loopback port with a temp data folder.</summary>
+public sealed class StandInServer : IAsyncLifetime
+{
+    public string Url { get; private set; } = "";
+    public string Data { get; } = Path.Combine(Path.GetTempPath(), "cylatix-server-" + Guid.NewGuid().ToString("N"));
+    private WebApplication? _app;
+
+    public async Task InitializeAsync()
+    {
+        _app = StandIn.Build(["--urls", "http://127.0.0.1:0", "--data", Data, "--Logging:LogLevel:Default", "Warning"]);
+        await _app.StartAsync();
+        Url = _app.Urls.Single();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _app!.DisposeAsync();
+        Directory.Delete(Data, true);
+    }
+}
+
+/// <summary>The app's service clients against the stand-in server (CYLATIX_SERVER_URL), each test with
+/// its own app folder.</summary>
+[Collection("AppState")]
+public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
+{
+    private readonly StandInServer _server;
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "cylatix-home-" + Guid.NewGuid().ToString("N"));
+
+    public ServerTests(StandInServer server)
+    {
+        _server = server;
+        Directory.CreateDirectory(_home); // GetFolderPath gives "" for a folder that doesn't exist
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+        Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", server.Url);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", null);
+        Directory.Delete(_home, true);
+    }
+
+    [Fact]
+    public async Task Sign_in_with_the_printed_code_saves_the_session_and_lists_this_device()
+    {
+        var console = new StringWriter();
+        var stdout = Console.Out;
+        Console.SetOut(console);
+        try { Assert.Null(await AccountClient.RequestCodeAsync("ann@example.com")); }
+        finally { Console.SetOut(stdout); }
+        var code = Regex.Match(console.ToString(), @"ann@example\.com: (\d{6})").Groups[1].Value;
+
+        var wrong = ((int.Parse(code) + 1) % 1_000_000).ToString("D6");
+        Assert.Equal("That code didn't match — check it and try again.", await AccountClient.VerifyAsync("ann@example.com", wrong));
+        Assert.Null(await AccountClient.VerifyAsync("ann@example.com", code));
+        Assert.True(File.Exists(Path.Combine(AppPaths.Root, "account.json")));
+        Assert.Equal("ann@example.com", AccountClient.SignedInEmail);
+        Assert.Contains(await AccountClient.FetchMyDevicesAsync(), d => d.IsThisDevice);
+    }
+
+    [Fact]
+    public async Task Feedback_report_and_its_clip_land_in_the_servers_data_folder()
+    {
+        Assert.True(await FeedbackClient.SubmitAsync("it misheard me", "hello world", "en-US", "win-5.5", "error",
+            [(new byte[] { 1, 2, 3 }, "clip")], []));
+
+        var report = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(_server.Data, "feedback_reports")).Single()))!;
+        Assert.Equal("it misheard me", (string?)report["description"]);
+        var clip = (string)report["audio_paths"]![0]!["path"]!;
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(_server.Data, "storage", "feedback-audio", clip)));
+    }
+
+    [Fact]
+    public async Task Update_check_reports_the_newer_version_from_the_feed()
+    {
+        var notice = new TaskCompletionSource<string>();
+        UpdateChecker.Start(DictationController.Version, m => notice.TrySetResult(m), () => true);
+
+        // Auto-update is on by default: the zip is fetched and verified, has no CylaTix.exe, and the notice follows.
+        Assert.Equal("Update available — get CylaTix win-5.6 at cylatix.example", await notice.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains("auto-update: checksum verified", File.ReadAllText(Path.Combine(AppPaths.Root, "debug.log")));
+    }
+
+    [Fact]
+    public async Task Checkin_require_registration_false_turns_the_sign_in_gate_off()
+    {
+        var statePath = Path.Combine(_server.Data, "state.json");
+        var state = JsonNode.Parse(File.ReadAllText(statePath))!;
+        state["require_registration"] = false;
+        File.WriteAllText(statePath, state.ToJsonString());
+
+        var checkin = await Telemetry.CheckInAsync(DictationController.Version, "Test PC", "Linux");
+        DictationController.RegistrationRequired = checkin!.RequireRegistration ?? true; // as DictationController.Start does
+        Assert.Equal("false", File.ReadAllText(Path.Combine(AppPaths.Root, "registration-required.txt")));
+    }
+}
