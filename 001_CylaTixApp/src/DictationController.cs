@@ -84,9 +84,8 @@ public sealed class DictationController : IDisposable
                     }
                     var t = DateTime.UtcNow;
                     // Five seconds of silence at 16 kHz, decoded only to keep the model's pages
-                    // resident. A bare window decode leaves the engine's Last* results alone, which
-                    // a release decode still running may be about to read.
-                    _engine.RollingWindowDecode(new float[16000 * 5]);
+                    // resident.
+                    _engine.Transcribe(new float[16000 * 5]);
                     DiagLog.Log($"warm ear: pages primed after resident keeper (ROW 1638) in {(DateTime.UtcNow - t).TotalMilliseconds:0} ms");
                 }
                 catch (Exception e) { DiagLog.Log($"warm ear: resident keeper failed ({e.Message})"); }
