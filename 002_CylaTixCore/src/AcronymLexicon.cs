@@ -378,8 +378,7 @@ public static class AcronymLexicon
                     }
                 }
             }
-            if (letters.Length >= 3 && Entries.TryGetValue(letters.ToLowerInvariant(), out var written)
-                && (sawBare || !sawName))
+            if (letters.Length >= 3 && Entries.TryGetValue(letters.ToLowerInvariant(), out var written))
             {
                 edits.Add((toks[i].start, toks[j - 1].end, written + trail));
                 i = j;

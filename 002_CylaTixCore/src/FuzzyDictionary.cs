@@ -87,7 +87,7 @@ public static class FuzzyDictionary
                                        && e.Replacement.All(char.IsLetter)).ToList();
         var addressOnly = kv.Select(e => resultCounts.GetValueOrDefault(Normalized(e.Replacement)) >= 2).ToList();
         var extensionGates = kv.Select(e => ExtensionTail(e.Replacement)).ToList();
-        text = FuzzySweep(kv, addressOnly, extensionGates, preferred, text);
+        text = FuzzySweep(kv, preferred, extensionGates, addressOnly, text);
 
         // Collapse an extension tail repeated after a replacement that already ends in it
         // ("site.com com" becomes "site.com").

@@ -100,9 +100,10 @@ public static class TailRescue
             if (EndingSupported(omitted))
             {
                 var cut = guardEnd - omitted; // the last supported word
-                // The cut is located by the raw word's last occurrence in the original text, so
-                // the kept part retains its own spacing and punctuation.
-                var at = full.LastIndexOf(fullRaw[cut], StringComparison.Ordinal);
+                // The cut is located at the cut-th raw word of the original text (not a later copy
+                // of it, such as "to" in "Toronto"), so the kept part retains its own spacing and
+                // punctuation.
+                var at = System.Text.RegularExpressions.Regex.Match(full, @"^\s*(\S+\s+){" + cut + "}").Length;
                 if (at < 0) return Agreement.Unanchored;
                 stripped = full[..(at + fullRaw[cut].Length)];
                 return Agreement.Stripped;
