@@ -43,6 +43,7 @@ public sealed class LearningTests : IDisposable
         var corpus = Corpus("order more stationery supplies now");
         Assert.Equal("dig the hole deeper", Adjudicated("dig the whole deeper", corpus, [("whole", "hole")]));   // a seed needs no context
         Assert.Equal("dig the whole deeper", Adjudicated("dig the whole deeper", corpus, [("whole", "hole"), ("hole", "whole")]));
+        Assert.Equal("put it there", Adjudicated("put it there their", corpus, [("their", "there")]));   // the echo takes both
         var four = Corpus("more stationery", "more stationery", "more stationery", "more stationery");
         Assert.Equal("buy more stationery", Adjudicated("buy more stationary", four));
         Assert.Equal("buy more stationary 5", Adjudicated("buy more stationary 5", four));   // a digit beside it walls it

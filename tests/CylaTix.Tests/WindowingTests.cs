@@ -63,6 +63,8 @@ public class WindowingTests
         Assert.Null(RollingCadence.PlanForRelease([(40 * R, 50 * R)], 0, 30 * R));
         Assert.Null(RollingCadence.RemainderWindow(10 * R, 10 * R, 10 * R + 3000));   // 0.3 s or less
         Assert.Equal([0, 1], RollingCadence.CoverageChainIndices([(0, 18 * R), (14 * R, 32 * R), (5 * R, 20 * R)]));
+        // A hole is widened 4 s each side and filled by windows of at most 18 s overlapping 4 s.
+        Assert.Equal([(6 * R, 24 * R), (20 * R, 34 * R)], RollingCadence.HoleFillWindows([(0, 10 * R), (30 * R, 40 * R)], 0, 40 * R));
     }
 
     [Fact]
@@ -99,6 +101,8 @@ public class WindowingTests
     public void Second_listen_word_rules()
     {
         Assert.True(SecondListen.RecoveryMatchesDelivered("Hello, world!", "hello world"));
+        Assert.Equal(((1, 3), (1, 2)), SecondListen.DisputedMiddle(["a", "b", "c", "d"], ["a", "x", "d"]));
+        Assert.Equal(((1, 2), (1, 1)), SecondListen.DisputedMiddle(["a", "a"], ["a"]));
         Assert.Equal(new SecondListen.CollapsePairResult(SecondListen.CollapsePairKind.KeepBoth, "there", "their", 1),
             SecondListen.CollapsePairVerdict("Their", ["there", "their"]));
         Assert.Equal(SecondListen.CollapsePairResult.Refuse, SecondListen.CollapsePairVerdict("their", ["there", "where"]));
