@@ -358,7 +358,7 @@ public sealed class App : Avalonia.Application
     {
         var spec = ParakeetEngine.SpecFor(language);
 
-        var status = new TextBlock { Text = "Preparing the download…", Margin = new Thickness(24, 24, 24, 8), FontSize = 14 };
+        var status = new TextBlock { Text = "Preparing the download…", Margin = new Thickness(24, 24, 24, 8), FontSize = 14, TextWrapping = TextWrapping.Wrap };
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 8, Margin = new Thickness(24, 0, 24, 12) };
         var retry = new Button
         {
