@@ -251,7 +251,7 @@ public sealed class App : Avalonia.Application
         var versionItem = new NativeMenuItem($"CylaTix {DictationController.Version}") { IsEnabled = false };
 
         var quitItem = new NativeMenuItem("Quit CylaTix");
-        quitItem.Click += (_, _) => desktop.Shutdown();
+        quitItem.Click += (_, _) => { _hub?.CloseForExit(); desktop.Shutdown(); };
 
         var tray = new TrayIcon
         {
