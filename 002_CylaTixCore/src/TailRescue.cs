@@ -104,7 +104,6 @@ public static class TailRescue
                 // of it, such as "to" in "Toronto"), so the kept part retains its own spacing and
                 // punctuation.
                 var at = System.Text.RegularExpressions.Regex.Match(full, @"^\s*(\S+\s+){" + cut + "}").Length;
-                if (at < 0) return Agreement.Unanchored;
                 stripped = full[..(at + fullRaw[cut].Length)];
                 return Agreement.Stripped;
             }
