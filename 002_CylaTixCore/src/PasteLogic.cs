@@ -42,17 +42,6 @@ public static class PasteLogic
     ];
 
     /// <summary>
-    /// The focus wake's quiet time after a posted paste: inside it the wake's
-    /// typed letter could land after the paste and erase it.
-    /// </summary>
-    public const double WakeQuietAfterPostSeconds = 5;
-
-    /// <summary>
-    /// The focus wake for a second card runs at most once a minute.
-    /// </summary>
-    public const double SecondCardWakeIntervalSeconds = 60;
-
-    /// <summary>
     /// The card a verdict renders as: none once the paste is confirmed,
     /// ProvableFailure for a failed paste, Gentle for everything else.
     /// </summary>
@@ -156,14 +145,15 @@ public static class PasteLogic
     /// least a minute old.
     /// </summary>
     public static bool SecondCardWakeAllowed(DateTime? lastWake, DateTime now)
-        => lastWake is not DateTime last || (now - last).TotalSeconds >= SecondCardWakeIntervalSeconds;
+        => lastWake is not DateTime last || (now - last).TotalSeconds >= 60;
 
     /// <summary>
-    /// The focus wake is allowed only once the quiet time after the last
-    /// posted paste has passed.
+    /// The focus wake is allowed only 5 s or more after the last posted
+    /// paste: sooner, the wake's typed letter could land after the paste and
+    /// erase it.
     /// </summary>
     public static bool WakeAllowedAfterPost(double secondsSincePost)
-        => secondsSincePost >= WakeQuietAfterPostSeconds;
+        => secondsSincePost >= 5;
 
     /// <summary>
     /// True when the wake's typed 'a' is still in front of the caret: the

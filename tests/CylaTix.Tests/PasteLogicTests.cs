@@ -25,7 +25,7 @@ public class PasteLogicTests
     public void The_wake_waits_after_a_paste_and_clears_its_letter_or_undoes_a_loss()
     {
         Assert.False(PasteLogic.WakeAllowedAfterPost(1));
-        Assert.True(PasteLogic.WakeAllowedAfterPost(PasteLogic.WakeQuietAfterPostSeconds));
+        Assert.True(PasteLogic.WakeAllowedAfterPost(5));
 
         Assert.True(PasteLogic.StrayLetterLeft("hello", "helloa"));
         Assert.True(PasteLogic.StrayLetterLeft("hello", "elloa"));    // a fixed-width read shifted by the letter
