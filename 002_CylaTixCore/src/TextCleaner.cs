@@ -24,8 +24,8 @@ public static class TextCleaner
     /// punctuation word into its mark.</summary>
     public static bool LastConvertedSpokenMark;
 
-    private const string TrailMarks = ".,;:!?…-—–";
-    private static readonly char[] EdgeChars = ".,;:!?…-—–\"'“”‘’()".ToCharArray();
+    private static readonly char[] TrailMarks = ".,;:!?…-—–".ToCharArray();
+    private static readonly char[] EdgeChars = [.. TrailMarks, .. "\"'“”‘’()"];
     // First letters that start with the same sound: "k-k-capable", "s-s-certain".
     private static readonly string[] SameSound = { "ckq", "sc", "gj" };
     // A spoken mark word after one of these is the word itself ("put a comma here").
@@ -202,7 +202,7 @@ public static class TextCleaner
 
     private static string Bare(string token) => token.Trim(EdgeChars).ToLowerInvariant();
 
-    private static string StripTrail(string token) => token.TrimEnd(TrailMarks.ToCharArray());
+    private static string StripTrail(string token) => token.TrimEnd(TrailMarks);
 
     private static string Trail(string token) => token[StripTrail(token).Length..];
 
