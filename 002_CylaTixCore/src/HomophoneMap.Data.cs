@@ -24,7 +24,7 @@ public static partial class HomophoneMap
         "loan lone|marry merry|miner minor|missed mist|mode mowed|muscle mussel|naval navel|" +
         "oar or ore|overdo overdue|passed past|pause paws|peak peek pique|pedal peddle|" +
         "plum plumb|pray prey|profit prophet|quarts quartz|raise rays|real reel|residence residents|" +
-        "root route|rung wrung|scene seen|sew so sow|soar sore|sighed side|slay sleigh|" +
+        "root route|rung wrung|sew so sow|soar sore|sighed side|slay sleigh|" +
         "stake steak|storey story|straight strait|tea tee|team teem|then than|vary very|" +
         "wade weighed|war wore|ward warred|we wee|wary weary|warn worn|whirled world|yore your";
 
