@@ -17,7 +17,7 @@ public static class ModelDownloader
     private static readonly HttpClient Http = new();
 
     private static string[] Sources(ParakeetEngine.ModelSpec spec, string file) =>
-        ServerOverride.Url is { } s
+        Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } s
             ? [$"{s.TrimEnd('/')}/models/{spec.Name}/{file}"]
             : [$"https://huggingface.co/csukuangfj/{spec.Name}/resolve/main/{file}",
                $"https://hf-mirror.com/csukuangfj/{spec.Name}/resolve/main/{file}"];

@@ -377,7 +377,7 @@ public sealed class TesterLiveLine
                 using var socket = new ClientWebSocket();
                 _socket = socket;
                 // CYLATIX_SERVER_URL http://… gives ws://…, https://… gives wss://….
-                var uri = ServerOverride.Url is { } v ? "ws" + v[4..] + "/realtime/v1/websocket?apikey=YOUR_ANON_KEY&vsn=1.0.0"
+                var uri = Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? "ws" + v[4..] + "/realtime/v1/websocket?apikey=YOUR_ANON_KEY&vsn=1.0.0"
                     : "wss://realtime.example/realtime/v1/websocket?apikey=YOUR_ANON_KEY&vsn=1.0.0";
                 await socket.ConnectAsync(new Uri(uri), ct);
                 await SendAsync(socket, new

@@ -25,7 +25,7 @@ public static class UpdateChecker
     static Action<string> _notify = _ => { };
     static Func<bool> _isQuiet = () => true;
 
-    static string FeedUrl => CylaTix.Core.ServerOverride.Url is { } v ? v + "/latest.json" : "https://raw.githubusercontent.com/example-org/cylatix-releases/main/latest.json";
+    static string FeedUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v + "/latest.json" : "https://raw.githubusercontent.com/example-org/cylatix-releases/main/latest.json";
 
     sealed class Feed
     {

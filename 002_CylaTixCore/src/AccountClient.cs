@@ -14,7 +14,7 @@ namespace CylaTix.Core;
 /// </summary>
 public static class AccountClient
 {
-    private static string ProjectUrl => ServerOverride.Url ?? "https://accounts.example";
+    private static string ProjectUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v : "https://accounts.example";
     private const string AnonKey = "YOUR_ANON_KEY";
 
     /// <summary>

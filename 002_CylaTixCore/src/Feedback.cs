@@ -124,7 +124,7 @@ namespace CylaTix.Core
     /// </summary>
     public static class FeedbackClient
     {
-        private static string SupabaseUrl => ServerOverride.Url ?? "https://feedback.example";
+        private static string SupabaseUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v : "https://feedback.example";
         private const string AnonKey = "SUPABASE_ANON_KEY_PLACEHOLDER";
 
         /// <returns>true when the report POST itself succeeded.</returns>

@@ -31,7 +31,7 @@ public static class Telemetry
 
     private static string BaseUrl => ProjectUrl + "/rest/v1/rpc/";
 
-    public static string ProjectUrl => ServerOverride.Url ?? "https://telemetry-project.example";
+    public static string ProjectUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v : "https://telemetry-project.example";
     public const string PublicAnonKey = "YOUR_ANON_KEY";
     private const string AnonKey = PublicAnonKey;
 
