@@ -164,7 +164,9 @@ public sealed class ParakeetEngine : IDisposable
         if (session is null || plan.Count < 2) return (Windowing.StitchWindows(texts), stitched);
 
         bool changed = false;
-        var mask = SpeechLevelMask(audio, LastMeanLevel);
+        // The whole capture's mean level, so the seams are judged under the thresholds the
+        // background windows decoded under.
+        var mask = SpeechLevelMask(audio, session.WholeCaptureMeanLevel());
         bool Voiced(IEnumerable<TimedWord> words) => SecondListen.SustainedSpeech(words.Sum(w =>
             mask.Skip((int)(w.Start * 10)).Take((int)Math.Ceiling((w.End - w.Start) * 10)).Count(v => v)), 0.1);
         foreach (var (from, to) in SecondListen.SeamRegions(plan.Skip(1).Select(w => w.Start / 16000.0),
