@@ -233,12 +233,14 @@ public sealed class ParakeetEngine : IDisposable
         else text = PhantomGates.StripTrailingPhantomYeah(text, samples);
 
         // Tail rescue: the last seconds decoded alone are a second reading of the ending. Words the
-        // whole reading dropped there are appended; words only the whole reading has are stripped
-        // when the clip ends in an isolated burst, and otherwise mark the ending unclear.
+        // whole reading dropped there are appended, or replace its truncated last one or two words;
+        // words only the whole reading has are stripped when the clip ends in an isolated burst,
+        // and otherwise mark the ending unclear.
         if (text.Length > 0 && samples.Length > 2 * TailSamples)
         {
             var tail = Decode(samples[^TailSamples..]).Text;
             if (TailRescue.Merge(text, tail) is { } merged) text = merged;
+            else if (TailRescue.MergeSubstituting(text, tail) is { } substituted) text = substituted.Text;
             else switch (TailRescue.TrailingAgreement(text, tail, out var stripped))
             {
                 case TailRescue.Agreement.Stripped when TailRescue.HasIsolatedTrailingBurst(samples):
