@@ -216,16 +216,13 @@ public sealed class App : Avalonia.Application
         var countryItem = new NativeMenuItem("Country conventions") { Menu = countryMenu };
 
         // Tester mode: a status line, not a setting — shown only while tester mode is active.
-        NativeMenuItem? testerItem = null;
-        if (WinSettings.TesterActive)
+        var testerItem = new NativeMenuItem("Tester mode — data may be retrieved for diagnosis")
         {
-            testerItem = new NativeMenuItem("Tester mode — data may be retrieved for diagnosis")
-            {
-                ToggleType = MenuItemToggleType.CheckBox,
-                IsChecked = true,
-                IsEnabled = false,
-            };
-        }
+            ToggleType = MenuItemToggleType.CheckBox,
+            IsChecked = true,
+            IsEnabled = false,
+        };
+        var testerSeparator = new NativeMenuItemSeparator();
 
         // Auto-update toggle.
         var autoUpdateItem = new NativeMenuItem("Update automatically")
@@ -275,13 +272,28 @@ public sealed class App : Avalonia.Application
                 },
             },
         };
-        if (testerItem != null)
+        // The country checks, the auto-update check and the tester line follow the stored
+        // settings, whichever window or check-in changes them.
+        void FollowSettings()
         {
-            // At the top, above its own separator: tester mode reads as part of the
-            // build-identification group.
-            tray.Menu.Items.Insert(0, new NativeMenuItemSeparator());
-            tray.Menu.Items.Insert(0, testerItem);
+            foreach (var (packCode, item) in _countryItems) item.IsChecked = packCode == WinSettings.CountryPack;
+            autoUpdateItem.IsChecked = WinSettings.AutoUpdate;
+            bool shown = tray.Menu.Items.Contains(testerItem);
+            if (WinSettings.TesterActive && !shown)
+            {
+                // At the top, above its own separator: tester mode reads as part of the
+                // build-identification group.
+                tray.Menu.Items.Insert(0, testerSeparator);
+                tray.Menu.Items.Insert(0, testerItem);
+            }
+            else if (!WinSettings.TesterActive && shown)
+            {
+                tray.Menu.Items.Remove(testerItem);
+                tray.Menu.Items.Remove(testerSeparator);
+            }
         }
+        FollowSettings();
+        WinSettings.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(FollowSettings);
         TrayIcon.SetIcons(this, [tray]);
     }
 
@@ -420,10 +432,10 @@ public sealed class App : Avalonia.Application
             void FinishOnUi()
             {
                 window.Close();
-                // Only the launch path starts the pipeline here. Language switches pass firstRun:
-                // false, so they only activate a language on a pipeline that is assumed to be
-                // running.
-                if (firstRun && !_pipelineStarted)
+                // The launch path starts the pipeline here, and so does a language switch by a user
+                // who has onboarded when the launch download failed and nothing started it; during
+                // onboarding, onboarding starts it.
+                if ((firstRun || WinSettings.HasOnboarded) && !_pipelineStarted)
                 {
                     _pipelineStarted = true;
                     _controller?.Start();

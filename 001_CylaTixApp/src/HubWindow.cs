@@ -793,6 +793,7 @@ public sealed class HubWindow : Window
     {
         // This overwrites whatever was already typed in the feedback draft. The Settings page then
         // rebuilds with the prefilled text and the attachment chip.
+        FeedbackDraft.Type = "error";
         FeedbackDraft.Description = FeedbackPrefill.ReportBody(entry.Text);
         FeedbackDraft.AttachedEntry = entry;
         _section = Section.Settings;
@@ -1862,6 +1863,8 @@ public sealed class HubWindow : Window
                         // Clearing the box also fires TextChanged, which writes the empty
                         // description back to the draft.
                         description.Text = "";
+                        // The rebuild drops the attachment chip, as its ✕ does.
+                        Rebuild();
                     }
                 });
             });

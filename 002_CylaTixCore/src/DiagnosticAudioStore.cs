@@ -68,6 +68,7 @@ public static class DiagnosticAudioStore
         {
             File.Delete(Path.Combine(Directory_, stem + ".wav"));
             File.Delete(Path.Combine(Directory_, stem + ".txt"));
+            File.Delete(SidecarPath(stem));
             DiagLog.Log($"diagnostics: deleted clip {stem} with its History entry");
         }
         catch
@@ -93,6 +94,7 @@ public static class DiagnosticAudioStore
             {
                 File.Delete(Path.Combine(Directory_, stems[i] + ".wav"));
                 File.Delete(Path.Combine(Directory_, stems[i] + ".txt"));
+                File.Delete(SidecarPath(stems[i]!));
             }
             catch { }
         }

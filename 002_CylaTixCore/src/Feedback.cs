@@ -15,7 +15,7 @@ namespace CylaTix.Core
     public static class FeedbackPrefill
     {
         public static string ReportBody(string dictationText)
-            => "Reporting a dictation that came out wrong.\n\nFabled Flow wrote:\n“" + dictationText
+            => "Reporting a dictation that came out wrong.\n\nCylaTix wrote:\n“" + dictationText
                + "”\n\nMy notes (say what went wrong — if you can, dictate the problem again here):";
     }
 

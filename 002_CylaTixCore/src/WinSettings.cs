@@ -14,6 +14,9 @@ public static class WinSettings
 {
     private static string FilePath => Path.Combine(AppPaths.Root, "settings.json");
 
+    /// <summary>Fires after a setting is saved, on the thread that saved it (the tray follows it).</summary>
+    public static event Action? Changed;
+
     /// <summary>
     /// Returns null both for an absent key and for a missing or unreadable file, so SettingsRules
     /// alone decides the default.
@@ -68,6 +71,7 @@ public static class WinSettings
             // not false.
             obj[key] = value;
             File.WriteAllText(FilePath, JsonSerializer.Serialize(obj, new JsonSerializerOptions { WriteIndented = true }));
+            Changed?.Invoke();
         }
         catch { }
     }

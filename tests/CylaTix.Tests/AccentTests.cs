@@ -8,7 +8,7 @@ namespace CylaTix.Tests;
 [Collection("AppState")]
 public sealed class AccentTests : IDisposable
 {
-    private readonly string _home = Path.Combine(Path.GetTempPath(), "cylatix-accent-" + Guid.NewGuid().ToString("N"));
+    private readonly string _home = Directory.CreateTempSubdirectory("cylatix-accent-").FullName;
 
     public AccentTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 

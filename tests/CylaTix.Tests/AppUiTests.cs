@@ -31,13 +31,13 @@ public sealed class AppUiTests
         Dispatcher.UIThread.PushFrame(frame);
     });
 
-    private static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+    internal static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
 
-    private static string Texts(ILogical root) => string.Join("|", All<TextBlock>(root).Select(t => t.Text));
+    internal static string Texts(ILogical root) => string.Join("|", All<TextBlock>(root).Select(t => t.Text));
 
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    private static Button ButtonNamed(ILogical root, string label) =>
+    internal static Button ButtonNamed(ILogical root, string label) =>
         All<Button>(root).First(b => (b.Content as string ?? (b.Content as TextBlock)?.Text) == label);
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
 using CylaTix.App;
 using CylaTix.Core;
 using CylaTix.Server;
@@ -79,6 +80,42 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
         Assert.Equal("it misheard me", (string?)report["description"]);
         var clip = (string)report["audio_paths"]![0]!["path"]!;
         Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(_server.Data, "storage", "feedback-audio", clip)));
+    }
+
+    [Fact]
+    public void Hub_report_a_problem_sends_an_error_report_with_the_clip_and_then_drops_the_attachment()
+    {
+        var stem = DiagnosticAudioStore.Keep(new float[1600], "hello world")!;
+        History.Append("hello world", "Hello world.", 0.1, "en-US", [stem]);
+        var (pill, controller, hub) = HeadlessUi.Run(() =>
+        {
+            var p = new PillWindow();
+            var c = new DictationController(p);
+            var h = new HubWindow(c, _ => { });
+            h.Open();
+            AppUiTests.Click(AppUiTests.ButtonNamed(h, "Settings"));
+            // A feature idea picked earlier must not carry over to a problem report.
+            AppUiTests.All<ComboBox>(h).Single(b => b.ItemsSource is string[] t && t.Contains("A feature idea")).SelectedIndex = 2;
+            AppUiTests.Click(AppUiTests.ButtonNamed(h, "History"));
+            AppUiTests.Click(AppUiTests.ButtonNamed(h, "Report a problem"));
+            Assert.Contains("Attached:", AppUiTests.Texts(h));
+            AppUiTests.Click(AppUiTests.ButtonNamed(h, "Send report"));
+            return (p, c, h);
+        });
+
+        bool chip = true;
+        for (int i = 0; i < 100 && chip; i++)
+        {
+            Thread.Sleep(100);
+            chip = HeadlessUi.Run(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return AppUiTests.Texts(hub).Contains("Attached:"); });
+        }
+        HeadlessUi.Run(() => { hub.CloseForExit(); controller.Dispose(); pill.Close(); });
+        Assert.False(chip);
+        var report = Directory.GetFiles(Path.Combine(_server.Data, "feedback_reports"))
+            .Select(f => JsonNode.Parse(File.ReadAllText(f))!)
+            .Single(r => ((string)r["description"]!).Contains("CylaTix wrote:\n“Hello world.”"));
+        Assert.Equal("error", (string?)report["report_type"]);
+        Assert.Single(report["audio_paths"]!.AsArray());
     }
 
     [Fact]

@@ -15,6 +15,27 @@ public sealed class StoresTests
     private static string PathOf(string name) => Path.Combine(AppPaths.Root, name);
 
     [Fact]
+    public void A_clip_deleted_with_its_entry_or_pruned_off_the_ring_takes_its_karaoke_sidecar()
+    {
+        string[] Left(string stem) => Directory.GetFiles(PathOf("diagnostics"), stem + ".*");
+        var deleted = DiagnosticAudioStore.Keep(new float[160], "hello")!;
+        File.WriteAllText(DiagnosticAudioStore.SidecarPath(deleted), "[]");
+        DiagnosticAudioStore.Delete(deleted);
+        Assert.Empty(Left(deleted));
+
+        // 30 older clips, then one more Keep: the ring drops the oldest, sidecar included.
+        for (int i = 0; i < 30; i++)
+        {
+            string stem = $"dictation_20000101-000000-{i:000}";
+            File.WriteAllBytes(DiagnosticAudioStore.WavPath(stem), new byte[44]);
+            File.WriteAllText(DiagnosticAudioStore.SidecarPath(stem), "[]");
+        }
+        DiagnosticAudioStore.Keep(new float[160], "hello");
+        Assert.Empty(Left("dictation_20000101-000000-000"));
+        Assert.Single(Left("dictation_20000101-000000-001"), f => f.EndsWith(".karaoke.json"));
+    }
+
+    [Fact]
     public void A_journal_left_in_flight_is_found_and_read_back_at_16_kHz()
     {
         var done = CrashJournal.Begin("en-US", 48000)!;

@@ -39,6 +39,35 @@ public sealed class WiringTests
     }
 
     [Fact]
+    public void Tray_follows_settings_changed_in_the_hub_and_by_tester_mode()
+    {
+        // The headless App has no desktop lifetime, so its launch never builds the tray: build it as the launch does.
+        var app = (CylaTix.App.App)Avalonia.Application.Current!;
+        var menu = HeadlessUi.Run(() =>
+        {
+            typeof(CylaTix.App.App).GetMethod("SetUpTray", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(app, [new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime()]);
+            return TrayIcon.GetIcons(app)![0].Menu!;
+        });
+        (bool?, bool, string?) Shown() => HeadlessUi.Run(() =>
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var items = menu.Items.OfType<NativeMenuItem>().ToList();
+            string thailand = CountryPacks.Available.First(p => p.Code == "TH").Label;
+            return (items.Single(i => i.Header == "Country conventions").Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == thailand).IsChecked,
+                items.Single(i => i.Header == "Update automatically").IsChecked,
+                items.FirstOrDefault(i => i.Header?.StartsWith("Tester mode") == true)?.Header);
+        });
+
+        WinSettings.CountryPack = "TH";    // as the hub's Settings page writes them
+        WinSettings.AutoUpdate = false;
+        WinSettings.TesterActive = true;   // as tester mode's consent does
+        Assert.Equal((true, false, "Tester mode — data may be retrieved for diagnosis"), Shown());
+        WinSettings.TesterActive = false;  // the admin removed the flag
+        Assert.Null(Shown().Item3);
+    }
+
+    [Fact]
     public void Onboarding_hands_the_picked_language_to_the_pipeline_start()
     {
         File.WriteAllText(Path.Combine(AppPaths.Root, "registration-required.txt"), "false");
