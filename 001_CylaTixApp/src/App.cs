@@ -276,17 +276,20 @@ public sealed class App : Avalonia.Application
         // settings, whichever window or check-in changes them.
         void FollowSettings()
         {
-            foreach (var (packCode, item) in _countryItems) item.IsChecked = packCode == WinSettings.CountryPack;
+            // Each setting read parses settings.json again: read each once.
+            string pack = WinSettings.CountryPack;
+            bool tester = WinSettings.TesterActive;
+            foreach (var (packCode, item) in _countryItems) item.IsChecked = packCode == pack;
             autoUpdateItem.IsChecked = WinSettings.AutoUpdate;
             bool shown = tray.Menu.Items.Contains(testerItem);
-            if (WinSettings.TesterActive && !shown)
+            if (tester && !shown)
             {
                 // At the top, above its own separator: tester mode reads as part of the
                 // build-identification group.
                 tray.Menu.Items.Insert(0, testerSeparator);
                 tray.Menu.Items.Insert(0, testerItem);
             }
-            else if (!WinSettings.TesterActive && shown)
+            else if (!tester && shown)
             {
                 tray.Menu.Items.Remove(testerItem);
                 tray.Menu.Items.Remove(testerSeparator);

@@ -1860,10 +1860,8 @@ public sealed class HubWindow : Window
                     {
                         FeedbackDraft.Description = "";
                         FeedbackDraft.AttachedEntry = null;
-                        // Clearing the box also fires TextChanged, which writes the empty
-                        // description back to the draft.
-                        description.Text = "";
-                        // The rebuild drops the attachment chip, as its ✕ does.
+                        // The rebuild empties the box from the draft and drops the attachment
+                        // chip, as its ✕ does.
                         Rebuild();
                     }
                 });
