@@ -210,9 +210,9 @@ public static class DocFormatter
             if (item.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length > wordCap) return null;
             var fw = FirstWordLowerTrimmed(item);
             if (fw == null) return null;
-            // The short four-word cap already rules out clauses, so the starter check applies only
-            // to the longer caps.
-            if (wordCap != 4 && ClauseStarters.Contains(fw)) return null;
+            // A clause fits even the short four-word cap ("which is cheap"), so the starter check
+            // applies under every cap.
+            if (ClauseStarters.Contains(fw)) return null;
         }
 
         if (!head2.EndsWith(":")) head2 += ":";
