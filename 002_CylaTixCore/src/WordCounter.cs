@@ -21,12 +21,13 @@ public static class WordCounter
         var sb = new StringBuilder(text.Length);
         for (int i = 0; i < text.Length; i++)
         {
-            // A high surrogate at the very end is taken alone as its own code unit and then copied
-            // through unchanged.
-            int cp = char.IsHighSurrogate(text[i]) && i + 1 < text.Length
+            // A surrogate that is not half of a pair (at the very end, before a character that is
+            // not a low surrogate, or a stray low one) is taken alone as its own code unit and
+            // then copied through unchanged.
+            int cp = char.IsSurrogatePair(text, i)
                 ? char.ConvertToUtf32(text, i)
                 : text[i];
-            if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length) i++; // skip low surrogate
+            if (char.IsSurrogatePair(text, i)) i++; // skip low surrogate
 
             if (IsCjkWordCharacter(cp))
             {
@@ -41,7 +42,7 @@ public static class WordCounter
             }
             else
             {
-                sb.Append(char.ConvertFromUtf32(cp));
+                sb.Append(cp > 0xFFFF ? char.ConvertFromUtf32(cp) : ((char)cp).ToString());
             }
         }
 
