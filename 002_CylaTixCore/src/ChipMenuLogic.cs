@@ -120,8 +120,8 @@ public static class ChipMenuLogic
     public static (double x, double y, double w, double h) MenuZone(
         double anchorX, double anchorY, double menuWidth, double menuHeight, double padding = 24)
         => (
-            anchorX - menuWidth - padding,
+            anchorX - padding,
             anchorY - menuHeight - padding,
-            menuWidth * 2 + padding * 2,
-            menuHeight * 2 + padding * 2);
+            menuWidth + padding * 2,
+            menuHeight + padding * 2);
 }
