@@ -30,6 +30,9 @@ public sealed class FormattingTests
         Assert.False(applied);
         Assert.Equal("We need to buy:\n\n• Eggs\n• Milk\n• Bread\n• Butter",
             DocFormatter.Format("We need to buy eggs, milk, bread and butter.", out _));
+        // A short clause after the items is no item, even under a weak cue's four-word cap.
+        const string trailingClause = "We need eggs, milk, bread, which is cheap.";
+        Assert.Equal(trailingClause, DocFormatter.Format(trailingClause, out _));
         Assert.True(DocFormatter.DeterministicOutputSafe("buy eggs and milk", "Buy:\n• Eggs\n• Milk"));
         Assert.False(DocFormatter.DeterministicOutputSafe("buy eggs and milk", "Buy:\n• Eggs"));
         Assert.Equal("• Eggs\n• Milk", DocFormatter.DemoteUnspokenNumbering("eggs milk", "1. Eggs\n2. Milk"));
@@ -93,6 +96,10 @@ public sealed class FormattingTests
         Assert.Equal(3, WordCounter.Count("OK了吗"));
         Assert.Equal(6, WordCounter.Count("Hello, 世界！ how are you"));
         Assert.Equal(0, WordCounter.Count("  \n "));
+        // Text cut mid-pair: an unpaired surrogate is copied through as a character.
+        Assert.Equal(2, WordCounter.Count("cut mid\uD83D"));
+        Assert.Equal(2, WordCounter.Count("stray \uDE00low"));
+        Assert.Equal(2, WordCounter.Count("\uD83Dx y"));
     }
 
     [Fact]
@@ -161,5 +168,7 @@ public sealed class FormattingTests
         Assert.Equal(ChipMenuLogic.MenuAction.Close, ChipMenuLogic.OnClick("a", ChipMenuLogic.Region.PillElsewhere));
         Assert.True(ChipMenuLogic.ConsumesEscape(""));
         Assert.False(ChipMenuLogic.ConsumesEscape(null));
+        // Anchored at its bottom-left, opening upward: the menu plus its padding, no more.
+        Assert.Equal((76.0, 276.0, 248.0, 148.0), ChipMenuLogic.MenuZone(100, 400, 200, 100));
     }
 }
