@@ -111,13 +111,12 @@ public static class TailRescue
         {
             if (!EndingSupported(offset, fullNorm, tailNorm)) continue;
             // strip only after a supported ending, at the boundary body word's
-            // LAST occurrence.
+            // own position.
             var boundary = fullWords[fullWords.Length - (offset + 1)];
-            // LastIndexOf finds the boundary word's raw text anywhere in full, including inside a
-            // later word, so the cut lands at its last ordinal occurrence, not necessarily at that
-            // word's position.
-            int cut = full.LastIndexOf(boundary, StringComparison.Ordinal);
-            if (cut < 0) return Agreement.Unanchored;
+            // The cut is located by counting the raw words before the boundary word, so a later
+            // copy of it (among the dropped words, or inside one, such as "to" in "Toronto") is
+            // never taken for it.
+            int cut = System.Text.RegularExpressions.Regex.Match(full, @"^\s*(\S+\s+){" + (fullWords.Length - (offset + 1)) + "}").Length;
             // Keeps everything up to and including the boundary word, so the offset words after it
             // are dropped.
             stripped = full[..(cut + boundary.Length)];
