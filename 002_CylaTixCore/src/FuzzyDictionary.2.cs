@@ -68,7 +68,7 @@ public static class FuzzyDictionary
         var extensionGates = candidates
             .Select(e => ExtensionTail(e.Replacement))
             .ToList();
-        s = FuzzySweep(candidates, highCoverageResult, extensionGates, preferredResult, s);
+        s = FuzzySweep(candidates, preferredResult, extensionGates, highCoverageResult, s);
 
         // A domain result followed by its own extension as a separate word
         // ("name.com com") keeps only the result.
