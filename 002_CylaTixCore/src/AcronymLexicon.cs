@@ -77,7 +77,7 @@ public static class AcronymLexicon
     public static readonly HashSet<string> NoBareCasing = new()
     {
         "ram", "led", "zip", "pin", "swift", "asp", "eta", "apr", "www",
-        "try", "cad", "rub",
+        "try", "cad", "rub", "vat",
     };
     private static readonly Regex[] DigitAdjacentRegexes =
     [
@@ -292,9 +292,11 @@ public static class AcronymLexicon
             var parts = core.Split('-');
             if (parts.Length >= 3 && parts.All(static p => p.Length == 1 && char.IsLetter(p[0])))
             {
-                string trail = tok.text[core.Length..];
+                // A leading period or ellipsis stays before the letters, outside the pieces.
+                int lead = tok.text.IndexOf(core, StringComparison.Ordinal);
+                string trail = tok.text[(lead + core.Length)..];
                 for (int p = 0; p < parts.Length; p++)
-                    split.Add((p == parts.Length - 1 ? parts[p] + trail : parts[p], tok.start, tok.end));
+                    split.Add((p == parts.Length - 1 ? parts[p] + trail : parts[p], tok.start + lead, tok.end));
                 continue;
             }
             split.Add(tok);
