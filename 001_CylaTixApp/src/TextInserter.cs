@@ -15,9 +15,14 @@ public static class TextInserter
     /// <summary>
     /// Single static slot shared by every Paste and its background Verify. It is cleared only when
     /// a paste is confirmed or there is nothing to restore. Otherwise the transcript stays on the
-    /// clipboard and the slot holds the old text until the next Paste overwrites it.
+    /// clipboard and the slot holds the old text until the next Paste overwrites it. A Paste that
+    /// starts while the previous paste's verify still runs keeps the slot (the clipboard then holds
+    /// that paste's transcript, not the user's text), and only the latest paste's verify restores.
     /// </summary>
     private static string? _clipboardSnapshot; // holds the user's real clipboard until verify confirms
+    private static readonly object SnapshotLock = new();
+    private static int _pasteGeneration;   // bumped as each Paste starts
+    private static bool _verifyRunning;    // the latest paste's background verify has not finished
 
     /// <summary>
     /// Keyed by process id, with a timestamp; lifted early by any confirmed paste in that process.
@@ -40,6 +45,16 @@ public static class TextInserter
         if (!OperatingSystem.IsWindows())
         {
             return Delivery.ClipboardFailed;
+        }
+
+        // From here an earlier paste's verify no longer touches the clipboard or the slot.
+        int generation;
+        bool slotHeldByVerify;
+        lock (SnapshotLock)
+        {
+            generation = ++_pasteGeneration;
+            slotHeldByVerify = _verifyRunning;
+            _verifyRunning = false;
         }
 
         // 8.6/8.7: the UIA reads are bounded (2 s messaging timeout in Uia.cs)
@@ -106,7 +121,10 @@ public static class TextInserter
         }
 
         // Snapshot; 150 ms lets SetClipboardData propagate; then paste.
-        _clipboardSnapshot = Win32.GetClipboardText();
+        if (!slotHeldByVerify || _clipboardSnapshot is null)
+        {
+            _clipboardSnapshot = Win32.GetClipboardText();
+        }
         if (_clipboardSnapshot == text)
         {
             _clipboardSnapshot = null; // nothing to restore — we were already on the snapshot
@@ -212,9 +230,13 @@ public static class TextInserter
 
         var pinned = focus;
         var pastedText = text;
+        lock (SnapshotLock)
+        {
+            if (generation == _pasteGeneration) _verifyRunning = true;
+        }
         // Posted means the keystroke went out, not that the text landed; the real verdict arrives
         // later through onVerdict.
-        _ = Task.Run(() => Verify(pinned, lengthBefore, focusUntrustworthy, demoted, targetPid, pastedText, onVerdict));
+        _ = Task.Run(() => Verify(pinned, lengthBefore, focusUntrustworthy, demoted, targetPid, pastedText, generation, onVerdict));
         return Delivery.Posted;
     }
 
@@ -222,7 +244,7 @@ public static class TextInserter
     /// length, checks our text is actually present, demotes apps whose
     /// verification froze, restores the clipboard on a confirmed paste.</summary>
     private static void Verify(Uia.FocusSnapshot? pinned, int? lengthBefore, bool focusUntrustworthy, bool demoted,
-        int targetPid, string text, Action<PasteVerdict, int> onVerdict)
+        int targetPid, string text, int generation, Action<PasteVerdict, int> onVerdict)
     {
         var lengthMoved = false;
         var focusVanished = false;
@@ -314,12 +336,20 @@ public static class TextInserter
             DiagLog.Log("insert: app demoted to lazy handling for 1h after a frozen verification (8.9)");
         }
 
-        // Non-confirmed verdicts leave the transcript on the clipboard for a manual paste.
-        if (verdict == PasteVerdict.Confirmed && _clipboardSnapshot is not null)
+        // Non-confirmed verdicts leave the transcript on the clipboard for a manual paste. Once a
+        // newer paste has started, the clipboard and the slot are that paste's to restore.
+        lock (SnapshotLock)
         {
-            Win32.SetClipboardText(_clipboardSnapshot);
-            _clipboardSnapshot = null;
-            DiagLog.Log("insert: paste confirmed — user's clipboard restored (8.9 restore-on-confirm)");
+            if (generation == _pasteGeneration)
+            {
+                _verifyRunning = false;
+                if (verdict == PasteVerdict.Confirmed && _clipboardSnapshot is not null)
+                {
+                    Win32.SetClipboardText(_clipboardSnapshot);
+                    _clipboardSnapshot = null;
+                    DiagLog.Log("insert: paste confirmed — user's clipboard restored (8.9 restore-on-confirm)");
+                }
+            }
         }
 
         DiagLog.Log($"insert: paste verdict {verdict} (background)");
