@@ -435,14 +435,17 @@ public static class TextInserter
                 // Exactly one undo, never repeated.
                 Win32.SendCtrlZ();
                 DiagLog.Log($"focus wake: the field LOST text across the wake ({lenBeforeWake} -> {after?.TextLength} chars) — Ctrl+Z sent at once; the card owns the transcript (ROW 1735)");
+                // The undo put the pasted transcript back, so pasting the body again would
+                // double it.
+                return;
             }
 
             // ROW 1634 class A: the wake's type-and-delete can break the very
             // paste it exists to protect — once the field is WARM, paste the
             // body AGAIN.
             Thread.Sleep(80); // let the wake settle before re-ringing
-            // Runs on every path that reaches here, including after a Ctrl+Z. No snapshot or
-            // verification here, so the clipboard keeps the text afterwards.
+            // Skipped after a Ctrl+Z (above). No snapshot or verification here, so the clipboard
+            // keeps the text afterwards.
             Win32.SetClipboardText(text);
             // Same 150 ms settle as Paste, between the clipboard write and the keystroke.
             Thread.Sleep(150);
