@@ -212,7 +212,7 @@ public sealed class DictationController : IDisposable
         if (OperatingSystem.IsWindows() && target != IntPtr.Zero)
             _streak.CardUsed(Win32.PidOf(target)); // item 165: a click establishes trust — the gentle streak resets
         // Read outside the lock; a dismissal or a new card after this point makes stillCurrent
-        // false and silences the notices below.
+        // false and silences the notices and the dismissal below.
         var generationAtClick = _cardGeneration;
         _ = Task.Run(() =>
         {
@@ -225,7 +225,9 @@ public sealed class DictationController : IDisposable
             switch (cardResult)
             {
                 case TextInserter.Delivery.Posted:
-                    DismissRecoveryCard("paste clicked — Ctrl+V out");
+                    // Only while THIS card is still up — a newer card is not dismissed by a stale click.
+                    if (stillCurrent)
+                        DismissRecoveryCard("paste clicked — Ctrl+V out");
                     break;
                 case TextInserter.Delivery.WrongWindow:
                     // The writer IS right here (they just clicked): they refocus and click again; the card waits.
@@ -421,17 +423,19 @@ public sealed class DictationController : IDisposable
             // open a second capture over the tail.
             await Task.Delay(250);              // flush whatever the audio device still buffers — before
             var samples = _audio.Stop();        // the pending flag clears, so the tail is never dropped
+            // Taken before the pending flag clears: the next capture resets the shared tracker.
+            var breaks = WinSettings.PauseParagraphs ? _pauseTracker.TakeBreaks() : (IReadOnlyList<double>)Array.Empty<double>();
             _tailPending = false;
             var rolling = rollingSession;
             if (rolling is not null)
             {
                 // Release: stop the timer and flush VAD so the open tail is complete. A failed drain
-                // disarms activation so the ordinary release decode is the single recognizer owner.
+                // drops the session so the ordinary release decode is the single recognizer owner.
                 try { await rolling.FinalizeForRelease(); }
-                catch { /* disarmed itself on failure — the ordinary path below owns the only recognizer */ }
+                catch (Exception e) { DiagLog.Log($"rolling decode: release finalize FAILED ({e.Message}) — decoding the whole capture instead"); rolling = null; }
                 // From here on a null rolling selects the whole-capture path; only a session that
                 // activated during capture is decoded segment by segment.
-                if (!rolling.Activated) rolling = null;
+                if (rolling is not null && !rolling.Activated) rolling = null;
             }
             if (samples.Length < 2400) // 0.15 s: physically almost nothing arrived
             {
@@ -446,7 +450,7 @@ public sealed class DictationController : IDisposable
                 var segmentTexts = new List<string>();
                 var raw = rolling is not null
                     ? TranscribeRollingCapture(rolling, windowsClips, segmentTexts, journal)
-                    : TranscribeWithParagraphs(samples, windowsClips, segmentTexts, journal);
+                    : TranscribeWithParagraphs(samples, breaks, windowsClips, segmentTexts, journal);
                 // Duration in seconds at 16 kHz: the rolling session's LiveEnd when it owns the
                 // decode, otherwise the sample count, e.g. 48000 samples gives 3.0 s.
                 var capturedSeconds = rolling is not null ? rolling.LiveEnd / 16000.0 : samples.Length / 16000.0;
@@ -604,8 +608,9 @@ public sealed class DictationController : IDisposable
     /// Transcribes the capture paragraph by paragraph (item 123) when pause paragraphs are on and the writer paused at least once;
     /// the parts are joined as paragraphs. Falls back to a whole-capture decode when no segment yields text.
     /// </summary>
+    /// <param name="breaks">The pause offsets taken from the tracker at release.</param>
     /// <param name="clipStems">Receives the clip stem each decode kept.</param>
-    private string TranscribeWithParagraphs(float[] samples, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal = null)
+    private string TranscribeWithParagraphs(float[] samples, IReadOnlyList<double> breaks, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal = null)
     {
         var journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)); // item 227: journal lines route by segment
         void NoteClip()
@@ -616,7 +621,7 @@ public sealed class DictationController : IDisposable
         void JournalSegment(int start, int end, string text) =>
             journal?.Append(new CrashJournal.Line { Kind = "segment", Start = start, End = end, Text = text, Conf = 1.0f, Lang = text.Length > 0 ? MixedLanguageRouting.LanguageLabel(text, journalCode) : null });
 
-        var breaks = WinSettings.PauseParagraphs ? _pauseTracker.TakeBreaks() : (IReadOnlyList<double>)Array.Empty<double>(); // the tracker reset at capture start (BeginCapture) — nothing observed → empty → whole capture
+        // The breaks were taken at release; pause paragraphs off or no pause observed → empty → whole capture.
         if (breaks.Count == 0)
         {
             var plain = _engine.Transcribe(samples);
@@ -675,8 +680,10 @@ public sealed class DictationController : IDisposable
 
     public void Dispose()
     {
-        // The rolling session is cancelled before the engine it decodes with is disposed below.
+        // The rolling session is cancelled and the capture stopped before the engine they use is
+        // disposed below.
         _rolling?.Cancel();
+        _audio.Stop();
         _liveLineTimer.Dispose();
         // Work still in flight is kept for the next launch, not completed, so exiting
         // mid-dictation does not discard the audio.

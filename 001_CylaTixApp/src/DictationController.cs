@@ -48,7 +48,6 @@ public sealed class DictationController : IDisposable
     private DateTime _lastRealTyping = DateTime.MinValue;
     private DateTime _lastPastePostedAt = DateTime.MaxValue;
     private readonly List<DateTime> _recentRecoveryCards = [];
-    private readonly Dictionary<string, List<TimedWord>> _clipUnits = new();
     private Timer? _residentKeeper;
     private bool _started;
 
@@ -221,11 +220,12 @@ public sealed class DictationController : IDisposable
             var delivery = TextInserter.Paste(text, target, true, (verdict, _) =>
                 DiagLog.Log($"recovery card re-paste verdict: {verdict} — card path complete"));
             // The card may have been replaced while the paste ran; a stale click then stays silent
-            // instead of posting a notice over the new card.
+            // instead of posting a notice over the new card or dismissing it.
             bool _cardReplaced = _cardGeneration != _generationAtClick;
             switch (delivery)
             {
                 case TextInserter.Delivery.Posted:
+                    if (_cardReplaced) break;
                     DismissRecoveryCard("paste clicked — Ctrl+V out");
                     break;
                 case TextInserter.Delivery.WrongWindow:
@@ -433,15 +433,17 @@ public sealed class DictationController : IDisposable
             // Stop returns the samples.
             await Task.Delay(250);  // let the last audio block drain
             float[] samples = _audio.Stop();
+            // Taken before the pending flag clears: the next capture resets the shared tracker.
+            IReadOnlyList<double> breaks = WinSettings.PauseParagraphs ? _pauseTracker.TakeBreaks() : Array.Empty<double>();
             _tailPending = false;
             var rolling = rollingSession;
             if (rolling is not null)
             {
                 try { await rolling.FinalizeForRelease(); }
-                catch { }
-                // A session that never activated produced no frozen segments, so the whole capture
-                // is decoded in one pass instead.
-                if (!rolling.Activated) rolling = null;
+                catch (Exception e) { DiagLog.Log($"rolling decode: release finalize FAILED ({e.Message}) — decoding the whole capture instead"); rolling = null; }
+                // A session that never activated (or failed to finalize) has no complete frozen
+                // segments, so the whole capture is decoded in one pass instead.
+                if (rolling is not null && !rolling.Activated) rolling = null;
             }
             // 2400 samples is 0.15 s at 16 kHz; anything shorter is treated as no speech.
             if (samples.Length < 2400)
@@ -454,12 +456,12 @@ public sealed class DictationController : IDisposable
             try
             {
                 var clipStems = new List<string>();      // diagnostic audio, one clip per finished segment
-                // _clipUnits is a shared field, cleared per dictation so the sidecar only sees
-                // this capture's clips.
-                _clipUnits.Clear();
+                // Each dictation keeps its own clip timings, so a decode still running for the
+                // previous one neither loses nor mixes its entries.
+                var clipUnits = new Dictionary<string, List<TimedWord>>();
                 var segmentTexts = new List<string>();   // per finished segment, for mixed-language cleaning
-                string raw = rolling is not null ? TranscribeRollingCapture(rolling, clipStems, segmentTexts, journal)
-                    : TranscribeWithParagraphs(samples, clipStems, segmentTexts, journal);
+                string raw = rolling is not null ? TranscribeRollingCapture(rolling, clipStems, clipUnits, segmentTexts, journal)
+                    : TranscribeWithParagraphs(samples, breaks, clipStems, clipUnits, segmentTexts, journal);
                 // Rolling captures measure length up to LiveEnd; otherwise samples / 16000, e.g.
                 // 48000 samples give 3.0 s.
                 double captureSeconds = rolling is not null ? rolling.LiveEnd / 16000.0 : samples.Length / 16000.0;
@@ -578,7 +580,7 @@ public sealed class DictationController : IDisposable
                     }
                 }
                 History.Append(raw, text, captureSeconds, localeForClean, clipStems);
-                WriteKaraokeSidecar(clipStems, text);
+                WriteKaraokeSidecar(clipStems, clipUnits, text);
                 journal?.Complete("delivered — History has it");
                 bool endingUnclear = _engine.EndingUnclear;
                 int generation = ++_verdictGeneration;
@@ -625,7 +627,7 @@ public sealed class DictationController : IDisposable
 
     // write the karaoke sidecar for the just-saved dictation: the word timings
     // of each kept clip, merged across clips by their measured durations
-    private void WriteKaraokeSidecar(List<string> clipStems, string finalText)
+    private void WriteKaraokeSidecar(List<string> clipStems, Dictionary<string, List<TimedWord>> clipUnits, string finalText)
     {
         try
         {
@@ -637,7 +639,7 @@ public sealed class DictationController : IDisposable
             {
                 // A clip without token times still adds an empty list, keeping perClip aligned
                 // with durations by index.
-                var units = _clipUnits.TryGetValue(stem, out var pieces) ? pieces : [];
+                var units = clipUnits.TryGetValue(stem, out var pieces) ? pieces : [];
                 perClip.Add([.. units.Select(w => new KaraokeAlign.HeardWord(w.Word, w.Start, w.End, 1.0f))]);
                 durations.Add(DiagnosticAudioStore.ClipSeconds(stem));
             }
@@ -655,7 +657,8 @@ public sealed class DictationController : IDisposable
         catch (Exception e) { DiagLog.Log($"history karaoke: sidecar not saved — {e.Message}"); }
     }
 
-    private string TranscribeRollingCapture(RollingSession rolling, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal)
+    private string TranscribeRollingCapture(RollingSession rolling, List<string> clipStems,
+        Dictionary<string, List<TimedWord>> clipUnits, List<string> segmentTexts, CrashJournal? journal)
     {
         var raw = new List<string>();
         foreach (var frozen in rolling.Frozen)
@@ -666,7 +669,7 @@ public sealed class DictationController : IDisposable
             if (frozen.ClipStem is not null)
             {
                 clipStems.Add(frozen.ClipStem);
-                if (frozen.Units is not null) _clipUnits[frozen.ClipStem] = frozen.Units;
+                if (frozen.Units is not null) clipUnits[frozen.ClipStem] = frozen.Units;
             }
         }
         // the still-running tail, decoded at release
@@ -685,7 +688,7 @@ public sealed class DictationController : IDisposable
             if (tailStem is not null)
             {
                 clipStems.Add(tailStem);
-                if (_engine.LastUnits is { } tailUnits) _clipUnits[tailStem] = tailUnits;
+                if (_engine.LastUnits is { } tailUnits) clipUnits[tailStem] = tailUnits;
             }
             journal?.Append(new CrashJournal.Line
             {
@@ -706,7 +709,8 @@ public sealed class DictationController : IDisposable
         return raw.Count == 0 ? "" : ParagraphJoiner.Join(raw);
     }
 
-    private string TranscribeWithParagraphs(float[] samples, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal = null)
+    private string TranscribeWithParagraphs(float[] samples, IReadOnlyList<double> breaks, List<string> clipStems,
+        Dictionary<string, List<TimedWord>> clipUnits, List<string> segmentTexts, CrashJournal? journal = null)
     {
         string journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID));
         void NoteClip()
@@ -714,7 +718,7 @@ public sealed class DictationController : IDisposable
             string? stem = _engine.LastKeptClipStem;
             if (stem is null) return;
             clipStems.Add(stem);
-            if (_engine.LastUnits is { } units) _clipUnits[stem] = units;
+            if (_engine.LastUnits is { } units) clipUnits[stem] = units;
         }
         void JournalSegment(int start, int end, string text) =>
             journal?.Append(new CrashJournal.Line
@@ -723,9 +727,7 @@ public sealed class DictationController : IDisposable
                 Lang = text.Length > 0 ? MixedLanguageRouting.LanguageLabel(text, journalCode) : null
             });
 
-        // TakeBreaks is only called when pause paragraphs are enabled; with the setting off the
-        // capture decodes whole.
-        IReadOnlyList<double> breaks = WinSettings.PauseParagraphs ? _pauseTracker.TakeBreaks() : Array.Empty<double>();
+        // The breaks are empty when pause paragraphs are disabled; the capture then decodes whole.
         if (breaks.Count == 0)
         {
             string whole = _engine.Transcribe(samples);
@@ -783,10 +785,12 @@ public sealed class DictationController : IDisposable
 
     public void Dispose()
     {
-        // The rolling session is cancelled before the timer and engine go, and the journal is
-        // rescued before the engine is disposed.
+        // The rolling session is cancelled and the capture stopped before the timers and engine
+        // go, and the journal is rescued before the engine is disposed.
         _rolling?.Cancel();
+        _audio.Stop();
         _liveLineTimer.Dispose();
+        _residentKeeper?.Dispose();
         CrashJournal.Current?.RescueOnExit("app exit with work in flight");
         _hotkey.Dispose();
         _engine.Dispose();
