@@ -31,7 +31,8 @@ public sealed class PillControl : Control
     protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
         base.OnPointerPressed(e);
-        if (CardText is null) return;
+        // A notice hides the card (see Render), so a hidden card takes no clicks.
+        if (CardText is null || NoticeText is not null) return;
         var p = e.GetPosition(this);
         // _cardRect is only set by RenderCard, so hits are tested against the card as it was last
         // drawn.
