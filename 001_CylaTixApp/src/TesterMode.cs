@@ -19,7 +19,7 @@ public static class TesterMode
     public static bool Active => WinSettings.TesterActive;
 
     private static bool _consentShown;
-    private static bool _uploadInFlight;
+    private static int _uploadInFlight;   // 1 while a bundle upload runs; taken with Interlocked
 
     /// <summary>Rechecks check-in for a fresh collect flag.</summary>
     public static Func<Task<CheckinResult?>>? Recheck;
@@ -55,14 +55,13 @@ public static class TesterMode
                     // reach the check-in path.
                     _ = Task.Run(SyncSharedDictionaryAsync); // one-way: admin's shared corrections → mine
                 }
-                // _uploadInFlight stops a timer tick and a live-line ring from both starting a
-                // bundle at once. UploadBundleAsync catches every exception itself, so the
-                // continuation that clears the flag always runs.
-                if (result.CollectRequested == true && !_uploadInFlight)
+                // _uploadInFlight, taken in one atomic step, stops a timer tick and a live-line ring
+                // from both starting a bundle at once. UploadBundleAsync catches every exception
+                // itself, so the continuation that clears the flag always runs.
+                if (result.CollectRequested == true && Interlocked.CompareExchange(ref _uploadInFlight, 1, 0) == 0)
                 {
-                    _uploadInFlight = true;
                     DiagLog.Log("tester mode: admin requested a diagnostic bundle — collecting" + (fromPoll ? " (live poll)" : ""));
-                    _ = Task.Run(async () => { await UploadBundleAsync(); _uploadInFlight = false; });
+                    _ = Task.Run(async () => { await UploadBundleAsync(); Volatile.Write(ref _uploadInFlight, 0); });
                 }
                 break;
 
@@ -212,9 +211,10 @@ public static class TesterMode
             var list = File.Exists(path)
                 ? JsonSerializer.Deserialize<List<Dictionary<string, object?>>>(File.ReadAllText(path)) ?? new()
                 : new List<Dictionary<string, object?>>();
-            // Existing keys are lowercased. Entries with no spoken value map to the empty string.
+            // Existing keys are trimmed and lowercased, as the dictionary reads them. Entries with no
+            // spoken value map to the empty string.
             var existing = new HashSet<string>(list.Select(e =>
-                e.TryGetValue("spoken", out var s) ? s?.ToString()?.ToLowerInvariant() ?? "" : ""));
+                e.TryGetValue("spoken", out var s) ? s?.ToString()?.Trim().ToLowerInvariant() ?? "" : ""));
             int added = 0;
             foreach (var row in shared)
             {
@@ -223,8 +223,9 @@ public static class TesterMode
                 if (!row.TryGetValue("spoken", out var spoken) || !row.TryGetValue("replacement", out var repl)) continue;
                 if (string.IsNullOrWhiteSpace(spoken) || string.IsNullOrWhiteSpace(repl)) continue;
                 // The case-insensitive match means a local entry always wins, whatever its enabled
-                // state.
-                if (existing.Contains(spoken.ToLowerInvariant())) continue; // local wins
+                // state. An added row joins the set, so a later row that differs only by case or
+                // surrounding spaces is not added again.
+                if (!existing.Add(spoken.Trim().ToLowerInvariant())) continue; // local wins
                 list.Add(new Dictionary<string, object?> { ["spoken"] = spoken.Trim(), ["replacement"] = repl.Trim(), ["enabled"] = true });
                 added++;
             }
