@@ -30,6 +30,7 @@ public sealed class WarmEar : IDisposable
     DictationLanguage _secondModel = DictationLanguage.Chinese;
     WarmEarPolicy.Tier _tier = WarmEarPolicy.Tier.ReleaseWhenIdle;
     bool _loading;
+    bool _disposed;   // set by Dispose; a load that finishes afterwards frees its engine
     bool _keepWarm;
     DateTime _lastActivity = DateTime.UtcNow;
     System.Threading.Timer? _idleTimer;
@@ -189,6 +190,7 @@ public sealed class WarmEar : IDisposable
                 var second = ParakeetEngine.BuildRecognizer(model);
                 lock (_lock)
                 {
+                    if (_disposed) { second.Dispose(); return; }
                     // The previous ear is disposed only once the new one is built, so a failed
                     // build leaves the old ear in place.
                     _second?.Dispose();
@@ -248,6 +250,6 @@ public sealed class WarmEar : IDisposable
     public void Dispose()
     {
         _idleTimer?.Dispose();
-        lock (_lock) { _second?.Dispose(); _second = null; }
+        lock (_lock) { _second?.Dispose(); _second = null; _disposed = true; }
     }
 }

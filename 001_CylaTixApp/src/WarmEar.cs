@@ -35,6 +35,8 @@ public sealed class WarmEar : IDisposable
 
     /// <summary>Single-flight flag for the background load.</summary>
     private bool _loading;
+    /// <summary>Set by Dispose; a load that finishes afterwards frees its engine.</summary>
+    private bool _disposed;
     /// <summary>
     /// The last fleet answer; false until the first Apply runs.
     /// </summary>
@@ -208,8 +210,12 @@ public sealed class WarmEar : IDisposable
                 var rec = ParakeetEngine.BuildRecognizer(model);
                 // The engine is built outside the lock so IsWarm and WitnessDecode are not blocked
                 // during the load. It is installed under the lock, disposing any engine already
-                // held.
-                lock (_lock) { _second?.Dispose(); _second = rec; _secondModel = model; }
+                // held; after a Dispose it is freed instead.
+                lock (_lock)
+                {
+                    if (_disposed) { rec.Dispose(); return; }
+                    _second?.Dispose(); _second = rec; _secondModel = model;
+                }
                 _lastActivity = DateTime.UtcNow;
                 DiagLog.Log($"warm ear: {readyLine} ({ModelName(model)})");
             }
@@ -271,6 +277,6 @@ public sealed class WarmEar : IDisposable
     {
         _idleTimer?.Dispose();
         // Disposed under the lock, so a decode in progress finishes first.
-        lock (_lock) { _second?.Dispose(); _second = null; }
+        lock (_lock) { _second?.Dispose(); _second = null; _disposed = true; }
     }
 }
