@@ -133,6 +133,9 @@ public static class AccountClient
 
     public static async Task SignOutAsync()
     {
+        // An expired token is refreshed first, or the server would refuse the unclaim and the
+        // device would keep one of the account's slots.
+        await RefreshIfNeededAsync();
         var s = Current;
         if (s != null)
         {
@@ -160,7 +163,7 @@ public static class AccountClient
         {
             ["refresh_token"] = session.RefreshToken,
         });
-        if (status == 0) return;                     // unreachable now, try again later
+        if (status is 0 or 429 or >= 500) return;   // unreachable or server trouble now, try again later
         if (status is < 200 or >= 300)              // genuinely rejected — drop the stale session
         {
             DiagLog.Log($"account: session refresh rejected ({status}) — signed out");
@@ -209,6 +212,7 @@ public static class AccountClient
     ///  Returns whether the server accepted it.</summary>
     public static async Task<bool> UnclaimOtherDeviceAsync(string deviceId)
     {
+        await RefreshIfNeededAsync();
         var session = Current;
         if (session == null) return false;
         var (status, _) = await CallAsync("/rest/v1/rpc/unclaim_device", new()

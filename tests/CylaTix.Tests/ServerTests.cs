@@ -71,6 +71,32 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
     }
 
     [Fact]
+    public async Task Sign_out_after_the_access_token_expired_still_frees_the_devices_slot()
+    {
+        async Task SignIn()
+        {
+            var console = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(console);
+            try { Assert.Null(await AccountClient.RequestCodeAsync("bo@example.com")); }
+            finally { Console.SetOut(stdout); }
+            Assert.Null(await AccountClient.VerifyAsync("bo@example.com", Regex.Match(console.ToString(), @"bo@example\.com: (\d{6})").Groups[1].Value));
+        }
+        await SignIn();
+        var device = Telemetry.DeviceId;
+        // An hour idle: the saved access token has expired, so the server no longer takes it.
+        var session = AccountClient.Current!;
+        (session.AccessToken, session.ExpiresAt) = ("expired", DateTimeOffset.UtcNow.AddMinutes(-5));
+        File.WriteAllText(Path.Combine(AppPaths.Root, "account.json"), System.Text.Json.JsonSerializer.Serialize(session));
+        await AccountClient.SignOutAsync();
+        Assert.Null(AccountClient.Current);
+
+        File.Delete(Path.Combine(AppPaths.Root, "device-id.txt"));   // the same account on another device
+        await SignIn();
+        Assert.DoesNotContain(await AccountClient.FetchMyDevicesAsync(), d => d.Id == device);
+    }
+
+    [Fact]
     public async Task Feedback_report_and_its_clip_land_in_the_servers_data_folder()
     {
         Assert.True(await FeedbackClient.SubmitAsync("it misheard me", "hello world", "en-US", "win-5.5", "error",
