@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -49,19 +50,21 @@ public sealed class CrashJournal
     public static CrashJournal? Begin(string localeID, int sourceRate)
     {
         // Fixed-width UTC stamp with dashes instead of colons, so it is a valid folder name and
-        // sorts by time.
-        var stamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH-mm-ss.fff");
+        // sorts by time; the invariant culture keeps the Gregorian year whatever the user's
+        // calendar.
+        var stamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH-mm-ss.fff", CultureInfo.InvariantCulture);
         var dir = Path.Combine(Folder, "inflight-" + stamp);
         try
         {
             Directory.CreateDirectory(dir);
             var journal = new CrashJournal(dir);
-            var meta = new Meta { LocaleID = localeID, StartedAt = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), SourceRate = sourceRate };
+            var meta = new Meta { LocaleID = localeID, StartedAt = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture), SourceRate = sourceRate };
             File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(meta));
             journal._audioStream = new FileStream(journal._audioPath, FileMode.Create, FileAccess.Write, FileShare.Read);
             journal._linesStream = new FileStream(journal._linesPath, FileMode.Create, FileAccess.Write, FileShare.Read);
             // The timer fires on a pool thread every 3s; FlushNow swaps the pending buffer under
-            // the lock and writes outside it, so Ingest never waits on disk I/O.
+            // the lock and writes outside it, so Ingest never waits on disk I/O. Flushes take
+            // _flushLock, so a tick that overlaps a slow flush or a rescue waits its turn.
             journal._flushTimer = new Timer(_ => journal.FlushNow(), null, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3));
             Current = journal;
             DiagLog.Log($"crash journal: open ({Path.GetFileName(dir)}) — audio flushes every 3s at {sourceRate} Hz, segments as they decode");
@@ -78,6 +81,9 @@ public sealed class CrashJournal
     private readonly string _audioPath;
     private readonly string _linesPath;
     private readonly object _lock = new();
+    /// <summary>Held for a whole flush, from taking the batch to writing it, so batches reach the
+    /// file one at a time and in order.</summary>
+    private readonly object _flushLock = new();
     private readonly List<float> _pending = new();
     private FileStream? _audioStream, _linesStream;
     private Timer? _flushTimer;
@@ -103,39 +109,42 @@ public sealed class CrashJournal
 
     public void FlushNow()
     {
-        float[] batch;
-        lock (_lock)
+        lock (_flushLock)
         {
-            if (_completed || _pending.Count == 0) return;
-            batch = _pending.ToArray();
-            _pending.Clear();
-        }
-        var stream = _audioStream;
-        if (stream is null) return;
-        try
-        {
-            var bytes = new byte[batch.Length * 2];
-            for (int i = 0; i < batch.Length; i++)
+            float[] batch;
+            lock (_lock)
             {
-                // Clamped to [-1, 1] before scaling, so 1.0 maps to 32767 and -1.0 to -32767;
-                // without the clamp an out-of-range sample would wrap on the short cast.
-                var pcm = (short)(Math.Clamp(batch[i], -1f, 1f) * 32767f);
-                // Little-endian 16-bit PCM, low byte first, matching BitConverter.ToInt16 on
-                // little-endian hosts in ReadAudio16k.
-                bytes[i * 2] = (byte)(pcm & 0xFF);
-                bytes[i * 2 + 1] = (byte)((pcm >> 8) & 0xFF);
+                if (_completed || _pending.Count == 0) return;
+                batch = _pending.ToArray();
+                _pending.Clear();
             }
-            stream.Write(bytes, 0, bytes.Length);
-            // Flush(true) pushes through the OS cache to disk, so a process or power crash keeps
-            // everything written up to this flush.
-            stream.Flush(true);
-            // FlushedSamples counts only batches that reached disk; a failed write drops its batch
-            // and leaves the count unchanged.
-            lock (_lock) FlushedSamples += batch.Length;
-        }
-        catch (Exception ex)
-        {
-            DiagLog.Log($"crash journal: audio flush failed ({ex.Message})");
+            var stream = _audioStream;
+            if (stream is null) return;
+            try
+            {
+                var bytes = new byte[batch.Length * 2];
+                for (int i = 0; i < batch.Length; i++)
+                {
+                    // Clamped to [-1, 1] before scaling, so 1.0 maps to 32767 and -1.0 to -32767;
+                    // without the clamp an out-of-range sample would wrap on the short cast.
+                    var pcm = (short)(Math.Clamp(batch[i], -1f, 1f) * 32767f);
+                    // Little-endian 16-bit PCM, low byte first, matching BitConverter.ToInt16 on
+                    // little-endian hosts in ReadAudio16k.
+                    bytes[i * 2] = (byte)(pcm & 0xFF);
+                    bytes[i * 2 + 1] = (byte)((pcm >> 8) & 0xFF);
+                }
+                stream.Write(bytes, 0, bytes.Length);
+                // Flush(true) pushes through the OS cache to disk, so a process or power crash keeps
+                // everything written up to this flush.
+                stream.Flush(true);
+                // FlushedSamples counts only batches that reached disk; a failed write drops its batch
+                // and leaves the count unchanged.
+                lock (_lock) FlushedSamples += batch.Length;
+            }
+            catch (Exception ex)
+            {
+                DiagLog.Log($"crash journal: audio flush failed ({ex.Message})");
+            }
         }
     }
 
@@ -185,8 +194,13 @@ public sealed class CrashJournal
         // Only the check runs here; FlushNow must run before the flag is set, since it returns
         // early once the journal is completed.
         lock (_lock) { if (_completed) return; }
-        FlushNow();
-        lock (_lock) { _completed = true; }
+        // Held across the flush and the flag, so a timer flush still writing finishes first and
+        // one that comes later finds the journal completed: no batch is lost to the disposal below.
+        lock (_flushLock)
+        {
+            FlushNow();
+            lock (_lock) { _completed = true; }
+        }
         _flushTimer?.Dispose();
         try { _audioStream?.Dispose(); } catch { }
         try { _linesStream?.Dispose(); } catch { }
