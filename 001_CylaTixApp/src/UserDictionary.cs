@@ -34,8 +34,9 @@ public static class UserDictionary
         try
         {
             var path = Path.Combine(CylaTix.Core.AppPaths.Root, "dictionary.json");
-            // Deleting the file empties the list on the next read.
-            if (!File.Exists(path)) { _entries = new(); return; }
+            // Deleting the file empties the list on the next read and forgets its write time, so a
+            // file restored with that same time is parsed again.
+            if (!File.Exists(path)) { _entries = new(); _loadedWrite = DateTime.MinValue; return; }
             var write = File.GetLastWriteTimeUtc(path);
             // An unchanged write time skips parsing, so frequent reads stay cheap.
             if (write == _loadedWrite) return;
