@@ -845,7 +845,8 @@ public sealed class HubWindow : Window
 
         void Save()
         {
-            // A failed write is only logged, so the list on screen can differ from the file.
+            // A failed or skipped write (the file did not load) is only logged, so the list on
+            // screen can differ from the file.
             WriteDictionaryFile(store.Serialize());
         }
 
@@ -1027,16 +1028,21 @@ public sealed class HubWindow : Window
     }
 
     private static string DictionaryPath => Path.Combine(AppPaths.Root, "dictionary.json");
+    /// <summary>Set when the last page build could not read an existing dictionary file; its store
+    /// then started empty, and saves leave that file as it is instead of writing over it.</summary>
+    private static bool _dictionaryUnreadable;
 
     private static string? ReadDictionaryFile()
     {
         try
         {
+            _dictionaryUnreadable = false;
             // A missing file and an unreadable file both give null to StoredDictionary.Parse.
             return File.Exists(DictionaryPath) ? File.ReadAllText(DictionaryPath) : null;
         }
         catch
         {
+            _dictionaryUnreadable = true;
             return null;
         }
     }
@@ -1045,6 +1051,7 @@ public sealed class HubWindow : Window
     {
         try
         {
+            if (_dictionaryUnreadable) { DiagLog.Log("dictionary save skipped: dictionary.json did not load, so it is left as it is"); return; }
             File.WriteAllText(DictionaryPath, json);
         }
         catch (Exception ex)

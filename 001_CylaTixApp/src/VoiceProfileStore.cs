@@ -42,14 +42,16 @@ public static class VoiceProfileStoreWin
             try
             {
                 var p = Path_;
-                if (!File.Exists(p)) { _pairs = new(); return; }
+                // A missing file forgets its stamp, so a file restored with that same stamp is read
+                // again.
+                if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
                 var w = File.GetLastWriteTimeUtc(p);
                 // The last-write time is the cache key: an unchanged timestamp keeps the in-memory
                 // pairs, so edits made by another process show up on the next read.
                 if (w == _loadedWrite) return;
                 _pairs = PersonalCorpusStore.LoadPairs(File.ReadAllText(p));
-                // _loadedWrite only advances after a successful parse, so a corrupt file is
-                // re-attempted on every read rather than cached as empty.
+                // _loadedWrite only advances after a successful parse, and a failed one resets it, so a
+                // corrupt file is re-attempted on every read rather than cached as empty.
                 _loadedWrite = w;
                 DiagLog.Log($"voice profile: loaded {_pairs.Count} pairs from voice-profile.json");
             }
@@ -59,6 +61,7 @@ public static class VoiceProfileStoreWin
                 // for this session and leave the bytes on disk for inspection.
                 DiagLog.Log("voice profile: load failed (" + ex.Message + ") — starting empty, the file is left untouched");
                 _pairs = new();
+                _loadedWrite = DateTime.MinValue;
             }
         }
     }
@@ -69,6 +72,9 @@ public static class VoiceProfileStoreWin
         {
             try
             {
+                // MinValue with the file present means it did not load: memory does not replace it.
+                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
                 File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
                 // Recording our own write time stops the next Reload from re-parsing the file just
                 // written.
@@ -83,11 +89,15 @@ public static class VoiceProfileStoreWin
 
     // --- Accent Enrollment A: voice-enrolment bookkeeping (C2b pins 6 & 7) -----------------
     private static string ReadHistoryPath => System.IO.Path.Combine(AppPaths.Root, "accent-read-history.json");
+    // Set by ReadHistory, on the calling thread, when an existing file failed to read; the finish
+    // pass then leaves that file as it is instead of writing over it.
+    [ThreadStatic] private static bool _readHistoryFailed;
 
     public static List<AccentReadRecord> ReadHistory()
     {
         try
         {
+            _readHistoryFailed = false;
             // A file holding JSON null deserialises to null and is treated as an empty history.
             return File.Exists(ReadHistoryPath)
                 ? JsonSerializer.Deserialize<List<AccentReadRecord>>(File.ReadAllText(ReadHistoryPath)) ?? new()
@@ -97,6 +107,7 @@ public static class VoiceProfileStoreWin
         {
             // A corrupt file never blocks reading: start empty and leave the bytes on disk.
             DiagLog.Log("accent A: read history load failed (" + ex.Message + ") — starting empty");
+            _readHistoryFailed = true;
             return new();
         }
     }
@@ -118,7 +129,7 @@ public static class VoiceProfileStoreWin
         var said = string.IsNullOrWhiteSpace(newest.RawText) ? newest.Text : newest.RawText;
         // Stored as a UTC ISO-8601 string with a literal Z, e.g. 2025-03-04T09:15:00Z, which keeps
         // ordinal sorting chronological.
-        var when = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        var when = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         const string readScript = "Thank you for reading this out loud. It is a short test, and it is the quickest way for CylaTix to learn how you say things. Please read at your usual pace, the way you would talk in a meeting or on a call, and do not slow down for it. The writer and the rider waited by the latter ladder while the bitter bidder put a letter in the metal medal box. I caught the cot in the court, and the sauce at the source was hot, not hard. Mary will marry Merry on Monday or on Tuesday, and Ben has a pen and a pin and ten tin cans. It is what it is; that was what that was; this is this and that is that. In and out, up and down, on and off, a day and the night, an hour and a minute, the first and the last. We need one, two, three, four, five, six, seven, eight, nine, ten of them by the twenty-first at four forty-five, and the ratio is two to one, then three to two, then twenty to one. Point oh three seconds, zero point five percent, one hundred and five dollars, and the year two thousand twenty-six. Set up the setup, log in to the login, check out at the checkout, and back up the backup. I will, I would, I have, I had; they are, they were, they have been; it is, it was, it will be. Can you hear me now? Yes. No. Maybe. Not yet. Right now. Just a second. Hold on. Say that again. That is all. Our hour is over; their chairs are there; your turn, you are up; we will see whether the weather holds. A fast list: cat, cap, cab, can, cam, cast, cash, catch; bit, bid, bin, big, bill, build, built; pat, pad, pan, path, patch. Some names and brands: Airwallex, Stripe, PayPal, Rolex and Roblox; a wallet and a wallex, a lock and the locks. Finally, speak the way you always do, because the whole point is to learn your voice, not to change it. Thank you.";
         lock (_lock)
         {
@@ -134,13 +145,15 @@ public static class VoiceProfileStoreWin
                 history.Count(r => (r.Kind ?? "setup") == "setup"), false, when);
             _pairs = pairs;
             // Pairs are saved before the read is appended to the history; if the history write
-            // fails, the ledger keeps the evidence but the read ordinal does not advance.
+            // fails, or the history file did not load and is left as it is, the ledger keeps the
+            // evidence but the read ordinal does not advance.
             Save();
             history.Add(record);
             try
             {
-                File.WriteAllText(ReadHistoryPath,
-                    JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true }));
+                if (!_readHistoryFailed)
+                    File.WriteAllText(ReadHistoryPath,
+                        JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true }));
             }
             catch (Exception ex) { DiagLog.Log("accent A: read history save failed (" + ex.Message + ")"); }
             return record;

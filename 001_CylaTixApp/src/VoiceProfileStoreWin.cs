@@ -18,13 +18,16 @@ public static class VoiceProfileStoreWin
     private static List<VoicePair> _pairs = new();
     /// <summary>
     /// The last-write stamp of the file as last loaded or saved here. Reload skips the read while
-    /// the file's stamp still equals it. MinValue forces the first read.
+    /// the file's stamp still equals it. MinValue means memory holds nothing read from the file
+    /// (not read yet, missing or unreadable): it forces the next read, and Save leaves an existing
+    /// file as it is.
     /// </summary>
     private static DateTime _loadedWrite = DateTime.MinValue;
     private static readonly object _lock = new();
     /// <summary>
     /// The last correction that passed the learning switch, in its uncut form. It lets a follow-up
-    /// edit within 30 s retract it. Null until the first correction.
+    /// edit within 30 s retract it. Null until the first correction. Read and replaced together
+    /// under _lock, since correction watches run on pool threads and may overlap.
     /// </summary>
     private static (string Heard, string PairCorrected, int Times, DateTime Recorded)? _lastCorrectionSeen;
 
@@ -50,7 +53,8 @@ public static class VoiceProfileStoreWin
 
     /// <summary>Reload from disk if another process (or a save here) moved
     /// the file. A missing file or a read error leaves the in-memory ledger
-    /// empty; the file itself is not touched.</summary>
+    /// empty; the file itself is not touched, and an unreadable one is not
+    /// saved over either.</summary>
     private static void Reload()
     {
         lock (_lock)
@@ -58,15 +62,16 @@ public static class VoiceProfileStoreWin
             try
             {
                 var p = Path_;
-                // A missing file means an empty ledger, not an error.
-                if (!File.Exists(p)) { _pairs = new(); return; }
+                // A missing file means an empty ledger, not an error. Its stamp is forgotten, so a file
+                // restored later with that same stamp is read again.
+                if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
                 var write = File.GetLastWriteTimeUtc(p);
                 // The test is equality, not "newer", so a file replaced with an older stamp is
                 // still re-read.
                 if (write == _loadedWrite) return; // our own write, already in memory
                 _pairs = PersonalCorpusStore.LoadPairs(File.ReadAllText(p));
-                // The stamp is stored only after a successful parse, so a file that failed to load
-                // is tried again on the next access.
+                // The stamp is stored only after a successful parse; a failed load clears it, so the
+                // file is tried again on the next access and Save does not overwrite it meanwhile.
                 _loadedWrite = write;
                 DiagLog.Log($"voice profile: loaded {_pairs.Count} pairs from voice-profile.json");
             }
@@ -74,6 +79,7 @@ public static class VoiceProfileStoreWin
             {
                 DiagLog.Log($"voice profile: load failed ({ex.Message}) — starting empty, the file is left untouched");
                 _pairs = new();
+                _loadedWrite = DateTime.MinValue;
             }
         }
     }
@@ -84,6 +90,9 @@ public static class VoiceProfileStoreWin
         {
             try
             {
+                // A file that exists but did not load is not replaced by what memory holds.
+                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
                 File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
                 // Records the stamp of our own write so the next Reload does not re-read what is
                 // already in memory. If this throws, the old stamp stays and the next Reload
@@ -100,6 +109,9 @@ public static class VoiceProfileStoreWin
     // --- the accent-tagged reading record ---
     // Kept in the app-local data dir, beside the ledger.
     private static string ReadHistoryPath => System.IO.Path.Combine(AppPaths.Root, "accent-read-history.json");
+    /// <summary>Set by ReadHistory, on the calling thread, when an existing file failed to read;
+    /// RecordEnrollmentRead then leaves that file as it is instead of writing over it.</summary>
+    [ThreadStatic] private static bool _readHistoryFailed;
 
     /// <summary>
     /// Re-reads the file on every call; there is no cache. A missing file, a failed read or a JSON
@@ -109,13 +121,15 @@ public static class VoiceProfileStoreWin
     {
         try
         {
+            _readHistoryFailed = false;
             if (!File.Exists(ReadHistoryPath))
                 return new List<AccentReadRecord>();
             return JsonSerializer.Deserialize<List<AccentReadRecord>>(File.ReadAllText(ReadHistoryPath)) ?? new List<AccentReadRecord>();
         }
         catch (Exception ex)
         {
-            DiagLog.Log("accent A: read history load failed (" + ex.Message + ") — starting empty");
+            DiagLog.Log("accent A: read history load failed (" + ex.Message + ") — starting empty, the file is left untouched");
+            _readHistoryFailed = true;
             return new List<AccentReadRecord>();
         }
     }
@@ -139,8 +153,9 @@ public static class VoiceProfileStoreWin
             return null;
         // The raw text when it exists, otherwise the processed text.
         string heard = string.IsNullOrWhiteSpace(latest.RawText) ? latest.Text : latest.RawText;
-        // A second-precision UTC stamp for the new read record.
-        string date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        // A second-precision UTC stamp for the new read record, in the invariant culture so the
+        // calendar and separators are always ISO's.
+        string date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         // Reload, record, save and append run under one lock, so an edit or delete cannot slip in
         // between the ledger update and its save.
         lock (_lock)
@@ -161,12 +176,13 @@ public static class VoiceProfileStoreWin
                 false, date);
             _pairs = pairs;
             Save();
-            // A failed history write is only logged. The ledger change already saved stands, and
-            // the record is still returned.
+            // A failed history write is only logged, and a file that did not load is not written
+            // over. The ledger change already saved stands, and the record is still returned.
             history.Add(rec);
             try
             {
-                File.WriteAllText(ReadHistoryPath, JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true }));
+                if (!_readHistoryFailed)
+                    File.WriteAllText(ReadHistoryPath, JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true }));
             }
             catch (Exception ex)
             {
@@ -225,10 +241,16 @@ public static class VoiceProfileStoreWin
         // Checked before anything else, so with learning off even the 30 s continuation state is
         // left alone.
         if (!LearnFromCorrections) return;
+        // The earlier stage is taken and this one stored in one step, so two overlapping watches
+        // never read a half-written stage or retract the same one twice. Stored before routing and
+        // before the core cut, so even a correction routed elsewhere becomes the earlier stage for
+        // the next one.
+        (string Heard, string PairCorrected, int Times, DateTime Recorded)? last;
+        lock (_lock) { last = _lastCorrectionSeen; _lastCorrectionSeen = (heard, corrected, times, DateTime.UtcNow); }
         // The heard text matches ignoring case, the correction differs case-sensitively, and under
         // 30 s have passed. Example: "teh"→"the", then "teh"→"The" 10 s later retracts the first
         // stage at its earlier times count.
-        if (_lastCorrectionSeen is { } ls
+        if (last is { } ls
             && ls.Heard.Equals(heard, StringComparison.OrdinalIgnoreCase)
             && ls.PairCorrected != corrected
             && (DateTime.UtcNow - ls.Recorded).TotalSeconds < 30)
@@ -241,9 +263,6 @@ public static class VoiceProfileStoreWin
             Save();
             DiagLog.Log($"correction: the earlier stage \"{ls.Heard}\" -> \"{ls.PairCorrected}\" retracted — the edit continued to \"{corrected}\" (ROW 1647)");
         }
-        // Stored before routing and before the core cut, so even a correction routed elsewhere
-        // becomes the earlier stage for the next one.
-        _lastCorrectionSeen = (heard, corrected, times, DateTime.UtcNow);
         string dest = VoiceProfileLedger.Destination(heard, corrected);
         // Other destinations are only logged; nothing is stored for them.
         if (dest != "voice-profile")

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -38,6 +39,9 @@ public static class History
 {
     private static readonly object Lock = new();
     private const int MaxEntries = 2000;
+    /// <summary>Set by Load, on the calling thread, when an existing file failed to read or parse;
+    /// Append and Delete then leave that file as it is instead of writing over it.</summary>
+    [ThreadStatic] private static bool _loadFailed;
 
     private static string FilePath => Path.Combine(AppPaths.Root, "history.json");
 
@@ -50,11 +54,12 @@ public static class History
             // Load, modify and write all happen under the lock so two concurrent Appends cannot
             // drop each other's entry.
             var entries = Load();
+            if (_loadFailed) { DiagLog.Log("history: history.json did not load — the entry is not added, the file is left as it is"); return; }
             // Empty clip lists and a false recovered flag become null, so WhenWritingNull leaves
             // those keys out of the file.
             entries.Insert(0, new HistoryEntry
             {
-                Date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+                Date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
                 Duration = duration,
                 Id = Guid.NewGuid().ToString().ToUpperInvariant(),
                 LocaleID = localeID,
@@ -73,16 +78,18 @@ public static class History
 
     public static List<HistoryEntry> Load()
     {
-        // A missing, unreadable or malformed file yields an empty list, and the next Append or
-        // Delete then overwrites the file with that list.
+        // A missing, unreadable or malformed file yields an empty list; for the last two Append and
+        // Delete then leave the file as it is rather than overwrite it with that list.
         try
         {
+            _loadFailed = false;
             if (!File.Exists(FilePath)) return new();
             var entries = JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(FilePath));
             return entries ?? new();
         }
         catch
         {
+            _loadFailed = true;
             return new();
         }
     }
@@ -92,6 +99,7 @@ public static class History
         lock (Lock)
         {
             var entries = Load();
+            if (_loadFailed) { DiagLog.Log("history: history.json did not load — nothing deleted, the file is left as it is"); return; }
             // Ids are stored as uppercase GUIDs and compared case-sensitively, so a lowercased id
             // removes nothing.
             entries.RemoveAll(e => e.Id == id);

@@ -1,4 +1,7 @@
+using System.Globalization;
 using System.Text.Json;
+using Avalonia.Controls;
+using CylaTix.App;
 using CylaTix.Core;
 using Xunit;
 
@@ -95,6 +98,68 @@ public sealed class StoresTests
 
         File.WriteAllText(PathOf("history.json"), "{broken");
         Assert.Empty(History.Load());
+    }
+
+    [Fact]
+    public void History_dates_are_iso_utc_whatever_the_users_calendar()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // the Thai Buddhist calendar
+            History.Append("one", "One.", 1, "en-US");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        var date = DateTime.ParseExact(History.Load()[0].Date, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+        Assert.InRange((DateTime.UtcNow - date).TotalMinutes, -1, 5);
+    }
+
+    [Fact]
+    public void A_store_file_that_does_not_load_is_left_as_it_is_by_the_next_write()
+    {
+        // History and the voice profile, each caught half-written by another process.
+        var history = JsonSerializer.Serialize(new List<HistoryEntry> { new() { Id = "A", Text = "Kept." } })[..^5];
+        File.WriteAllText(PathOf("history.json"), history);
+        History.Append("new", "New.", 1, "en-US");
+        History.Delete("A");
+        Assert.Equal(history, File.ReadAllText(PathOf("history.json")));
+
+        var pairs = PersonalCorpusStore.SavePairs([new VoicePair { Heard = "pace", Corrected = "paste", EvidenceCount = 2 }])[..^5];
+        File.WriteAllText(PathOf("voice-profile.json"), pairs);
+        VoiceProfileStoreWin.DeletePair("pace→paste");
+        Assert.Equal(pairs, File.ReadAllText(PathOf("voice-profile.json")));
+
+        // The hub's dictionary page, built while another process holds the file, then an entry added.
+        const string dictionary = """[{"spoken":"sila tix","replacement":"CylaTix"}]""";
+        File.WriteAllText(PathOf("dictionary.json"), dictionary);
+        HeadlessUi.Run(() =>
+        {
+            var pill = new PillWindow();
+            using var controller = new DictationController(pill);
+            var hub = new HubWindow(controller, _ => { });
+            hub.Open();
+            using (new FileStream(PathOf("dictionary.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+                AppUiTests.Click(AppUiTests.ButtonNamed(hub, "Dictionary"));
+            var boxes = AppUiTests.All<TextBox>(hub).ToList();
+            (boxes[0].Text, boxes[1].Text) = ("fable flow", "CylaTix");
+            AppUiTests.Click(AppUiTests.ButtonNamed(hub, "Add"));
+            hub.CloseForExit();
+            pill.Close();
+        });
+        Assert.Equal(dictionary, File.ReadAllText(PathOf("dictionary.json")));
+    }
+
+    [Fact]
+    public void Voice_profile_restored_with_its_old_write_time_is_read_again()
+    {
+        var path = PathOf("voice-profile.json");
+        File.WriteAllText(path, PersonalCorpusStore.SavePairs([new VoicePair { Heard = "pace", Corrected = "paste", EvidenceCount = 2 }]));
+        Assert.Single(VoiceProfileStoreWin.Pairs);
+        File.Move(path, path + ".bak");   // a move keeps the write time
+        Assert.Empty(VoiceProfileStoreWin.Pairs);
+        File.Move(path + ".bak", path);
+        Assert.Single(VoiceProfileStoreWin.Pairs);
     }
 
     [Fact]
