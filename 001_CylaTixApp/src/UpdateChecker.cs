@@ -19,11 +19,13 @@ namespace CylaTix.App;
 public static class UpdateChecker
 {
     /// <summary>
-    /// Defaults hold until Start runs: notices go nowhere and every moment counts as quiet.
+    /// Defaults hold until Start runs: the running version is the app's own, notices go nowhere
+    /// and every moment counts as quiet.
     /// </summary>
-    static string _version = "";
+    static string _version = DictationController.Version;
     static Action<string> _notify = _ => { };
     static Func<bool> _isQuiet = () => true;
+    static int _installing;   // 1 while a SilentInstallAsync runs
 
     static string FeedUrl => Environment.GetEnvironmentVariable("CYLATIX_SERVER_URL") is { Length: > 0 } v ? v + "/latest.json" : "https://raw.githubusercontent.com/example-org/cylatix-releases/main/latest.json";
 
@@ -35,11 +37,15 @@ public static class UpdateChecker
         [JsonPropertyName("winSha256")] public string? WinSha256 { get; set; }
     }
 
-    // The Windows tag's "win-" prefix is stripped; a version that doesn't
-    // parse as a number counts as 0.
-    static double Numeric(string v) =>
-        double.TryParse(v.Replace("win-", ""),
-            System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : 0;
+    // The Windows tag's "win-" prefix is stripped and the rest compares part by part, so 5.10 is
+    // newer than 5.9 and 5.6.1 newer than 5.6; a missing part counts as 0, and a version that
+    // doesn't parse counts as 0.
+    static Version Numeric(string v)
+    {
+        var t = v.Replace("win-", "");
+        return Version.TryParse(t.Contains('.') ? t : t + ".0", out var n)
+            ? new Version(n.Major, n.Minor, Math.Max(n.Build, 0), Math.Max(n.Revision, 0)) : new Version();
+    }
 
     // The update staging dir, under AppPaths.Root; cleared before each staged
     // update.
@@ -59,8 +65,8 @@ public static class UpdateChecker
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             var feed = JsonSerializer.Deserialize<Feed>(await http.GetStringAsync(FeedUrl));
             var latest = feed?.WinVersion;
-            // Versions compare as numbers after stripping "win-": "win-2.1" gives 2.1, which beats
-            // a running 2.0. A feed without winVersion reads as up to date.
+            // Versions compare part by part after stripping "win-": "win-2.10" beats a running 2.9.
+            // A feed without winVersion reads as up to date.
             if (latest is null || Numeric(latest) <= Numeric(_version))
             {
                 CylaTix.Core.DiagLog.Log($"update check (manual): up to date ({_version})");
@@ -138,6 +144,9 @@ public static class UpdateChecker
     static async Task SilentInstallAsync(string version, string zipUrl, string expectedSha,
                                          Action<string> notify, Func<bool> isQuiet)
     {
+        // One install at a time: a manual check while the loop's install waits for a quiet
+        // moment leaves the staging dir to that install.
+        if (Interlocked.Exchange(ref _installing, 1) == 1) return;
         try
         {
             CylaTix.Core.DiagLog.Log($"auto-update: downloading {version} from {zipUrl}");
@@ -213,7 +222,9 @@ public static class UpdateChecker
                 Arguments = $"/C \"{helper}\"",
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                WorkingDirectory = StagingDir // keep the install root unlocked for the copy
+                // Neither the install root nor the staging dir, so the copy finds the one unlocked
+                // and the final rmdir the other; the relaunched app inherits it too.
+                WorkingDirectory = Path.GetTempPath()
             });
             // Exiting is what lets the helper's wait loop end. Nothing after this point runs.
             Environment.Exit(0);
@@ -224,5 +235,6 @@ public static class UpdateChecker
             CylaTix.Core.DiagLog.Log($"auto-update FAILED: {ex.Message} — falling back to the notice");
             notify($"Update available — get CylaTix {version} at cylatix.example");
         }
+        finally { _installing = 0; }
     }
 }

@@ -130,6 +130,70 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
     }
 
     [Fact]
+    public async Task Update_check_compares_versions_part_by_part_from_the_first_check()
+    {
+        WinSettings.AutoUpdate = false;   // the notice alone, no install
+        var statePath = Path.Combine(_server.Data, "state.json");
+        async Task<string> Offer(string version)
+        {
+            var state = JsonNode.Parse(File.ReadAllText(statePath))!;
+            state["win_version"] = version;
+            File.WriteAllText(statePath, state.ToJsonString());
+            return await UpdateChecker.CheckNowAsync();
+        }
+        try
+        {
+            // Also before the pipeline's Start has handed the checker its version.
+            Assert.Equal("You're on the newest version (win-5.5).", await Offer("win-5.5"));
+            Assert.Equal("Update available — get CylaTix win-5.10 at cylatix.example", await Offer("win-5.10"));
+            Assert.Equal("Update available — get CylaTix win-5.5.1 at cylatix.example", await Offer("win-5.5.1"));
+        }
+        finally { await Offer("win-5.6"); }
+    }
+
+    [Fact]
+    public async Task A_second_update_check_while_an_install_runs_starts_no_second_install()
+    {
+        // A feed of its own, whose payload (not a zip, so the install ends in the notice) is held
+        // back until the test lets it go.
+        var zip = "not a zip"u8.ToArray();
+        var zipRequests = 0;
+        var release = new TaskCompletionSource();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        using var feed = new System.Net.HttpListener();
+        feed.Prefixes.Add(url + "/");
+        feed.Start();
+        _ = Task.Run(async () =>
+        {
+            while (feed.IsListening)
+            {
+                var context = await feed.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    byte[] body = context.Request.Url!.AbsolutePath == "/latest.json"
+                        ? System.Text.Encoding.UTF8.GetBytes($$"""{"winVersion":"win-9.0","winUrl":"{{url}}/u.zip","winSha256":"{{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(zip))}}"}""")
+                        : zip;
+                    if (body == zip) { Interlocked.Increment(ref zipRequests); await release.Task; }
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                });
+            }
+        });
+        Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", url);
+
+        Assert.StartsWith("Downloading CylaTix win-9.0", await UpdateChecker.CheckNowAsync());
+        Assert.StartsWith("Downloading CylaTix win-9.0", await UpdateChecker.CheckNowAsync());
+        await Task.Delay(1500);
+        Assert.Equal(1, zipRequests);
+        release.SetResult();
+        var log = Path.Combine(AppPaths.Root, "debug.log");
+        for (int i = 0; i < 100 && !File.ReadAllText(log).Contains("auto-update FAILED"); i++) await Task.Delay(100);
+    }
+
+    [Fact]
     public async Task Checkin_require_registration_false_turns_the_sign_in_gate_off()
     {
         var statePath = Path.Combine(_server.Data, "state.json");
