@@ -75,6 +75,9 @@ public static class CrashRecovery
             }
             catch (Exception e)
             {
+                // With no journaled text the audio is all there is: the failure goes to Run, which
+                // keeps the journal for a later launch.
+                if (journal.Lines.All(l => l.Text.Length == 0)) throw;
                 Core.DiagLog.Log($"crash recovery: tail decode failed ({e.Message}) — recovering the journaled text alone");
             }
         }

@@ -94,6 +94,23 @@ public class EngineTests
         Assert.False(Directory.Exists(dir));
     }
 
+    [Fact]
+    public void CrashRecovery_keeps_a_journal_of_audio_alone_when_the_model_will_not_load()
+    {
+        var spec = PlaceholderModel();
+        File.Delete(spec.PathOf("encoder.int8.onnx"));   // marked present, yet the load throws
+        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
+            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
+        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"), Speech().SelectMany(s => BitConverter.GetBytes((short)(s * 32767f))).ToArray());
+
+        CrashRecovery.Run(HeadlessUi.Run(() => new PillWindow()));
+
+        Assert.True(File.Exists(Path.Combine(dir, "audio.pcm")));   // left for a launch whose model loads
+        Assert.Empty(History.Load());
+    }
+
     /// <summary>A loopback stand-in for the model server: every file is <paramref name="body"/>,
     /// served from a Range start when asked, or <paramref name="status"/> alone.</summary>
     private static (HttpListener Listener, List<string> Requests) Serve(byte[] body, int status = 200)
