@@ -26,6 +26,12 @@ public sealed class OnboardingWindow : Window
     /// </summary>
     private bool _downloadStarted;
     private bool _downloadDone;
+    /// <summary>
+    /// The engine page built last, which a running download reports to: Back/Continue replace
+    /// the page that started it.
+    /// </summary>
+    private Action<double, string> _showProgress = (_, _) => { };
+    private Action _showDone = () => { }, _showRetry = () => { };
     private bool _micHeard;
     private AudioCapture? _micCheck;
     private bool _codeSent;
@@ -259,32 +265,36 @@ public sealed class OnboardingWindow : Window
             panel.Children.Add(Body(
                 "CylaTix is downloading its on-device " + spec.DisplayName + " — one time only. Everything you dictate stays on this computer. If the connection drops, your progress is saved and trying again continues where it stopped."));
             nav.Children.Add(Nav(_downloadDone));
-            // Coming back while a download is running builds fresh controls, but the progress
-            // callback still updates the old, detached bar. This page shows no progress until it
-            // is rebuilt.
+            // Coming back while a download is running builds fresh controls, and the download
+            // reports to them from here on.
+            _showProgress = (fraction, label) =>
+            {
+                bar.Value = fraction;
+                status.Text = label;
+            };
+            _showDone = MarkDownloadDone;
+            _showRetry = ShowRetry;
             if (!_downloadStarted)
             {
                 _downloadStarted = true;
                 var progress = new Progress<(double Fraction, string Label)>(update =>
-                    Dispatcher.UIThread.Post(() =>
-                    {
-                        bar.Value = update.Fraction;
-                        status.Text = update.Label;
-                    }));
+                    Dispatcher.UIThread.Post(() => { if (Picked()) _showProgress(update.Fraction, update.Label); }));
                 _ = Task.Run(async () =>
                 {
                     try
                     {
                         await ModelDownloader.DownloadAsync(spec, progress);
-                        // These callbacks close over the bar, status and nav of the page that
-                        // started the download. If the user has left that page, they update
-                        // controls that are no longer shown.
-                        Dispatcher.UIThread.Post(MarkDownloadDone);
+                        // These reach the engine page built last, and only while its engine is
+                        // still the picked one: a download for an engine since switched away from
+                        // leaves the flags of the new one alone.
+                        Dispatcher.UIThread.Post(() => { if (Picked()) _showDone(); });
                     }
                     catch (Exception ex)
                     {
                         DiagLog.Log("onboarding: model download failed — " + ex.Message);
-                        Dispatcher.UIThread.Post(ShowRetry);
+                        // The flag clears here, so a page built after the failure starts the
+                        // download again.
+                        Dispatcher.UIThread.Post(() => { if (Picked()) { _downloadStarted = false; _showRetry(); } });
                     }
                 });
             }
@@ -293,6 +303,8 @@ public sealed class OnboardingWindow : Window
         panel.Children.Add(status);
         panel.Children.Add(nav);
         return panel;
+
+        bool Picked() => (Languages.UsesSenseVoice(_localeId) ? DictationLanguage.Chinese : DictationLanguage.English) == pick;
 
         void MarkDownloadDone()
         {
@@ -309,8 +321,8 @@ public sealed class OnboardingWindow : Window
             var retry = new Button { Content = "Try again" };
             retry.Click += (_, _) =>
             {
-                // Clearing the flag lets the rebuilt page start a fresh download call. The retry
-                // text tells the user that partial progress carries over.
+                // With the flag clear (the failure cleared it too), the rebuilt page starts a fresh
+                // download call. The retry text tells the user that partial progress carries over.
                 _downloadStarted = false;
                 Rebuild();
             };

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -137,5 +140,115 @@ public sealed class AppUiTests
         Assert.Equal("Create your free account", Ui(StepAfterWelcome));
         File.WriteAllText(Path.Combine(AppPaths.Root, "registration-required.txt"), "false");
         Assert.NotEqual("Create your free account", Ui(StepAfterWelcome));
+    }
+
+    /// <summary>A loopback model host (CYLATIX_SERVER_URL) that holds each model's files until the
+    /// test answers that model: 200 with a small body, or 404.</summary>
+    private sealed class HeldModelHost : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly ConcurrentDictionary<string, TaskCompletionSource<int>> _answers = new();
+
+        public HeldModelHost()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    _ = Task.Run(async () =>
+                    {
+                        context.Response.StatusCode = await For(context.Request.Url!.Segments[2].TrimEnd('/')).Task;
+                        if (context.Response.StatusCode == 200) await context.Response.OutputStream.WriteAsync(new byte[16]);
+                        context.Response.Close();
+                    });
+                }
+            });
+            Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", $"http://127.0.0.1:{port}");
+        }
+
+        private TaskCompletionSource<int> For(string model) => _answers.GetOrAdd(model, _ => new());
+
+        public void Answer(DictationLanguage model, int status) => For(ParakeetEngine.SpecFor(model).Name).SetResult(status);
+
+        public void Hold(DictationLanguage model) => _answers.TryRemove(ParakeetEngine.SpecFor(model).Name, out _);
+
+        public void Dispose()
+        {
+            _listener.Close();
+            Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", null);
+        }
+    }
+
+    /// <summary>Runs the UI's posted work until <paramref name="shown"/> holds, for up to 15 s.</summary>
+    private static bool Until(Func<bool> shown)
+    {
+        for (int i = 0; i < 150; i++, Thread.Sleep(100))
+            if (Ui(() => { Dispatcher.UIThread.RunJobs(); return shown(); })) return true;
+        return false;
+    }
+
+    private static OnboardingWindow OnboardingAtTheEnginePage()
+    {
+        File.WriteAllText(Path.Combine(AppPaths.Root, "registration-required.txt"), "false");
+        return Ui(() =>
+        {
+            var window = new OnboardingWindow(() => { }, () => { });
+            window.Show();
+            Click(ButtonNamed(window, "Let's go"));
+            Click(ButtonNamed(window, "Continue"));   // English, whose engine is not on disk
+            return window;
+        });
+    }
+
+    private static void BackAndContinue(OnboardingWindow window) => Ui(() =>
+    {
+        Click(ButtonNamed(window, "Back"));
+        Click(ButtonNamed(window, "Continue"));
+    });
+
+    [Fact]
+    public void Onboarding_engine_download_reports_its_failure_and_end_to_the_page_on_show()
+    {
+        using var host = new HeldModelHost();
+        var window = OnboardingAtTheEnginePage();
+        BackAndContinue(window);   // while the download runs
+        host.Answer(DictationLanguage.English, 404);
+        Assert.True(Until(() => All<Button>(window).Any(b => b.Content as string == "Try again")));
+
+        host.Hold(DictationLanguage.English);
+        Ui(() => Click(ButtonNamed(window, "Try again")));
+        BackAndContinue(window);
+        host.Answer(DictationLanguage.English, 200);
+        Assert.True(Until(() => ButtonNamed(window, "Continue").IsEnabled));
+        Ui(() => window.Close());
+    }
+
+    [Fact]
+    public void Onboarding_download_of_an_engine_switched_away_from_does_not_finish_the_new_one()
+    {
+        using var host = new HeldModelHost();
+        var window = OnboardingAtTheEnginePage();
+        Ui(() =>
+        {
+            Click(ButtonNamed(window, "Back"));
+            All<ComboBox>(window).Single().SelectedIndex = Array.FindIndex(Languages.All, l => l.LocaleId == "zh-CN");
+            Click(ButtonNamed(window, "Continue"));   // the Chinese engine's page and download
+        });
+        host.Answer(DictationLanguage.English, 200);
+        Assert.True(Until(() => ParakeetEngine.SpecFor(DictationLanguage.English).IsPresent));
+        Ui(() => Dispatcher.UIThread.RunJobs());
+        BackAndContinue(window);
+        Assert.False(Ui(() => ButtonNamed(window, "Continue").IsEnabled));
+
+        host.Answer(DictationLanguage.Chinese, 200);
+        Assert.True(Until(() => ButtonNamed(window, "Continue").IsEnabled));
+        Ui(() => window.Close());
     }
 }
