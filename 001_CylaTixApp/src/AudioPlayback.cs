@@ -54,7 +54,8 @@ internal static class AudioPlayback
         {
             lock (Lock)
             {
-                _readers = wavPaths.Select(p => new WaveFileReader(p)).ToList();
+                // Each reader joins _readers as it opens, for the catch's Stop to dispose.
+                foreach (var p in wavPaths) _readers.Add(new WaveFileReader(p));
                 var tracks = _readers.Select(r => r.ToSampleProvider()).ToArray();
                 var concatenated = new ConcatenatingSampleProvider(tracks);
                 _output = new WasapiOut();
@@ -66,7 +67,9 @@ internal static class AudioPlayback
                 _stopping = false;
                 _resetLabel = resetLabel;
                 // End-of-clip (or a device error) → drop to Stopped and reset the page button's label.
-                _output.PlaybackStopped += (_, _) => { lock (Lock) { if (_stopping) return; } Stop(); };
+                // A replaced output's event, posted after the next start, is ignored.
+                var output = _output;
+                _output.PlaybackStopped += (_, _) => { lock (Lock) { if (_stopping || _output != output) return; } Stop(); };
                 _output.Play();
                 Core.DiagLog.Log($"history playback: playing {wavPaths.Count} clip(s) for entry {key}");
                 return State.Playing;
@@ -75,7 +78,8 @@ internal static class AudioPlayback
         catch (Exception e)
         {
             Core.DiagLog.Log($"history playback: couldn't play — {e.Message}");
-            // Readers already assigned to _readers are disposed here if WasapiOut setup fails.
+            // Readers already opened are disposed here if a later clip won't open or WasapiOut
+            // setup fails.
             Stop();
             return State.Stopped;
         }
