@@ -479,7 +479,9 @@ public sealed class HubWindow : Window
                     reportLink.Click += (_, _) =>
                     {
                         // The draft is shared and static, so the prefill survives the switch to
-                        // Settings where the feedback card reads it.
+                        // Settings where the feedback card reads it. A problem report is an error
+                        // report, whatever type was picked last.
+                        FeedbackDraft.Type = "error";
                         FeedbackDraft.Description = FeedbackPrefill.ReportBody(entry.Text);
                         FeedbackDraft.AttachedEntry = entry;
                         _section = Section.Settings;
