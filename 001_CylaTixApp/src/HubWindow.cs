@@ -37,6 +37,7 @@ public sealed class HubWindow : Window
     /// At most one karaoke ticker runs, so at most one card is lit at a time.
     /// </summary>
     private DispatcherTimer? _karaokeTimer;
+    private Action? _karaokeUnlit;   // the last ticker's card, repainted with nothing lit
     /// <summary>
     /// This is set while a report is being submitted and cleared on the UI thread when the
     /// submission finishes.
@@ -584,6 +585,8 @@ public sealed class HubWindow : Window
     private void StartKaraokeTicker(string entryId, TextBlock block, KaraokeSidecar sc)
     {
         _karaokeTimer?.Stop();
+        // The stopped ticker misses the final repaint it gives itself, so its card gets it here.
+        _karaokeUnlit?.Invoke();
         // The start-time table is computed once per ticker, not on every tick.
         var table = sc.MatchedStarts();
         int? last = null;
@@ -608,6 +611,7 @@ public sealed class HubWindow : Window
             BuildKaraokeRuns(block, sc, index);
         };
         _karaokeTimer = timer;
+        _karaokeUnlit = () => BuildKaraokeRuns(block, sc, null);
         timer.Start();
     }
 
