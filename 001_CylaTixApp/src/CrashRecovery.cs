@@ -129,7 +129,12 @@ public static class CrashRecovery
 
         // The duration covers the whole recovered take, not only the tail. For example, 48,000
         // samples give 3.0 s.
-        Core.History.Append(raw, verified, pcm.Length / 16000.0, localeID, retained, true);
+        if (!Core.History.Append(raw, verified, pcm.Length / 16000.0, localeID, retained, true))
+        {
+            // History did not load, so the entry was not filed: the journal stays for a later launch.
+            Core.DiagLog.Log("crash recovery: History did not take the entry — journal kept for a later launch");
+            return false;
+        }
         // The journal is the caller's to remove once its entry is filed.
         try { Directory.Delete(journal.Dir, recursive: true); } catch { /* ignore */ }
         Core.DiagLog.Log($"crash recovery: RECOVERED {verified.Length} chars from {Path.GetFileName(journal.Dir)} → History ({"recovered — the recording ended unexpectedly"})");

@@ -46,7 +46,8 @@ public static class History
     private static string FilePath => Path.Combine(AppPaths.Root, "history.json");
 
     /// <param name="clipStems">Optional clip filename stems saved with this entry.</param>
-    public static void Append(string rawText, string text, double duration, string localeID,
+    /// <returns>False when history.json did not load and the entry was not added.</returns>
+    public static bool Append(string rawText, string text, double duration, string localeID,
         List<string>? clipStems = null, bool recovered = false)
     {
         lock (Lock)
@@ -54,7 +55,7 @@ public static class History
             // Load, modify and write all happen under the lock so two concurrent Appends cannot
             // drop each other's entry.
             var entries = Load();
-            if (_loadFailed) { DiagLog.Log("history: history.json did not load — the entry is not added, the file is left as it is"); return; }
+            if (_loadFailed) { DiagLog.Log("history: history.json did not load — the entry is not added, the file is left as it is"); return false; }
             // Empty clip lists and a false recovered flag become null, so WhenWritingNull leaves
             // those keys out of the file.
             entries.Insert(0, new HistoryEntry
@@ -73,6 +74,7 @@ public static class History
             // with 2001 entries, the last one is removed.
             if (entries.Count > MaxEntries) entries.RemoveRange(MaxEntries, entries.Count - MaxEntries);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(entries, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
         }
     }
 

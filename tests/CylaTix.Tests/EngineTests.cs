@@ -111,6 +111,23 @@ public class EngineTests
         Assert.Empty(History.Load());
     }
 
+    [Fact]
+    public void CrashRecovery_keeps_the_journal_while_history_does_not_load()
+    {
+        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
+            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
+        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"), new byte[32000]);
+        File.WriteAllText(Path.Combine(dir, "lines.jsonl"), JsonSerializer.Serialize(
+            new CrashJournal.Line { Kind = "segment", Start = 0, End = 16000, Text = "Hello team." }) + "\n");
+        File.WriteAllText(Path.Combine(AppPaths.Root, "history.json"), "[{\"id\":");   // caught half-written
+
+        CrashRecovery.Run(HeadlessUi.Run(() => new PillWindow()));
+
+        Assert.True(File.Exists(Path.Combine(dir, "lines.jsonl")));   // filed at a launch whose History loads
+    }
+
     /// <summary>A loopback stand-in for the model server: every file is <paramref name="body"/>,
     /// served from a Range start when asked, or <paramref name="status"/> alone.</summary>
     private static (HttpListener Listener, List<string> Requests) Serve(byte[] body, int status = 200)
