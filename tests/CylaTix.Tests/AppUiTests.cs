@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -146,32 +145,15 @@ public sealed class AppUiTests
     /// test answers that model: 200 with a small body, or 404.</summary>
     private sealed class HeldModelHost : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly HttpListener _listener;
         private readonly ConcurrentDictionary<string, TaskCompletionSource<int>> _answers = new();
 
-        public HeldModelHost()
+        public HeldModelHost() => _listener = LoopbackHost.Start(async context =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    _ = Task.Run(async () =>
-                    {
-                        context.Response.StatusCode = await For(context.Request.Url!.Segments[2].TrimEnd('/')).Task;
-                        if (context.Response.StatusCode == 200) await context.Response.OutputStream.WriteAsync(new byte[16]);
-                        context.Response.Close();
-                    });
-                }
-            });
-            Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", $"http://127.0.0.1:{port}");
-        }
+            context.Response.StatusCode = await For(context.Request.Url!.Segments[2].TrimEnd('/')).Task;
+            if (context.Response.StatusCode == 200) await context.Response.OutputStream.WriteAsync(new byte[16]);
+            context.Response.Close();
+        });
 
         private TaskCompletionSource<int> For(string model) => _answers.GetOrAdd(model, _ => new());
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using CylaTix.App;
 using CylaTix.Core;
@@ -132,32 +131,20 @@ public class EngineTests
     /// served from a Range start when asked, or <paramref name="status"/> alone.</summary>
     private static (HttpListener Listener, List<string> Requests) Serve(byte[] body, int status = 200)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var requests = new List<string>();
-        _ = Task.Run(async () =>
+        var listener = LoopbackHost.Start(async context =>
         {
-            while (listener.IsListening)
+            var range = context.Request.Headers["Range"];
+            lock (requests) requests.Add(context.Request.Url!.AbsolutePath + " " + range);
+            int from = range is null ? 0 : int.Parse(range["bytes=".Length..].TrimEnd('-'));
+            context.Response.StatusCode = status != 200 ? status : range is null ? 200 : 206;
+            if (status == 200)
             {
-                var context = await listener.GetContextAsync();
-                var range = context.Request.Headers["Range"];
-                lock (requests) requests.Add(context.Request.Url!.AbsolutePath + " " + range);
-                int from = range is null ? 0 : int.Parse(range["bytes=".Length..].TrimEnd('-'));
-                context.Response.StatusCode = status != 200 ? status : range is null ? 200 : 206;
-                if (status == 200)
-                {
-                    context.Response.ContentLength64 = body.Length - from;
-                    await context.Response.OutputStream.WriteAsync(body.AsMemory(from));
-                }
-                context.Response.Close();
+                context.Response.ContentLength64 = body.Length - from;
+                await context.Response.OutputStream.WriteAsync(body.AsMemory(from));
             }
+            context.Response.Close();
         });
-        Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", $"http://127.0.0.1:{port}");
         return (listener, requests);
     }
 

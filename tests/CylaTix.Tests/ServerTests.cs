@@ -185,30 +185,15 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
         var zip = "not a zip"u8.ToArray();
         var zipRequests = 0;
         var release = new TaskCompletionSource();
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        using var feed = new System.Net.HttpListener();
-        feed.Prefixes.Add(url + "/");
-        feed.Start();
-        _ = Task.Run(async () =>
+        using var feed = LoopbackHost.Start(async context =>
         {
-            while (feed.IsListening)
-            {
-                var context = await feed.GetContextAsync();
-                _ = Task.Run(async () =>
-                {
-                    byte[] body = context.Request.Url!.AbsolutePath == "/latest.json"
-                        ? System.Text.Encoding.UTF8.GetBytes($$"""{"winVersion":"win-9.0","winUrl":"{{url}}/u.zip","winSha256":"{{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(zip))}}"}""")
-                        : zip;
-                    if (body == zip) { Interlocked.Increment(ref zipRequests); await release.Task; }
-                    await context.Response.OutputStream.WriteAsync(body);
-                    context.Response.Close();
-                });
-            }
+            byte[] body = context.Request.Url!.AbsolutePath == "/latest.json"
+                ? System.Text.Encoding.UTF8.GetBytes($$"""{"winVersion":"win-9.0","winUrl":"{{context.Request.Url.GetLeftPart(UriPartial.Authority)}}/u.zip","winSha256":"{{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(zip))}}"}""")
+                : zip;
+            if (body == zip) { Interlocked.Increment(ref zipRequests); await release.Task; }
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         });
-        Environment.SetEnvironmentVariable("CYLATIX_SERVER_URL", url);
 
         Assert.StartsWith("Downloading CylaTix win-9.0", await UpdateChecker.CheckNowAsync());
         Assert.StartsWith("Downloading CylaTix win-9.0", await UpdateChecker.CheckNowAsync());
