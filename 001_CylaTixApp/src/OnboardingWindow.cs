@@ -321,9 +321,8 @@ public sealed class OnboardingWindow : Window
             var retry = new Button { Content = "Try again" };
             retry.Click += (_, _) =>
             {
-                // With the flag clear (the failure cleared it too), the rebuilt page starts a fresh
-                // download call. The retry text tells the user that partial progress carries over.
-                _downloadStarted = false;
+                // The failure cleared the flag, so the rebuilt page starts a fresh download call.
+                // The retry text tells the user that partial progress carries over.
                 Rebuild();
             };
             nav.Children.Clear();
