@@ -86,12 +86,12 @@ public static class StartStages
             Ms(origin, micRunningTicks));
     }
     public static string Line(Reading s) =>
-        $"start stages (ROW 1757): key->begin {s.KeyToBegin} ms · preamble {s.Preamble} ms · mic start {s.MicStart} ms = {s.Total} ms";
+        $"start stages: key->begin {s.KeyToBegin} ms · preamble {s.Preamble} ms · mic start {s.MicStart} ms = {s.Total} ms";
     /// <summary>
     /// Exactly 400 ms already counts as late.
     /// </summary>
     public static bool IsLate(int totalMs) => totalMs >= LateStartNoticeMs;
     public static string LateLine(int totalMs) =>
-        $"capture started LATE — {totalMs} ms after the key; the first words may be lost (ROW 1627's twin)";
+        $"capture started LATE — {totalMs} ms after the key; the first words may be lost";
     public readonly record struct Reading(int KeyToBegin, int Preamble, int MicStart, int Total);
 }
