@@ -90,7 +90,7 @@ public static class CursorContext
         var lastChar = before[^1];
         // True for a result of at most four words ending in a single period with no other ender
         // inside, e.g. "see you soon." (three words).
-        bool precededByAbbreviationPeriod =
+        bool shortSentenceWithPeriod =
             result.Split(null as char[], StringSplitOptions.RemoveEmptyEntries).Length <= 4
             && result.EndsWith(".") && !result.EndsWith("..") && !result.Contains('\n') &&
             (result[..^1] is var stem && !stem.Any(c => SentenceEnders.Contains(c)));
@@ -114,7 +114,7 @@ public static class CursorContext
         if (terminator == '\n' || terminator == '\r') return result;
 
         // "after" → look past leading whitespace for the first character to the right of the caret.
-        bool hasLeadingGap = !char.IsWhiteSpace(lastChar);
+        bool needsLeadingSpace = !char.IsWhiteSpace(lastChar);
         bool lowercaseContinuation = false;
         if (after is not null)
         {
@@ -136,7 +136,7 @@ public static class CursorContext
                 result = char.ToUpperInvariant(result[0]) + result[1..];
             }
             // A short (up to four words) single-sentence segment drops its trailing period here.
-            if (precededByAbbreviationPeriod)
+            if (shortSentenceWithPeriod)
             {
                 result = result[..^1];
             }
@@ -151,13 +151,13 @@ public static class CursorContext
             result = DropCollidingEnder(result, after);
             // With text after the caret a closing period would split the sentence, so it is
             // removed; "..." is kept.
-            if ((after != null || precededByAbbreviationPeriod) && result.EndsWith(".") && !result.EndsWith("..") && !result.Contains('\n'))
+            if ((after != null || shortSentenceWithPeriod) && result.EndsWith(".") && !result.EndsWith("..") && !result.Contains('\n'))
             {
                 result = result[..^1];
             }
         }
 
-        if (hasLeadingGap) result = " " + result;
+        if (needsLeadingSpace) result = " " + result;
         // Only a letter or digit right at the caret gets a separating space; punctuation or space
         // there gets none.
         if (after is { Length: > 0 } && (char.IsLetter(after[0]) || char.IsDigit(after[0])))
