@@ -68,11 +68,11 @@ public static class CorrectionLearner
 
         // When the last corrected word sits exactly where the paste's
         // remainder resumes, the diff is misaligned and teaches nothing.
-        int expandedAt = pastedWords.Count - b;
-        // This only applies when a suffix exists (b > 0). expandedAt is then the first pasted word
+        int suffixStart = pastedWords.Count - b;
+        // This only applies when a suffix exists (b > 0). suffixStart is then the first pasted word
         // of that suffix.
-        if (expandedAt < pastedWords.Count &&
-            Same(correctWords[correctWords.Count - 1], pastedWords[expandedAt]))
+        if (suffixStart < pastedWords.Count &&
+            Same(correctWords[correctWords.Count - 1], pastedWords[suffixStart]))
             return null;
 
         // The prefix length a is where the replaced run starts in pastedWords, so it picks the
@@ -277,9 +277,9 @@ public static class CorrectionLearner
         foreach (var len in preferredLengths)
         {
             if (fieldWords.Count < len) continue;
-            for (int end = 0; end <= fieldWords.Count - len; end++)
+            for (int start = 0; start <= fieldWords.Count - len; start++)
             {
-                var window = fieldWords.GetRange(end, len);
+                var window = fieldWords.GetRange(start, len);
                 int hit = window.Count(pastedSet.Contains);
                 // The comparison is strict, so on ties the earliest window of the shortest tried
                 // length wins.
