@@ -124,11 +124,11 @@ public static class KaraokeAlign
         var final = finalWords.Select(Normalized).ToList();
         // Heard words that normalize to "" are dropped, so H indexes usable, not heard.
         var usable = heard.Where(h => Normalized(h.Word).Length > 0).ToList();
-        var heldNorms = usable.Select(h => Normalized(h.Word)).ToList();
+        var usableNorms = usable.Select(h => Normalized(h.Word)).ToList();
         var spans = new (double, double)?[finalWords.Count];
-        if (heldNorms.Count == 0 || final.Count == 0)
+        if (usableNorms.Count == 0 || final.Count == 0)
             return spans;
-        foreach (var step in Align(final, heldNorms))
+        foreach (var step in Align(final, usableNorms))
             if (step.Op == AlignOp.Match && step.R is { } r && step.H is { } h && final[r].Length > 0)
             {
                 var w = usable[h];
