@@ -134,7 +134,7 @@ public static class PersonalCorpusStore
     /// A side is a letter run when it is 2–4 letters and is all caps, a
     /// spoken letter name, or has no vowel.
     /// </summary>
-    private static bool LooksLikeHomophoneRunSide(string s)
+    private static bool LooksLikeLetterRunSide(string s)
     {
         var t = s.Trim();
         if (t.Length < 2 || t.Length > 4 || !t.All(char.IsLetter)) return false;
@@ -148,7 +148,7 @@ public static class PersonalCorpusStore
     /// True when both sides of a pair are letter runs ("ai" → "AI").
     /// </summary>
     public static bool LetterRunPair(string a, string b) =>
-        LooksLikeHomophoneRunSide(a) && LooksLikeHomophoneRunSide(b);
+        LooksLikeLetterRunSide(a) && LooksLikeLetterRunSide(b);
 
     private static readonly HashSet<string> NumberWordsForSeeds =
         new(StringComparer.Ordinal)
