@@ -222,24 +222,24 @@ public static class SecondListen
     public static CollapsePairResult CollapsePairVerdict(string pairWord, IReadOnlyList<string> witnessWords)
     {
         string pair = NormalizeWord(pairWord);
-        List<string> distinct = [.. witnessWords.Select(NormalizeWord).Where(w => w.Length > 0)];
+        List<string> witness = [.. witnessWords.Select(NormalizeWord).Where(w => w.Length > 0)];
         if (pair.Length == 0)
         {
             return CollapsePairResult.Refuse;
         }
-        if (distinct.Count == 0 || distinct.All(w => w == pair))
+        if (witness.Count == 0 || witness.All(w => w == pair))
         {
             return CollapsePairResult.Agree;
         }
-        if (distinct.Count == 2 && distinct[0] != distinct[1])
+        if (witness.Count == 2 && witness[0] != witness[1])
         {
-            if (distinct[0] == pair)
+            if (witness[0] == pair)
             {
-                return CollapsePairResult.KeepBoth(distinct[0], distinct[1], 0);
+                return CollapsePairResult.KeepBoth(witness[0], witness[1], 0);
             }
-            if (distinct[1] == pair)
+            if (witness[1] == pair)
             {
-                return CollapsePairResult.KeepBoth(distinct[0], distinct[1], 1);
+                return CollapsePairResult.KeepBoth(witness[0], witness[1], 1);
             }
         }
         return CollapsePairResult.Refuse;
