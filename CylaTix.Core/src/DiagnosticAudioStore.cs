@@ -10,7 +10,7 @@ public static class DiagnosticAudioStore
 {
     private const int KeepCount = 30;
 
-    private static string Directory_
+    private static string Folder
     {
         get
         {
@@ -36,8 +36,8 @@ public static class DiagnosticAudioStore
             // prefix overwrite each other.
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             var stem = prefix + "_" + stamp;
-            File.WriteAllBytes(Path.Combine(Directory_, stem + ".wav"), WavData(samples));
-            File.WriteAllText(Path.Combine(Directory_, stem + ".txt"), rawText, Encoding.UTF8);
+            File.WriteAllBytes(Path.Combine(Folder, stem + ".wav"), WavData(samples));
+            File.WriteAllText(Path.Combine(Folder, stem + ".txt"), rawText, Encoding.UTF8);
             // Pruning runs after the write, so the ring keeps the new clip and the newest 29 older
             // ones.
             Prune(prefix);
@@ -52,22 +52,22 @@ public static class DiagnosticAudioStore
     }
 
     /// <summary>Path of a stored clip. Never null, but may point at a file the ring has since rolled off.</summary>
-    public static string WavPath(string stem) => Path.Combine(Directory_, stem + ".wav");
+    public static string WavPath(string stem) => Path.Combine(Folder, stem + ".wav");
 
     /// <summary>A stored clip's length in seconds, from its file size (16 kHz mono 16-bit after the
     /// 44-byte header).</summary>
     public static double ClipSeconds(string stem) => (new FileInfo(WavPath(stem)).Length - 44) / 32000.0;
 
     /// <summary>Path of a clip's karaoke sidecar, beside its audio and raw transcript.</summary>
-    public static string SidecarPath(string stem) => Path.Combine(Directory_, stem + ".karaoke.json");
+    public static string SidecarPath(string stem) => Path.Combine(Folder, stem + ".karaoke.json");
 
     /// <summary>Deletes a clip together with its History entry.</summary>
     public static void Delete(string stem)
     {
         try
         {
-            File.Delete(Path.Combine(Directory_, stem + ".wav"));
-            File.Delete(Path.Combine(Directory_, stem + ".txt"));
+            File.Delete(Path.Combine(Folder, stem + ".wav"));
+            File.Delete(Path.Combine(Folder, stem + ".txt"));
             File.Delete(SidecarPath(stem));
             DiagLog.Log($"diagnostics: deleted clip {stem} with its History entry");
         }
@@ -80,7 +80,7 @@ public static class DiagnosticAudioStore
     /// <summary>Newest KeepCount clips of a prefix kept; stems carry their timestamp, so name order is age order.</summary>
     private static void Prune(string prefix)
     {
-        var stems = Directory.GetFiles(Directory_, prefix + "_*.wav")
+        var stems = Directory.GetFiles(Folder, prefix + "_*.wav")
             .Select(Path.GetFileNameWithoutExtension)
             .Where(s => s != null)
             .OrderBy(s => s)
@@ -92,8 +92,8 @@ public static class DiagnosticAudioStore
         {
             try
             {
-                File.Delete(Path.Combine(Directory_, stems[i] + ".wav"));
-                File.Delete(Path.Combine(Directory_, stems[i] + ".txt"));
+                File.Delete(Path.Combine(Folder, stems[i] + ".wav"));
+                File.Delete(Path.Combine(Folder, stems[i] + ".txt"));
                 File.Delete(SidecarPath(stems[i]!));
             }
             catch { }
