@@ -18,16 +18,16 @@ public static class TailRescue
         var means = new float[chunks];
         for (var c = 0; c < chunks; c++)
             means[c] = RampCompensation.Mean(samples.AsSpan(c * 1600, 1600));
-        // gapMax caps how many loud chunks the final run may span. After the next loop, end -
+        // burstMax caps how many loud chunks the final run may span. After the next loop, end -
         // start is that count, because start stops one chunk before the run or at -1.
-        const float loud = 0.006f, gapMax = 15;
+        const float loud = 0.006f, burstMax = 15;
         var end = chunks - 1;
         while (end >= 0 && means[end] < loud) end--;
         // A recording that is quiet throughout has no burst.
         if (end < 0) return false;
         var start = end;
         while (start >= 0 && means[start] >= loud) start--;
-        if (end - start > gapMax) return false;
+        if (end - start > burstMax) return false;
         var quiet = 0;
         for (; start >= 0 && means[start] < loud; start--) quiet++;
         // Requiring start >= 0 means something loud must come before the quiet gap, so a recording
