@@ -142,11 +142,11 @@ public static class RampCompensation
         // The body is trusted only when at least one second of it exists beyond the head.
         if (samples.Length - headCount >= sampleRate)
         {
-            var bodyHeard =
+            var bodyLevel =
                 Mean(samples.AsSpan(headCount));
-            if (bodyHeard >= 0.008f)
+            if (bodyLevel >= 0.008f)
             {
-                recentNormal = bodyHeard;
+                recentNormal = bodyLevel;
             }
             else
             {
