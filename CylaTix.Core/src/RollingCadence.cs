@@ -146,28 +146,28 @@ public static class RollingCadence
     public static List<(int Start, int End)> HoleFillWindows(
         IReadOnlyList<(int Start, int End)> windows, int segStart, int segEnd)
     {
-        var softFloor = (int)(4.0 * Rate);
-        var coveredCap = (int)(WindowSeconds * Rate);
+        var overlap = (int)(4.0 * Rate);
+        var maxWidth = (int)(WindowSeconds * Rate);
         var minWidth = (int)(6.0 * Rate);
         // Hole windows step by 14 s so consecutive ones overlap by the 4 s the chain requires.
-        var coveredStep = coveredCap - softFloor;
-        var extras = new List<(int Start, int End)>();
+        var coveredStep = maxWidth - overlap;
+        var holes = new List<(int Start, int End)>();
         var cursor = segStart;
         // Sorted by start so the cursor finds every uncovered stretch, including one before the
         // first window.
         foreach (var window in windows.OrderBy(w => w.Start))
         {
             if (window.Start > cursor)
-                extras.Add((cursor, window.Start));
+                holes.Add((cursor, window.Start));
             cursor = Math.Max(cursor, window.End);
         }
         if (cursor < segEnd)
-            extras.Add((cursor, segEnd));
+            holes.Add((cursor, segEnd));
         var result = new List<(int Start, int End)>();
-        foreach (var gap in extras)
+        foreach (var gap in holes)
         {
-            var targetStart = Math.Max(segStart, gap.Start - softFloor);
-            var targetEnd = Math.Min(segEnd, gap.End + softFloor);
+            var targetStart = Math.Max(segStart, gap.Start - overlap);
+            var targetEnd = Math.Min(segEnd, gap.End + overlap);
             if (targetEnd - targetStart < minWidth)
             {
                 targetStart = Math.Max(segStart, targetEnd - minWidth);
@@ -176,7 +176,7 @@ public static class RollingCadence
             }
             for (var coveredStart = targetStart; coveredStart < targetEnd;)
             {
-                var coveredEnd = Math.Min(targetEnd, coveredStart + coveredCap);
+                var coveredEnd = Math.Min(targetEnd, coveredStart + maxWidth);
                 var fill = coveredStart;
                 // A short last piece is extended backwards to 6 s so it is not too narrow to
                 // decode.
@@ -197,7 +197,7 @@ public static class RollingCadence
     /// it lies more than one second past the last accepted break.
     /// </summary>
     public static bool BreakAcceptable(int cut, int lastAccepted, int live) =>
-        live - cut > 19200 && cut - lastAccepted > RollingCadence.Rate;
+        live - cut > 19200 && cut - lastAccepted > Rate;
 
     /// <summary>
     /// Indices of the coverage chain, oldest first. The chain starts at the
