@@ -264,7 +264,7 @@ public sealed class CrashJournal
             // Dividing by 32767 reverses the write scaling, so 32767 becomes 1.0; -32768 lands
             // just below -1.0.
             for (int i = 0; i < sampleCount; i++) floats[i] = BitConverter.ToInt16(bytes, i * 2) / 32767f;
-            return Resample(floats, journal.Meta.SourceRate, 16000);
+            return Resample(floats, journal.Meta.SourceRate, RollingCadence.Rate);
         }
         catch (Exception ex)
         {
@@ -313,9 +313,9 @@ public sealed class CrashJournal
             // skipped.
             var chained = windows[0].Text;
             foreach (var w in windows.Skip(1))
-                if (w.Text.Length > 0) chained = Core.Windowing.StitchPair(chained, w.Text);
+                if (w.Text.Length > 0) chained = Windowing.StitchPair(chained, w.Text);
             // When no windows remain, the tail text is added plainly below, not stitched.
-            if (tailText.Length > 0) chained = Core.Windowing.StitchPair(chained, tailText);
+            if (tailText.Length > 0) chained = Windowing.StitchPair(chained, tailText);
             if (chained.Length > 0) parts.Add((chained, tailLang));
             return parts;
         }
