@@ -201,20 +201,20 @@ public static class VoiceProfileLedger
                 && SkeletonDistance(CorrectionLearner.Skeleton(h), CorrectionLearner.Skeleton(c)) <= 2)
                 return "voice-profile";
 
-            var ah = h.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var ca = c.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var hw = h.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var cw = c.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // The phrase rule needs two to four heard words and one to four corrected words that
             // are not identical.
-            if (ah.Length >= 2 && ah.Length <= 4 && ca.Length >= 1 && ca.Length <= 4
-                && !ah.SequenceEqual(ca))
+            if (hw.Length >= 2 && hw.Length <= 4 && cw.Length >= 1 && cw.Length <= 4
+                && !hw.SequenceEqual(cw))
             {
-                var (prefix, suffix) = SharedEdges(ah, ca);
+                var (prefix, suffix) = SharedEdges(hw, cw);
                 // With no shared word at either end the phrase is treated as a different phrase,
                 // not a misheard word inside a familiar one, and falls through to the dictionary.
                 if (prefix + suffix > 0)
                 {
-                    string hk = string.Concat(ah.Skip(prefix).Take(ah.Length - suffix - prefix));
-                    string ck = string.Concat(ca.Skip(prefix).Take(ca.Length - suffix - prefix));
+                    string hk = string.Concat(hw.Skip(prefix).Take(hw.Length - suffix - prefix));
+                    string ck = string.Concat(cw.Skip(prefix).Take(cw.Length - suffix - prefix));
                     // An empty differing part means words were only added or dropped, which is not
                     // a sound fix.
                     if (hk.Length > 0 && ck.Length > 0
@@ -228,16 +228,16 @@ public static class VoiceProfileLedger
 
     /// <summary>How many words two word lists share at their start and at
     /// their end, compared ignoring case.</summary>
-    private static (int Prefix, int Suffix) SharedEdges(string[] ah, string[] ca)
+    private static (int Prefix, int Suffix) SharedEdges(string[] hw, string[] cw)
     {
         int prefix = 0;
-        while (prefix < ah.Length && prefix < ca.Length && string.Equals(ah[prefix], ca[prefix], StringComparison.OrdinalIgnoreCase)) prefix++;
+        while (prefix < hw.Length && prefix < cw.Length && string.Equals(hw[prefix], cw[prefix], StringComparison.OrdinalIgnoreCase)) prefix++;
         int suffix = 0;
         // The suffix stops before reaching the shared prefix, so no word is counted on
         // both ends. Example: "the red cat" against "the rid cat" gives prefix 1 and
         // suffix 1, leaving "red" and "rid" to compare.
-        while (suffix < ah.Length - prefix && suffix < ca.Length - prefix
-               && string.Equals(ah[ah.Length - 1 - suffix], ca[ca.Length - 1 - suffix], StringComparison.OrdinalIgnoreCase)) suffix++;
+        while (suffix < hw.Length - prefix && suffix < cw.Length - prefix
+               && string.Equals(hw[hw.Length - 1 - suffix], cw[cw.Length - 1 - suffix], StringComparison.OrdinalIgnoreCase)) suffix++;
         return (prefix, suffix);
     }
 
@@ -247,11 +247,11 @@ public static class VoiceProfileLedger
     /// Null when a side is left empty (words were only added or dropped).</summary>
     public static (string Heard, string Corrected)? LearnableCore(string heard, string corrected)
     {
-        var ah = heard.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var ca = corrected.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var (prefix, suffix) = SharedEdges(ah, ca);
-        string h = string.Join(" ", ah.Skip(prefix).Take(ah.Length - suffix - prefix));
-        string c = string.Join(" ", ca.Skip(prefix).Take(ca.Length - suffix - prefix));
+        var hw = heard.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var cw = corrected.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var (prefix, suffix) = SharedEdges(hw, cw);
+        string h = string.Join(" ", hw.Skip(prefix).Take(hw.Length - suffix - prefix));
+        string c = string.Join(" ", cw.Skip(prefix).Take(cw.Length - suffix - prefix));
         return h.Length > 0 && c.Length > 0 ? (h, c) : null;
     }
 
