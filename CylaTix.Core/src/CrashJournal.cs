@@ -159,8 +159,8 @@ public sealed class CrashJournal
         {
             // One JSON object per line (JSONL); a torn final line from a crash fails to parse
             // alone and is skipped on recovery.
-            var line2 = JsonSerializer.Serialize(line) + "\n";
-            var bytes = System.Text.Encoding.UTF8.GetBytes(line2);
+            var text = JsonSerializer.Serialize(line) + "\n";
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
             stream.Write(bytes, 0, bytes.Length);
             stream.Flush(true);
             DiagLog.Log($"crash journal: segment journaled ({line.Text.Length} chars, lang {line.Lang ?? "-"}, span {line.Start}-{line.End})");
