@@ -209,7 +209,7 @@ public static class Colorways {
     /// light palette.
     /// </summary>
     private static ColorwayPalette LightScheme(HueSet h) {
-        var accent = h.BarFill;
+        var pane = h.BarFill;
         var w = h.Waveform;
 
         // Arguments are positional and must follow the ColorwayPalette constructor order. The slot
@@ -217,9 +217,9 @@ public static class Colorways {
         // primary text, secondary text, bar fill, bar border, waveform, bar text, live accent,
         // live toast background.
         return new ColorwayPalette(
-            accent.Mixed(0.45, ThemeColor.White),
-            accent.Mixed(0.16, w),
-            accent.Mixed(0.12, ThemeColor.White),
+            pane.Mixed(0.45, ThemeColor.White),
+            pane.Mixed(0.16, w),
+            pane.Mixed(0.12, ThemeColor.White),
             h.Waveform.WithOpacity(0.2),
             h.Waveform,
             h.BarText,
@@ -229,7 +229,7 @@ public static class Colorways {
             h.Waveform,
             h.BarText,
             h.Waveform,
-            accent.Mixed(0.65, ThemeColor.White)
+            pane.Mixed(0.65, ThemeColor.White)
         );
     }
 
