@@ -1690,7 +1690,7 @@ public sealed class HubWindow : Window
         page.Children.Add(Card(BuildFeedbackCard()));
 
         page.Children.Add(Caption(
-            "CylaTix for Windows win-5.5 — " +
+            "CylaTix for Windows " + DictationController.Version + " — " +
             "everything you dictate is processed on this PC and never uploaded."));
 
         return Page(page);
@@ -1853,7 +1853,7 @@ public sealed class HubWindow : Window
             _ = Task.Run(async () =>
             {
                 bool ok = await FeedbackClient.SubmitAsync(
-                    text, attached?.Text ?? "", locale, "win-5.5", type, audio, historySample);
+                    text, attached?.Text ?? "", locale, DictationController.Version, type, audio, historySample);
                 // In tester mode, a sent report also uploads the diagnostic bundle.
                 if (ok && TesterMode.Active)
                 {
