@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -762,7 +763,7 @@ public sealed class HubWindow : Window
             {
                 if (Clipboard is { } clipboard)
                 {
-                    await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, entry.Text);
+                    await clipboard.SetTextAsync(entry.Text);
                 }
                 copy.Content = "Copied";
                 // Each click schedules its own reset of the label after 1.2 s.
