@@ -61,7 +61,7 @@ public static class Theming
         Changed?.Invoke();
     }
 
-    // Live system scheme (feed-back/4/09: Windows flipped to light and the
+    // Live system scheme (Windows flipped to light and the
     // app sat black — Refresh ran once at startup, never again). A watcher
     // thread blocks on RegNotifyChangeKeyValue over HKCU\…\Themes\Personalize
     // and reruns Refresh per change.
