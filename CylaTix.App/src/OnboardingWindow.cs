@@ -91,7 +91,7 @@ public sealed class OnboardingWindow : Window
 
     // MARK: - Chrome
 
-    private static TextBlock Title2(string text)
+    private static TextBlock Heading(string text)
         => new() { Text = text, FontSize = 22, FontWeight = FontWeight.Bold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
 
     private static TextBlock Body(string text)
@@ -144,7 +144,7 @@ public sealed class OnboardingWindow : Window
     private Control WelcomeStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("Welcome to CylaTix"));
+        panel.Children.Add(Heading("Welcome to CylaTix"));
         panel.Children.Add(Body(
             "Hold a key, speak, release — polished text appears wherever your cursor is, in any app.\n\nEverything runs on this PC. Nothing you say ever leaves it."));
         panel.Children.Add(Body(
@@ -156,7 +156,7 @@ public sealed class OnboardingWindow : Window
     private Control AccountStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("Create your free account"));
+        panel.Children.Add(Heading("Create your free account"));
         panel.Children.Add(Body("Type your email and we'll send a sign-in code — no password to remember. The code is in the email's subject line."));
         var email = new TextBox { Watermark = "Email address", Text = _accountEmail, FontSize = 14 };
         var send = new Button { Content = _codeSent ? "Resend code" : "Send code" };
@@ -215,7 +215,7 @@ public sealed class OnboardingWindow : Window
     private Control LanguageStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("What will you dictate in?"));
+        panel.Children.Add(Heading("What will you dictate in?"));
         panel.Children.Add(Body(
             "English and 24 European languages share one on-device engine. Chinese has its own — and understands Chinese and English mixed in the same dictation. You can switch anytime in Settings."));
         var localeIds = Languages.All.Select(l => l.LocaleId).ToArray();
@@ -244,7 +244,7 @@ public sealed class OnboardingWindow : Window
     private Control EngineStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("Setting up your speech engine"));
+        panel.Children.Add(Heading("Setting up your speech engine"));
         // Only two engines exist: locales that use SenseVoice map to the Chinese spec, and every
         // other locale maps to the English one.
         var pick = Languages.UsesSenseVoice(_localeId) ? DictationLanguage.Chinese : DictationLanguage.English;
@@ -333,7 +333,7 @@ public sealed class OnboardingWindow : Window
     private Control MicStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("Say something — we're listening"));
+        panel.Children.Add(Heading("Say something — we're listening"));
         panel.Children.Add(Body("Speak normally for a moment. When the bar moves with your voice, your microphone is ready."));
 
         var meter = new Border { Background = new SolidColorBrush(Color.Parse("#2A2A2E")), CornerRadius = new CornerRadius(6), Height = 14 };
@@ -391,7 +391,7 @@ public sealed class OnboardingWindow : Window
         if (DictationController.RegistrationRequired && AccountClient.SignedInEmail == null)
         {
             var gate = new StackPanel { Spacing = 12 };
-            gate.Children.Add(Title2("One thing first"));
+            gate.Children.Add(Heading("One thing first"));
             gate.Children.Add(Body("Your sign-in didn't stick — let's finish that first."));
             var back = new Button { Content = "Take me there" };
             back.Click += (_, _) => { _step = 1; Rebuild(); };
@@ -406,7 +406,7 @@ public sealed class OnboardingWindow : Window
         _ensurePipelineStarted();
 
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("Try your first dictation"));
+        panel.Children.Add(Heading("Try your first dictation"));
         var key = HotkeyOptions.DisplayName(WinSettings.Hotkey);
         panel.Children.Add(Body("1.  Click into the box below\n2.  Hold " + key + " and say \"Hello from CylaTix\"\n3.  Release — watch your words appear"));
         panel.Children.Add(new TextBox { Watermark = "Your words will appear here", Height = 110, FontSize = 14, AcceptsReturn = true });
@@ -418,7 +418,7 @@ public sealed class OnboardingWindow : Window
     private Control DoneStep()
     {
         var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(Title2("You're ready to flow"));
+        panel.Children.Add(Heading("You're ready to flow"));
         panel.Children.Add(Body(
             "Hold " + HotkeyOptions.DisplayName(WinSettings.Hotkey) + " in any app and speak. Your History, Dictionary and Settings live in the CylaTix window — right-click the tray icon and choose \"Open CylaTix\"."));
         panel.Children.Add(Body(
