@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -762,7 +763,7 @@ public sealed class HubWindow : Window
             {
                 if (Clipboard is { } clipboard)
                 {
-                    await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, entry.Text);
+                    await clipboard.SetTextAsync(entry.Text);
                 }
                 copy.Content = "Copied";
                 // Each click schedules its own reset of the label after 1.2 s.
@@ -1690,7 +1691,7 @@ public sealed class HubWindow : Window
         page.Children.Add(Card(BuildFeedbackCard()));
 
         page.Children.Add(Caption(
-            "CylaTix for Windows win-5.5 — " +
+            "CylaTix for Windows " + DictationController.Version + " — " +
             "everything you dictate is processed on this PC and never uploaded."));
 
         return Page(page);
@@ -1853,7 +1854,7 @@ public sealed class HubWindow : Window
             _ = Task.Run(async () =>
             {
                 bool ok = await FeedbackClient.SubmitAsync(
-                    text, attached?.Text ?? "", locale, "win-5.5", type, audio, historySample);
+                    text, attached?.Text ?? "", locale, DictationController.Version, type, audio, historySample);
                 // In tester mode, a sent report also uploads the diagnostic bundle.
                 if (ok && TesterMode.Active)
                 {
