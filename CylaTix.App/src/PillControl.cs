@@ -47,14 +47,14 @@ public sealed class PillControl : Control
     public override void Render(DrawingContext context)
     {
         var pillBrush = new SolidColorBrush(PillTheme.Fill);
-        var white = new SolidColorBrush(PillTheme.Foreground);
+        var foreground = new SolidColorBrush(PillTheme.Foreground);
         var dim = new SolidColorBrush(PillTheme.Dim);
 
         // A notice takes priority over the card. While a notice shows, the card is hidden but
         // CardText stays set.
         if (CardText is not null && NoticeText is null)
         {
-            RenderCard(context, pillBrush, white, dim);
+            RenderCard(context, pillBrush, foreground, dim);
             return;
         }
 
@@ -63,7 +63,7 @@ public sealed class PillControl : Control
         if (NoticeText is not null || State == PillState.Processing)
         {
             var text = new FormattedText(NoticeText ?? "…", System.Globalization.CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight, new Typeface("Segoe UI"), 13, white);
+                FlowDirection.LeftToRight, new Typeface("Segoe UI"), 13, foreground);
             var w = Math.Min(Bounds.Width, text.Width + 28);
             var rect = new Rect((Bounds.Width - w) / 2, Bounds.Height - 40, w, 32);
             context.DrawRectangle(pillBrush, null, rect, 16, 16);
@@ -102,18 +102,18 @@ public sealed class PillControl : Control
             // stub.
             var lvl = Math.Clamp(_levels[(_levelIndex + i) % bars] * 600f, 3f, 30f);
             var x = startX + i * (barW + gap);
-            context.DrawRectangle(white, null, new Rect(x, rect2.Y + (rect2.Height - lvl) / 2, barW, lvl), 2, 2);
+            context.DrawRectangle(foreground, null, new Rect(x, rect2.Y + (rect2.Height - lvl) / 2, barW, lvl), 2, 2);
         }
     }
 
-    private void RenderCard(DrawingContext context, IBrush pillBrush, IBrush white, IBrush dim)
+    private void RenderCard(DrawingContext context, IBrush pillBrush, IBrush foreground, IBrush dim)
     {
         _cardRect = new Rect((Bounds.Width - 304) / 2, 8, 304, Bounds.Height - 16);
         context.DrawRectangle(pillBrush, null, _cardRect, 14, 14);
         var type = new Typeface("Segoe UI");
 
         var text = new FormattedText(CardText!, System.Globalization.CultureInfo.InvariantCulture,
-            FlowDirection.LeftToRight, type, 13, white)
+            FlowDirection.LeftToRight, type, 13, foreground)
         { MaxTextWidth = _cardRect.Width - 56, MaxTextHeight = 58, Trimming = TextTrimming.CharacterEllipsis };
         context.DrawText(text, new Point(_cardRect.X + 16, _cardRect.Y + 14));
 
