@@ -32,7 +32,7 @@ public static class TextInserter
     public enum Delivery
     {
         Posted,
-        WrongWindow,  // target unreachable: we did NOT paste (item 139 false-ring cause)
+        WrongWindow,  // target unreachable: we did NOT paste
         NowhereToGo,  // control that can never hold text: we did NOT paste
         ClipboardFailed,
     }
@@ -57,19 +57,19 @@ public static class TextInserter
             _verifyRunning = false;
         }
 
-        // 8.6/8.7: the UIA reads are bounded (2 s messaging timeout in Uia.cs)
+        // The UIA reads are bounded (2 s messaging timeout in Uia.cs)
         // and `before` comes from TextPattern — the cursor TextBox answered
-        // ValuePattern for 72 s with no timeout (photo 4 / feed-back/4/07).
+        // ValuePattern for 72 s with no timeout.
         var focus = Uia.FocusedElement();
         // A null focus routes as "no element" with control type 0.
         var target = PasteLogic.RouteFor(focus is not null, focus?.ControlType ?? 0);
 
-        // Recovery-card click = "put it here" (item 155): skip the chase to a
+        // Recovery-card click = "put it here": skip the chase to a
         // possibly dead remembered target, paste at the current cursor — but
         // only when there IS a writable element to paste into.
         if (fromRecoveryCard && target == PasteLogic.PrePasteRoute.Proceed && focus is not null)
         {
-            DiagLog.Log("insert: card click — pasting at the current cursor, skipping the remembered-target chase (item 155)");
+            DiagLog.Log("insert: card click — pasting at the current cursor, skipping the remembered-target chase");
             // A zero window skips the foreground restore below, so the paste goes wherever focus
             // is now.
             targetWindow = IntPtr.Zero;
@@ -95,7 +95,7 @@ public static class TextInserter
 
         if (target == PasteLogic.PrePasteRoute.NowhereToGo)
         {
-            // 8.6: a control that can never hold text (Button/Image/...) is not
+            // A control that can never hold text (Button/Image/...) is not
             // "can't read focus" — send nothing.
             Win32.SetClipboardText(text);
             DiagLog.Log($"insert: focused control type {focus?.ControlType} can never hold text — skipping the blind Ctrl+V (nowhere to go)");
@@ -143,7 +143,7 @@ public static class TextInserter
         // Lane 1: UIA value-insert — targeted, and if the target app reads it
         // back, provably content-checked (no keystroke ever sent). Skipped
         // when the app's recent history says it's a silent no-op
-        // (item 140: the silent no-op + Ctrl+V double is the worst outcome).
+        // (the silent no-op + Ctrl+V double is the worst outcome).
         if (target == PasteLogic.PrePasteRoute.Proceed && focus is not null && focus.ValueWritable)
         {
             // A process that has already exited maps to "unknown", so all such apps share one
@@ -175,10 +175,10 @@ public static class TextInserter
                         DiagLog.Log($"insert: UIA value-insert landed and read back {text.Length}ch (content-verified, no keystroke)");
                         if (_clipboardSnapshot is not null)
                         {
-                            // 8.9 #1 — the user's clipboard is OURS until the paste is CONFIRMED.
+                            // The user's clipboard is OURS until the paste is CONFIRMED.
                             Win32.SetClipboardText(_clipboardSnapshot);
                             _clipboardSnapshot = null;
-                            DiagLog.Log("insert: paste confirmed — user's clipboard restored (8.9 restore-on-confirm)");
+                            DiagLog.Log("insert: paste confirmed — user's clipboard restored (restore-on-confirm)");
                         }
 
                         var confirmedPid = focus.ProcessId;
@@ -220,7 +220,7 @@ public static class TextInserter
         var demoted = Demotions.IsDemoted(targetPid, DateTime.UtcNow);
         if (demoted)
         {
-            DiagLog.Log("insert: this app recently froze a verification — lazy handling for up to 1h (8.9, self-healing)");
+            DiagLog.Log("insert: this app recently froze a verification — lazy handling for up to 1h (self-healing)");
         }
 
         // The only Ctrl+V this method sends; Verify never resends it.
@@ -271,7 +271,7 @@ public static class TextInserter
                 // that means ticks 4, 9, …, 34; for 10 ticks only tick 4.
                 if (tick % 5 == 4 && tick < ticks - 5 && !Uia.FocusStillExists())
                 {
-                    DiagLog.Log("insert: UIA focus vanished mid-verification — app stalled; gentle card (8.8)");
+                    DiagLog.Log("insert: UIA focus vanished mid-verification — app stalled; gentle card");
                     focusVanished = true;
                     break;
                 }
@@ -280,7 +280,7 @@ public static class TextInserter
             if (!lengthMoved && !focusVanished)
             {
                 DiagLog.Log(eagerWatch
-                    ? "insert: no change after 4s — NOT retrying (8.9: doubles impossible); gentle card"
+                    ? "insert: no change after 4s — NOT retrying (doubles impossible); gentle card"
                     : "insert: no change after 1s — target reports its value lazily; gentle card");
             }
         }
@@ -292,7 +292,7 @@ public static class TextInserter
         }
         else
         {
-            DiagLog.Log("insert: focused element was the bare window — focus report untrustworthy, paste unverifiable (8.6)");
+            DiagLog.Log("insert: focused element was the bare window — focus report untrustworthy, paste unverifiable");
         }
 
         // Both stay false unless the length moved, so a length change with unreadable or
@@ -316,7 +316,7 @@ public static class TextInserter
             }
             else
             {
-                DiagLog.Log("insert: length moved but the field's text is unreadable — length alone never confirms (item 209-era guard)");
+                DiagLog.Log("insert: length moved but the field's text is unreadable — length alone never confirms");
             }
         }
 
@@ -333,7 +333,7 @@ public static class TextInserter
             // Reached only when the eager watch ran to a non-confirm with a starting length; a
             // vanished focus is never demoted.
             Demotions.Demote(targetPid, DateTime.UtcNow);
-            DiagLog.Log("insert: app demoted to lazy handling for 1h after a frozen verification (8.9)");
+            DiagLog.Log("insert: app demoted to lazy handling for 1h after a frozen verification");
         }
 
         // Non-confirmed verdicts leave the transcript on the clipboard for a manual paste. Once a
@@ -347,7 +347,7 @@ public static class TextInserter
                 {
                     Win32.SetClipboardText(_clipboardSnapshot);
                     _clipboardSnapshot = null;
-                    DiagLog.Log("insert: paste confirmed — user's clipboard restored (8.9 restore-on-confirm)");
+                    DiagLog.Log("insert: paste confirmed — user's clipboard restored (restore-on-confirm)");
                 }
             }
         }
@@ -364,15 +364,14 @@ public static class TextInserter
         }
     }
 
-    // ROW 1634 class A + 1735 HOLD: the activation wake folded —
-    // type-and-delete in ONE function, POST-PASTE ONLY.
+    // The activation wake: type-and-delete in ONE function, POST-PASTE ONLY.
     private static DateTime _lastPastePostedForWake = DateTime.MinValue;
     /// <summary>
     /// Starts at DateTime.MinValue, so before any paste sincePaste is enormous.
     /// </summary>
     public static void NotePastePosted() => _lastPastePostedForWake = DateTime.UtcNow;
 
-    /// <summary>[ROW 1735] The activation wake's type-and-delete can land
+    /// <summary>The activation wake's type-and-delete can land
     /// AFTER the body paste on warm targets — the letter then ERASES the
     /// just-pasted text. Therefore: suppressed inside a short window after a
     /// posted paste (`WakeAllowedAfterPost`), and BEFORE any wake the field
@@ -390,7 +389,7 @@ public static class TextInserter
             var sincePaste = (DateTime.UtcNow - _lastPastePostedForWake).TotalSeconds;
             if (!PasteLogic.WakeAllowedAfterPost(sincePaste))
             {
-                DiagLog.Log($"focus wake: SKIPPED — a paste posted {(int)sincePaste} s ago (ROW 1735; {reason})");
+                DiagLog.Log($"focus wake: SKIPPED — a paste posted {(int)sincePaste} s ago ({reason})");
                 return;
             }
 
@@ -400,7 +399,7 @@ public static class TextInserter
             {
                 // Without a readable field we cannot tell a caret from a
                 // selection — and a stray letter over a selection is catastrophic.
-                DiagLog.Log($"focus wake: SKIPPED — the field cannot be read; a typed character over an unreadable selection would replace it (ROW 1735; {reason})");
+                DiagLog.Log($"focus wake: SKIPPED — the field cannot be read; a typed character over an unreadable selection would replace it ({reason})");
                 return;
             }
             if (field.SelectedLength > 0)
@@ -413,7 +412,7 @@ public static class TextInserter
             var lenBeforeWake = field.TextLength;
 
             Win32.SendTypeAndDelete();
-            DiagLog.Log($"focus wake: typed 'a' and deleted it — his type-and-delete rule (ROW 1634; {reason})");
+            DiagLog.Log($"focus wake: typed 'a' and deleted it — his type-and-delete rule ({reason})");
             // Gives the target time to reflect the type-and-delete before the read-back.
             Thread.Sleep(120);
 
@@ -423,10 +422,10 @@ public static class TextInserter
             if (PasteLogic.StrayLetterLeft(beforeWake, beforeAfterWake))
             {
                 Win32.SendBackspace();
-                DiagLog.Log("focus wake: the wake's 'a' was still in the field — deleted once more (ROW 1728)");
+                DiagLog.Log("focus wake: the wake's 'a' was still in the field — deleted once more");
             }
 
-            // ROW 1735: if the wake made the field LOSE text, undo ONCE at
+            // If the wake made the field LOSE text, undo ONCE at
             // once — the OS's own undo history restores the pasted transcript.
             Thread.Sleep(120);
             var after = Uia.FocusedElement(false);
@@ -434,13 +433,13 @@ public static class TextInserter
             {
                 // Exactly one undo, never repeated.
                 Win32.SendCtrlZ();
-                DiagLog.Log($"focus wake: the field LOST text across the wake ({lenBeforeWake} -> {after?.TextLength} chars) — Ctrl+Z sent at once; the card owns the transcript (ROW 1735)");
+                DiagLog.Log($"focus wake: the field LOST text across the wake ({lenBeforeWake} -> {after?.TextLength} chars) — Ctrl+Z sent at once; the card owns the transcript");
                 // The undo put the pasted transcript back, so pasting the body again would
                 // double it.
                 return;
             }
 
-            // ROW 1634 class A: the wake's type-and-delete can break the very
+            // The wake's type-and-delete can break the very
             // paste it exists to protect — once the field is WARM, paste the
             // body AGAIN.
             Thread.Sleep(80); // let the wake settle before re-ringing
@@ -450,7 +449,7 @@ public static class TextInserter
             // Same 150 ms settle as Paste, between the clipboard write and the keystroke.
             Thread.Sleep(150);
             Win32.SendCtrlV();
-            DiagLog.Log($"insert: re-posted Ctrl+V after the type-and-delete wake — his second-card rule (ROW 1634; {reason})");
+            DiagLog.Log($"insert: re-posted Ctrl+V after the type-and-delete wake — his second-card rule ({reason})");
         }
         catch (Exception ex)
         {
