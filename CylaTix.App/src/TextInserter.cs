@@ -108,8 +108,8 @@ public static class TextInserter
         // ADJUSTED text, so the present-check holds what actually went in.
         if (focus is not null)
         {
-            var isBrowser = focus.ControlType == 50004; // UIA Edit control type
-            var adjusted = CursorContext.Adjust(text, focus.Before, focus.After, isBrowser, focus.FieldHints);
+            var isSingleLineField = focus.ControlType == 50004; // UIA Edit control type
+            var adjusted = CursorContext.Adjust(text, focus.Before, focus.After, isSingleLineField, focus.FieldHints);
             if (adjusted != text)
             {
                 DiagLog.Log($"insert: cursor context adjusted the text ({text.Length}ch → {adjusted.Length}ch)");
