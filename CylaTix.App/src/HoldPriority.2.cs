@@ -4,7 +4,7 @@ using CylaTix.Core;
 namespace CylaTix.App;
 
 /// <summary>
-/// Row 1638 — while a hold is in progress, boost the process priority so the speech engine
+/// While a hold is in progress, boost the process priority so the speech engine
 /// isn't starved by whatever else the machine is doing (a game, a build).
 /// Restored the moment the hold ends. This boost runs from the key-down, before any audio has
 /// even been captured.
@@ -43,7 +43,7 @@ public static class HoldPriority
                     // is the only place that ends it, and only when _held was set.
                     timeBeginPeriod(1);
                 }
-                DiagLog.Log("hold activity: above-normal priority + 1 ms timers from the key-down (ROW 1638)");
+                DiagLog.Log("hold activity: above-normal priority + 1 ms timers from the key-down");
             }
             catch (Exception ex) { DiagLog.Log("hold activity: could not raise priority (" + ex.Message + ")"); }
         }

@@ -41,7 +41,7 @@ public static class HoldPriority
                     Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal;
                     timeBeginPeriod(1);
                 }
-                DiagLog.Log("hold activity: above-normal priority + 1 ms timers from the key-down (ROW 1638)");
+                DiagLog.Log("hold activity: above-normal priority + 1 ms timers from the key-down");
             }
             catch (Exception ex)
             {
