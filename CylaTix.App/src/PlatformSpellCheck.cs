@@ -40,7 +40,7 @@ public static class PlatformSpellCheck
             factory.CreateSpellChecker("en-US", out var checker);
             _checker = checker;
             TextCleaner.LivingVocabulary = IsKnownWord;
-            DiagLog.Log("living vocabulary: ISpellChecker wired (en-US) — the fused-pair veto and the 196 bare-token heal are live");
+            DiagLog.Log("living vocabulary: ISpellChecker wired (en-US) — the fused-pair veto and the bare-token heal are live");
         }
         catch (Exception e)
         {
