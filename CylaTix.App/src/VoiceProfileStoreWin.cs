@@ -261,7 +261,7 @@ public static class VoiceProfileStoreWin
                 _pairs = VoiceProfileLedger.RetractEvidence(_pairs, ls.Heard, ls.PairCorrected, ls.Times);
             }
             Save();
-            DiagLog.Log($"correction: the earlier stage \"{ls.Heard}\" -> \"{ls.PairCorrected}\" retracted — the edit continued to \"{corrected}\" (ROW 1647)");
+            DiagLog.Log($"correction: the earlier stage \"{ls.Heard}\" -> \"{ls.PairCorrected}\" retracted — the edit continued to \"{corrected}\"");
         }
         string dest = VoiceProfileLedger.Destination(heard, corrected);
         // Other destinations are only logged; nothing is stored for them.
@@ -276,7 +276,7 @@ public static class VoiceProfileStoreWin
         {
             // From here on the core replaces both sides: in the ledger id, the seen lookup and the
             // raw-side search.
-            DiagLog.Log($"voice profile: \"{heard}\" -> \"{corrected}\" learns at its core \"{core.Item1}\" -> \"{core.Item2}\" (ROW 1714)");
+            DiagLog.Log($"voice profile: \"{heard}\" -> \"{corrected}\" learns at its core \"{core.Item1}\" -> \"{core.Item2}\"");
             heard = core.Item1;
             corrected = core.Item2;
         }
@@ -310,7 +310,7 @@ public static class VoiceProfileStoreWin
                 && !raw.Equals(corrected, StringComparison.OrdinalIgnoreCase)
                 && VoiceProfileLedger.LearnedTokenPair(raw, corrected))
             {
-                DiagLog.Log($"voice profile: the raw-side pair \"{raw}\" -> \"{corrected}\" learns beside \"{heard}\" (ROW 1647)");
+                DiagLog.Log($"voice profile: the raw-side pair \"{raw}\" -> \"{corrected}\" learns beside \"{heard}\"");
                 lock (_lock)
                 {
                     Reload();
@@ -366,7 +366,7 @@ public static class CorrectionWatchRunner
                 if (current == null)   // nothing readable any more -> tear down
                 { DiagLog.Log($"correction watch: the pinned element is unreadable at +{t:0}s — stopping (nothing learned is nothing silently lost)"); return; }
                 if (current.Length == 0 && !emptyLogged)
-                { DiagLog.Log($"correction watch: the field reads EMPTY at +{t:0}s — the composer was emptied (sent) before this read; a correction typed and sent before it cannot be observed (ROW 1688)"); emptyLogged = true; }
+                { DiagLog.Log($"correction watch: the field reads EMPTY at +{t:0}s — the composer was emptied (sent) before this read; a correction typed and sent before it cannot be observed"); emptyLogged = true; }
                 var (learn, gone, nl) = CorrectionWatch.ProcessRead(pasted, current, learned);
                 learned = nl;
                 if (learn.HasValue)
