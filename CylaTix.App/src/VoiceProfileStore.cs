@@ -5,7 +5,7 @@ using CylaTix.Core;
 namespace CylaTix.App;
 
 /// <summary>
-/// Windows' personal voice profile (ROW 1709) — the persistence path and the logging live here;
+/// Windows' personal voice profile — the persistence path and the logging live here;
 /// the QUALITY gate and the ledger logic are the Core pure process (VoiceProfileLedger,
 /// PersonalCorpusStore). Phonetic pairs live in voice-profile.json.
 /// </summary>
@@ -57,7 +57,7 @@ public static class VoiceProfileStoreWin
             }
             catch (Exception ex)
             {
-                // ROW 1709: a corrupt store NEVER crashes and is never overwritten — start empty
+                // A corrupt store NEVER crashes and is never overwritten — start empty
                 // for this session and leave the bytes on disk for inspection.
                 DiagLog.Log("voice profile: load failed (" + ex.Message + ") — starting empty, the file is left untouched");
                 _pairs = new();
@@ -87,7 +87,7 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    // --- Accent Enrollment A: voice-enrolment bookkeeping (C2b pins 6 & 7) -----------------
+    // --- Accent Enrollment A: voice-enrolment bookkeeping -----------------
     private static string ReadHistoryPath => System.IO.Path.Combine(AppPaths.Root, "accent-read-history.json");
     // Set by ReadHistory, on the calling thread, when an existing file failed to read; the finish
     // pass then leaves that file as it is instead of writing over it.
@@ -112,10 +112,10 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    /// <summary>The read ordinal the NEXT setup read will get (pin 6).</summary>
+    /// <summary>The read ordinal the NEXT setup read will get.</summary>
     public static int EnrollmentReads => ReadHistory().Count(r => (r.Kind ?? "setup") == "setup");
 
-    /// <summary>The finish pass (C2b pin 8): score the NEWEST dictation (RawText when the delivery
+    /// <summary>The finish pass: score the NEWEST dictation (RawText when the delivery
     /// path recorded it, else the delivered text) against the read script, update the ledger,
     /// record the read. Returns null when there is no dictation to score.</summary>
     public static AccentReadRecord? RecordEnrollmentRead()
@@ -193,7 +193,7 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    /// <summary>Broader learning — accepted fixes the correction-WATCH observed (ROW 1426).
+    /// <summary>Broader learning — accepted fixes the correction-WATCH observed.
     /// LEDGER ONLY on Windows; nothing is written to the dictionary.</summary>
     public static void RecordLearned(string heard, string corrected, int times)
     {
@@ -223,7 +223,7 @@ public static class VoiceProfileStoreWin
 }
 
 /// <summary>
-/// The correction-WATCH runner. For each row-1426 delay it takes ONE fresh read of the
+/// The correction-WATCH runner. For each scheduled delay it takes ONE fresh read of the
 /// delivered element and hands the text to the pure analysis process; an observed correction
 /// is recorded as LEDGER-ONLY evidence. Stops when the element is unreadable or the paste has
 /// left the field. Never while disabled.
@@ -233,7 +233,7 @@ public static class CorrectionWatchRunner
     internal static void Start(string pasted, Uia.FocusSnapshot pinned)
     {
         if (!OperatingSystem.IsWindows()) return;
-        // pin 2: the switch alone governs
+        // The switch alone governs.
         if (!VoiceProfileStoreWin.LearnFromCorrections) return;
         if (string.IsNullOrWhiteSpace(pasted)) return;
         // The schedule holds offsets in seconds measured from the start of the watch, so it
