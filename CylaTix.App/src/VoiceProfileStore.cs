@@ -15,7 +15,7 @@ public static class VoiceProfileStoreWin
     private static DateTime _loadedWrite = DateTime.MinValue;
     private static readonly object _lock = new();
 
-    private static string Path_ => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
+    private static string ProfilePath => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
 
     /// <summary>The learn-from-corrections switch, kept in the Windows settings. Even enabled it
     /// only ever records ledger evidence (see RecordLearned).</summary>
@@ -41,7 +41,7 @@ public static class VoiceProfileStoreWin
         {
             try
             {
-                var p = Path_;
+                var p = ProfilePath;
                 // A missing file forgets its stamp, so a file restored with that same stamp is read
                 // again.
                 if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
@@ -73,12 +73,12 @@ public static class VoiceProfileStoreWin
             try
             {
                 // MinValue with the file present means it did not load: memory does not replace it.
-                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                if (_loadedWrite == DateTime.MinValue && File.Exists(ProfilePath))
                 { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
-                File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
+                File.WriteAllText(ProfilePath, PersonalCorpusStore.SavePairs(_pairs));
                 // Recording our own write time stops the next Reload from re-parsing the file just
                 // written.
-                _loadedWrite = File.GetLastWriteTimeUtc(Path_);
+                _loadedWrite = File.GetLastWriteTimeUtc(ProfilePath);
             }
             catch (Exception ex)
             {

@@ -39,7 +39,7 @@ public static class VoiceProfileStoreWin
         set => WinSettings.LearnCorrections = value;
     }
 
-    private static string Path_ => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
+    private static string ProfilePath => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
 
     /// <summary>
     /// Every access goes through Reload, so a change made on disk by another process shows up on
@@ -61,7 +61,7 @@ public static class VoiceProfileStoreWin
         {
             try
             {
-                var p = Path_;
+                var p = ProfilePath;
                 // A missing file means an empty ledger, not an error. Its stamp is forgotten, so a file
                 // restored later with that same stamp is read again.
                 if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
@@ -91,13 +91,13 @@ public static class VoiceProfileStoreWin
             try
             {
                 // A file that exists but did not load is not replaced by what memory holds.
-                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                if (_loadedWrite == DateTime.MinValue && File.Exists(ProfilePath))
                 { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
-                File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
+                File.WriteAllText(ProfilePath, PersonalCorpusStore.SavePairs(_pairs));
                 // Records the stamp of our own write so the next Reload does not re-read what is
                 // already in memory. If this throws, the old stamp stays and the next Reload
                 // re-reads the file.
-                _loadedWrite = File.GetLastWriteTimeUtc(Path_);
+                _loadedWrite = File.GetLastWriteTimeUtc(ProfilePath);
             }
             catch (Exception ex)
             {
