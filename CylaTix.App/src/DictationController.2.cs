@@ -101,8 +101,8 @@ public sealed class DictationController : IDisposable
         }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
 
         _hotkey.HotkeyVirtualKey = HotkeyOptions.VirtualKey(WinSettings.Hotkey);
-        _hotkey.RightCtrlDown += OnKeyDown;
-        _hotkey.RightCtrlUp += OnKeyUp;
+        _hotkey.HotkeyDown += OnKeyDown;
+        _hotkey.HotkeyUp += OnKeyUp;
         _hotkey.HandsFreeChord += () => ToggleHandsFree();
         _pill.CardPasteClicked += RecoveryPasteClicked;
         _pill.CardDismissClicked += () => DismissRecoveryCard("X clicked");

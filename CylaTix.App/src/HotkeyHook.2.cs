@@ -24,8 +24,8 @@ namespace CylaTix.App
         // real typing.
         private const int LLKHF_INJECTED = 0x10;
 
-        public event Action? RightCtrlDown;
-        public event Action? RightCtrlUp;
+        public event Action? HotkeyDown;
+        public event Action? HotkeyUp;
         public event Action? HandsFreeChord;
         public event Action? RealTypingSeen;
 
@@ -84,18 +84,18 @@ namespace CylaTix.App
                 {
                     if (isDown)
                     {
-                        // Holding a key auto-repeats keydown, so this guard raises RightCtrlDown
+                        // Holding a key auto-repeats keydown, so this guard raises HotkeyDown
                         // once per physical press.
                         if (!_isDown)
                         {
                             _isDown = true;
-                            RightCtrlDown?.Invoke();
+                            HotkeyDown?.Invoke();
                         }
                     }
                     else if (isUp)
                     {
                         _isDown = false;
-                        RightCtrlUp?.Invoke();
+                        HotkeyUp?.Invoke();
                     }
                     // The hotkey itself is always passed on, never suppressed.
                     return Win32.CallNextHookEx(_hook, nCode, wParam, lParam);

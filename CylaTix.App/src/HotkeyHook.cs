@@ -41,10 +41,10 @@ public sealed class HotkeyHook : IDisposable
     public event Action? RealTypingSeen;
 
     /// <summary>The hotkey key went down.</summary>
-    public event Action? RightCtrlDown;
+    public event Action? HotkeyDown;
 
     /// <summary>The hotkey key came up.</summary>
-    public event Action? RightCtrlUp;
+    public event Action? HotkeyUp;
 
     /// <summary>The hands-free chord came down: Space while the hotkey is held.</summary>
     public event Action? HandsFreeChord;
@@ -106,7 +106,7 @@ public sealed class HotkeyHook : IDisposable
                     {
                         _isDown = true;
                         LastKeyDownTicks = Stopwatch.GetTimestamp();
-                        RightCtrlDown?.Invoke();
+                        HotkeyDown?.Invoke();
                     }
                 }
                 else if (msg == Win32.WM_KEYUP || msg == Win32.WM_SYSKEYUP)
@@ -114,7 +114,7 @@ public sealed class HotkeyHook : IDisposable
                     // Always mirror the key's up-state.
                     _isDown = false;
                     // This is raised on every up message, even when no matching down was seen.
-                    RightCtrlUp?.Invoke();
+                    HotkeyUp?.Invoke();
                 }
             }
             else if (!injected && (msg == Win32.WM_KEYDOWN || msg == Win32.WM_SYSKEYDOWN))
