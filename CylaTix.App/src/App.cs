@@ -241,8 +241,8 @@ public sealed class App : Avalonia.Application
         _accountItem = new NativeMenuItem(AccountMenuLabel());
         _accountItem.Click += (_, _) => AccountClicked();
 
-        var transcriptItem = new NativeMenuItem("Open CylaTix");
-        transcriptItem.Click += (_, _) => OpenHub();
+        var hubItem = new NativeMenuItem("Open CylaTix");
+        hubItem.Click += (_, _) => OpenHub();
 
         // The app's version, named like a build, as a header line.
         var versionItem = new NativeMenuItem($"CylaTix {DictationController.Version}") { IsEnabled = false };
@@ -259,7 +259,7 @@ public sealed class App : Avalonia.Application
                 Items =
                 {
                     versionItem,
-                    transcriptItem,
+                    hubItem,
                     new NativeMenuItemSeparator(),
                     _englishItem,
                     _chineseItem,
