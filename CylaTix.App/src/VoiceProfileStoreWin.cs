@@ -367,8 +367,8 @@ public static class CorrectionWatchRunner
                 { DiagLog.Log($"correction watch: the pinned element is unreadable at +{t:0}s — stopping (nothing learned is nothing silently lost)"); return; }
                 if (current.Length == 0 && !emptyLogged)
                 { DiagLog.Log($"correction watch: the field reads EMPTY at +{t:0}s — the composer was emptied (sent) before this read; a correction typed and sent before it cannot be observed"); emptyLogged = true; }
-                var (learn, gone, nl) = CorrectionWatch.ProcessRead(pasted, current, learned);
-                learned = nl;
+                var (learn, gone, nextLearned) = CorrectionWatch.ProcessRead(pasted, current, learned);
+                learned = nextLearned;
                 if (learn.HasValue)
                     VoiceProfileStoreWin.RecordLearned(learn.Value.Item1, learn.Value.Item2, learn.Value.Item3, pasted);
                 // Checked after learning, so an edit seen in the same read as the paste leaving is
