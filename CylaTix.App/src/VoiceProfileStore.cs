@@ -5,7 +5,7 @@ using CylaTix.Core;
 namespace CylaTix.App;
 
 /// <summary>
-/// Windows' personal voice profile (ROW 1709) — the persistence path and the logging live here;
+/// Windows' personal voice profile — the persistence path and the logging live here;
 /// the QUALITY gate and the ledger logic are the Core pure process (VoiceProfileLedger,
 /// PersonalCorpusStore). Phonetic pairs live in voice-profile.json.
 /// </summary>
@@ -15,7 +15,7 @@ public static class VoiceProfileStoreWin
     private static DateTime _loadedWrite = DateTime.MinValue;
     private static readonly object _lock = new();
 
-    private static string Path_ => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
+    private static string ProfilePath => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
 
     /// <summary>The learn-from-corrections switch, kept in the Windows settings. Even enabled it
     /// only ever records ledger evidence (see RecordLearned).</summary>
@@ -41,7 +41,7 @@ public static class VoiceProfileStoreWin
         {
             try
             {
-                var p = Path_;
+                var p = ProfilePath;
                 // A missing file forgets its stamp, so a file restored with that same stamp is read
                 // again.
                 if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
@@ -57,7 +57,7 @@ public static class VoiceProfileStoreWin
             }
             catch (Exception ex)
             {
-                // ROW 1709: a corrupt store NEVER crashes and is never overwritten — start empty
+                // A corrupt store NEVER crashes and is never overwritten — start empty
                 // for this session and leave the bytes on disk for inspection.
                 DiagLog.Log("voice profile: load failed (" + ex.Message + ") — starting empty, the file is left untouched");
                 _pairs = new();
@@ -73,12 +73,12 @@ public static class VoiceProfileStoreWin
             try
             {
                 // MinValue with the file present means it did not load: memory does not replace it.
-                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                if (_loadedWrite == DateTime.MinValue && File.Exists(ProfilePath))
                 { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
-                File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
+                File.WriteAllText(ProfilePath, PersonalCorpusStore.SavePairs(_pairs));
                 // Recording our own write time stops the next Reload from re-parsing the file just
                 // written.
-                _loadedWrite = File.GetLastWriteTimeUtc(Path_);
+                _loadedWrite = File.GetLastWriteTimeUtc(ProfilePath);
             }
             catch (Exception ex)
             {
@@ -87,7 +87,7 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    // --- Accent Enrollment A: voice-enrolment bookkeeping (C2b pins 6 & 7) -----------------
+    // --- Accent Enrollment A: voice-enrolment bookkeeping -----------------
     private static string ReadHistoryPath => System.IO.Path.Combine(AppPaths.Root, "accent-read-history.json");
     // Set by ReadHistory, on the calling thread, when an existing file failed to read; the finish
     // pass then leaves that file as it is instead of writing over it.
@@ -112,10 +112,10 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    /// <summary>The read ordinal the NEXT setup read will get (pin 6).</summary>
+    /// <summary>The read ordinal the NEXT setup read will get.</summary>
     public static int EnrollmentReads => ReadHistory().Count(r => (r.Kind ?? "setup") == "setup");
 
-    /// <summary>The finish pass (C2b pin 8): score the NEWEST dictation (RawText when the delivery
+    /// <summary>The finish pass: score the NEWEST dictation (RawText when the delivery
     /// path recorded it, else the delivered text) against the read script, update the ledger,
     /// record the read. Returns null when there is no dictation to score.</summary>
     public static AccentReadRecord? RecordEnrollmentRead()
@@ -193,7 +193,7 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    /// <summary>Broader learning — accepted fixes the correction-WATCH observed (ROW 1426).
+    /// <summary>Broader learning — accepted fixes the correction-WATCH observed.
     /// LEDGER ONLY on Windows; nothing is written to the dictionary.</summary>
     public static void RecordLearned(string heard, string corrected, int times)
     {
@@ -223,7 +223,7 @@ public static class VoiceProfileStoreWin
 }
 
 /// <summary>
-/// The correction-WATCH runner. For each row-1426 delay it takes ONE fresh read of the
+/// The correction-WATCH runner. For each scheduled delay it takes ONE fresh read of the
 /// delivered element and hands the text to the pure analysis process; an observed correction
 /// is recorded as LEDGER-ONLY evidence. Stops when the element is unreadable or the paste has
 /// left the field. Never while disabled.
@@ -233,7 +233,7 @@ public static class CorrectionWatchRunner
     internal static void Start(string pasted, Uia.FocusSnapshot pinned)
     {
         if (!OperatingSystem.IsWindows()) return;
-        // pin 2: the switch alone governs
+        // The switch alone governs.
         if (!VoiceProfileStoreWin.LearnFromCorrections) return;
         if (string.IsNullOrWhiteSpace(pasted)) return;
         // The schedule holds offsets in seconds measured from the start of the watch, so it

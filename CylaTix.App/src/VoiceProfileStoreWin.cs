@@ -39,7 +39,7 @@ public static class VoiceProfileStoreWin
         set => WinSettings.LearnCorrections = value;
     }
 
-    private static string Path_ => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
+    private static string ProfilePath => System.IO.Path.Combine(AppPaths.Root, "voice-profile.json");
 
     /// <summary>
     /// Every access goes through Reload, so a change made on disk by another process shows up on
@@ -61,7 +61,7 @@ public static class VoiceProfileStoreWin
         {
             try
             {
-                var p = Path_;
+                var p = ProfilePath;
                 // A missing file means an empty ledger, not an error. Its stamp is forgotten, so a file
                 // restored later with that same stamp is read again.
                 if (!File.Exists(p)) { _pairs = new(); _loadedWrite = DateTime.MinValue; return; }
@@ -91,13 +91,13 @@ public static class VoiceProfileStoreWin
             try
             {
                 // A file that exists but did not load is not replaced by what memory holds.
-                if (_loadedWrite == DateTime.MinValue && File.Exists(Path_))
+                if (_loadedWrite == DateTime.MinValue && File.Exists(ProfilePath))
                 { DiagLog.Log("voice profile: save skipped — voice-profile.json did not load, so it is left as it is"); return; }
-                File.WriteAllText(Path_, PersonalCorpusStore.SavePairs(_pairs));
+                File.WriteAllText(ProfilePath, PersonalCorpusStore.SavePairs(_pairs));
                 // Records the stamp of our own write so the next Reload does not re-read what is
                 // already in memory. If this throws, the old stamp stays and the next Reload
                 // re-reads the file.
-                _loadedWrite = File.GetLastWriteTimeUtc(Path_);
+                _loadedWrite = File.GetLastWriteTimeUtc(ProfilePath);
             }
             catch (Exception ex)
             {
@@ -261,7 +261,7 @@ public static class VoiceProfileStoreWin
                 _pairs = VoiceProfileLedger.RetractEvidence(_pairs, ls.Heard, ls.PairCorrected, ls.Times);
             }
             Save();
-            DiagLog.Log($"correction: the earlier stage \"{ls.Heard}\" -> \"{ls.PairCorrected}\" retracted — the edit continued to \"{corrected}\" (ROW 1647)");
+            DiagLog.Log($"correction: the earlier stage \"{ls.Heard}\" -> \"{ls.PairCorrected}\" retracted — the edit continued to \"{corrected}\"");
         }
         string dest = VoiceProfileLedger.Destination(heard, corrected);
         // Other destinations are only logged; nothing is stored for them.
@@ -276,7 +276,7 @@ public static class VoiceProfileStoreWin
         {
             // From here on the core replaces both sides: in the ledger id, the seen lookup and the
             // raw-side search.
-            DiagLog.Log($"voice profile: \"{heard}\" -> \"{corrected}\" learns at its core \"{core.Item1}\" -> \"{core.Item2}\" (ROW 1714)");
+            DiagLog.Log($"voice profile: \"{heard}\" -> \"{corrected}\" learns at its core \"{core.Item1}\" -> \"{core.Item2}\"");
             heard = core.Item1;
             corrected = core.Item2;
         }
@@ -310,7 +310,7 @@ public static class VoiceProfileStoreWin
                 && !raw.Equals(corrected, StringComparison.OrdinalIgnoreCase)
                 && VoiceProfileLedger.LearnedTokenPair(raw, corrected))
             {
-                DiagLog.Log($"voice profile: the raw-side pair \"{raw}\" -> \"{corrected}\" learns beside \"{heard}\" (ROW 1647)");
+                DiagLog.Log($"voice profile: the raw-side pair \"{raw}\" -> \"{corrected}\" learns beside \"{heard}\"");
                 lock (_lock)
                 {
                     Reload();
@@ -366,9 +366,9 @@ public static class CorrectionWatchRunner
                 if (current == null)   // nothing readable any more -> tear down
                 { DiagLog.Log($"correction watch: the pinned element is unreadable at +{t:0}s — stopping (nothing learned is nothing silently lost)"); return; }
                 if (current.Length == 0 && !emptyLogged)
-                { DiagLog.Log($"correction watch: the field reads EMPTY at +{t:0}s — the composer was emptied (sent) before this read; a correction typed and sent before it cannot be observed (ROW 1688)"); emptyLogged = true; }
-                var (learn, gone, nl) = CorrectionWatch.ProcessRead(pasted, current, learned);
-                learned = nl;
+                { DiagLog.Log($"correction watch: the field reads EMPTY at +{t:0}s — the composer was emptied (sent) before this read; a correction typed and sent before it cannot be observed"); emptyLogged = true; }
+                var (learn, gone, nextLearned) = CorrectionWatch.ProcessRead(pasted, current, learned);
+                learned = nextLearned;
                 if (learn.HasValue)
                     VoiceProfileStoreWin.RecordLearned(learn.Value.Item1, learn.Value.Item2, learn.Value.Item3, pasted);
                 // Checked after learning, so an edit seen in the same read as the paste leaving is
