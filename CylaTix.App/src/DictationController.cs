@@ -78,14 +78,14 @@ public sealed class DictationController : IDisposable
                     // about 14.7 GB of 16 GB.
                     if (memory.TotalAvailableMemoryBytes > 0 && memory.MemoryLoadBytes > memory.TotalAvailableMemoryBytes * 0.92)
                     {
-                        DiagLog.Log("warm ear: resident keeper skipped — memory load near the limit (ROW 1638)");
+                        DiagLog.Log("warm ear: resident keeper skipped — memory load near the limit");
                         return;
                     }
                     var t = DateTime.UtcNow;
                     // Five seconds of silence at 16 kHz, decoded only to keep the model's pages
                     // resident.
                     _engine.Transcribe(new float[16000 * 5]);
-                    DiagLog.Log($"warm ear: pages primed after resident keeper (ROW 1638) in {(DateTime.UtcNow - t).TotalMilliseconds:0} ms");
+                    DiagLog.Log($"warm ear: pages primed after resident keeper in {(DateTime.UtcNow - t).TotalMilliseconds:0} ms");
                 }
                 catch (Exception e) { DiagLog.Log($"warm ear: resident keeper failed ({e.Message})"); }
             }, null, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(5));
@@ -178,13 +178,13 @@ public sealed class DictationController : IDisposable
         // interval; a repeat within that interval shows the card without the wake.
         if (secondWithinWindow && !PasteLogic.SecondCardWakeAllowed(_lastSecondCardWake, DateTime.UtcNow))
         {
-            DiagLog.Log($"recovery card: the second card again inside a minute — the wake is NOT repeated (ROW 1728)");
+            DiagLog.Log("recovery card: the second card again inside a minute — the wake is NOT repeated");
             secondWithinWindow = false;
         }
         if (secondWithinWindow)
         {
             _lastSecondCardWake = DateTime.UtcNow;
-            DiagLog.Log($"recovery card: the SECOND card in {(int)(DateTime.UtcNow - firstCard).TotalSeconds} s — BROKEN by his rule; typing a character, deleting it, re-posting the paste (ROW 1634/1688)");
+            DiagLog.Log($"recovery card: the SECOND card in {(int)(DateTime.UtcNow - firstCard).TotalSeconds} s — BROKEN by his rule; typing a character, deleting it, re-posting the paste");
             Task.Run(() => TextInserter.RepasteAfterFocusWake(text, "the second recovery card in ten minutes"));
         }
         // The timeout hides only the card it was started for: a newer card or a dismissal changes
@@ -257,7 +257,7 @@ public sealed class DictationController : IDisposable
         if (cardClass is null)
         {
             if (verdict == PasteVerdict.Unverifiable)
-                DiagLog.Log("paste verdict: unverifiable — no card on Windows (win-v5.4, ROW 1834); the text is in History");
+                DiagLog.Log("paste verdict: unverifiable — no card on Windows; the text is in History");
             return;
         }
         // Typing dismisses a gentle card, and typing after the paste went out means the user
@@ -378,7 +378,7 @@ public sealed class DictationController : IDisposable
             // Only one rolling session may exist; a leftover one is cancelled before the new one
             // replaces it.
             var stale = _rolling;
-            if (stale is not null) { stale.Cancel(); DiagLog.Log("rolling decode: A STALE SESSION WAS STILL SET at the dictation start door — ended before the new one is created (the one-session law, the Mac's ROW 1740)"); }
+            if (stale is not null) { stale.Cancel(); DiagLog.Log("rolling decode: A STALE SESSION WAS STILL SET at the dictation start door — ended before the new one is created (the one-session law)"); }
             _rolling = new RollingSession(_engine, _audio, _pauseTracker, CrashJournal.Current, _audio.SourceRate,
                 Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)), () => _rolling);
             _pill.SetState(PillState.Recording);
@@ -492,7 +492,7 @@ public sealed class DictationController : IDisposable
                 if (mixedByTextWin)
                 {
                     DiagLog.Log($"mixed-language clean: {segsForClean.Count} segments, each under its own rules " +
-                        $"({string.Join(", ", segsForClean.Select(p => p.Lang))}) — item 227");
+                        $"({string.Join(", ", segsForClean.Select(p => p.Lang))})");
                     text = TextCleaner.CleanMixed(segsForClean.Select(p =>
                         (p.Text, MixedLanguageRouting.CleaningLocaleID(p.Lang, sessionCode, localeForClean))).ToList(),
                         WinSettings.RemoveFillers, libraryForClean, WinSettings.RemoveRepeats, WinSettings.RemoveStutters);
@@ -500,7 +500,7 @@ public sealed class DictationController : IDisposable
                 else
                 {
                     if (mixedLangCountWin > 1)
-                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback, item 227)");
+                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback)");
                     text = raw;
                     // phrase seeds and inflection adjudication; fail-open: any
                     // error skips, the raw path stays intact
@@ -702,7 +702,7 @@ public sealed class DictationController : IDisposable
             }
         }
         if (rolling.Frozen.Count > 0)
-            DiagLog.Log($"rolling decode: release assembled {raw.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release (item 197)");
+            DiagLog.Log($"rolling decode: release assembled {raw.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release");
 
         // With no parts the result is an empty string, which the caller treats as an empty
         // dictation.
