@@ -169,10 +169,10 @@ public sealed class DictationController : IDisposable
         DateTime firstCard;
         lock (_cardLock)
         {
-            var _now = DateTime.UtcNow; firstCard = _recentRecoveryCards.Count > 0 ? _recentRecoveryCards[0] : _now;
+            var now = DateTime.UtcNow; firstCard = _recentRecoveryCards.Count > 0 ? _recentRecoveryCards[0] : now;
             // 600 is the window handed to the second-card check; the repaste reason below calls it
             // ten minutes.
-            secondWithinWindow = PasteLogic.IsSecondCardWithinWindow(_recentRecoveryCards, _now, 600);
+            secondWithinWindow = PasteLogic.IsSecondCardWithinWindow(_recentRecoveryCards, now, 600);
         }
         // A second card inside the window triggers the focus-wake repaste at most once per allowed
         // interval; a repeat within that interval shows the card without the wake.
@@ -211,7 +211,7 @@ public sealed class DictationController : IDisposable
         DiagLog.Log("recovery card: paste clicked");
         // Using the card resets the gentle-card streak for that app's process.
         if (OperatingSystem.IsWindows() && target != IntPtr.Zero) _streak.CardUsed(Win32.PidOf(target));
-        int _generationAtClick = _cardGeneration;
+        int generationAtClick = _cardGeneration;
         Task.Run(() =>
         {
             // A recovery-card paste also invalidates any verdict still owed to the original
@@ -221,20 +221,20 @@ public sealed class DictationController : IDisposable
                 DiagLog.Log($"recovery card re-paste verdict: {verdict} — card path complete"));
             // The card may have been replaced while the paste ran; a stale click then stays silent
             // instead of posting a notice over the new card or dismissing it.
-            bool _cardReplaced = _cardGeneration != _generationAtClick;
+            bool cardReplaced = _cardGeneration != generationAtClick;
             switch (delivery)
             {
                 case TextInserter.Delivery.Posted:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     DismissRecoveryCard("paste clicked — Ctrl+V out");
                     break;
                 case TextInserter.Delivery.WrongWindow:
                 case TextInserter.Delivery.NowhereToGo:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     _pill.Notice("Click into the text box first, then click the card", 2.8);
                     break;
                 case TextInserter.Delivery.ClipboardFailed:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     _pill.Notice("Couldn't reach the clipboard — the text is in History", 3.5);
                     break;
             }
@@ -674,7 +674,7 @@ public sealed class DictationController : IDisposable
         }
         // the still-running tail, decoded at release
         int openSegStart = rolling.OpenSegmentStart;
-        int liveEndEnd = rolling.LiveEnd;
+        int liveEnd = rolling.LiveEnd;
         var openSamples = rolling.OpenSegmentSamples();
         string journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID));
         // An open tail under 2400 samples (0.15 s) is not decoded.
@@ -692,7 +692,7 @@ public sealed class DictationController : IDisposable
             }
             journal?.Append(new CrashJournal.Line
             {
-                Kind = "segment", Start = openSegStart, End = liveEndEnd, Text = tailDecoded, Conf = 1f,
+                Kind = "segment", Start = openSegStart, End = liveEnd, Text = tailDecoded, Conf = 1f,
                 Lang = tailDecoded.Length > 0 ? MixedLanguageRouting.LanguageLabel(tailDecoded, journalCode) : null
             });
             if (tailDecoded.Length > 0)
