@@ -485,11 +485,11 @@ public sealed class DictationController : IDisposable
                 // dictation switched language mid-stream; then every segment is
                 // cleaned under its own locale, so filler rules can't delete real
                 // words of the other language
-                int mixedLangCountWin = segsForClean.Select(p => p.Lang).Distinct().Count();
-                bool mixedByTextWin = mixedLangCountWin > 1
+                int mixedLangCount = segsForClean.Select(p => p.Lang).Distinct().Count();
+                bool mixedByText = mixedLangCount > 1
                     && ParagraphJoiner.Join(segsForClean.Select(p => p.Text).ToList()) == raw;
                 string text;
-                if (mixedByTextWin)
+                if (mixedByText)
                 {
                     DiagLog.Log($"mixed-language clean: {segsForClean.Count} segments, each under its own rules " +
                         $"({string.Join(", ", segsForClean.Select(p => p.Lang))})");
@@ -499,7 +499,7 @@ public sealed class DictationController : IDisposable
                 }
                 else
                 {
-                    if (mixedLangCountWin > 1)
+                    if (mixedLangCount > 1)
                         DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback)");
                     text = raw;
                     // phrase seeds and inflection adjudication; fail-open: any
@@ -508,47 +508,47 @@ public sealed class DictationController : IDisposable
                     {
                         // Lowercased spoken forms, matched ordinally, make up the library set for
                         // seeding and adjudication.
-                        var cleanerLibraryWin = new HashSet<string>(libraryForClean.Select(e => e.Spoken.ToLowerInvariant()), StringComparer.Ordinal);
-                        var seedsWin = VoiceProfileStoreWin.Seeds;
-                        var (seededByCleanWin, seedNotesWin) = PersonalCorpusStore.ApplyPhraseSeeds(raw, seedsWin, cleanerLibraryWin);
-                        text = seededByCleanWin;
+                        var cleanerLibrary = new HashSet<string>(libraryForClean.Select(e => e.Spoken.ToLowerInvariant()), StringComparer.Ordinal);
+                        var seeds = VoiceProfileStoreWin.Seeds;
+                        var (seeded, seedNotes) = PersonalCorpusStore.ApplyPhraseSeeds(raw, seeds, cleanerLibrary);
+                        text = seeded;
                         // For the Thai pack, "khun" and the names found by the honorific pass join
                         // that set before adjudication.
                         if (WinSettings.CountryPack == "TH")
                         {
-                            var honorificsWin = ThaiHonorifics.Apply(text);
-                            foreach (var note in honorificsWin.Notes) DiagLog.Log(note);
-                            text = honorificsWin.Text;
-                            cleanerLibraryWin.Add("khun");
-                            foreach (var name in honorificsWin.Names) cleanerLibraryWin.Add(name);
+                            var honorifics = ThaiHonorifics.Apply(text);
+                            foreach (var note in honorifics.Notes) DiagLog.Log(note);
+                            text = honorifics.Text;
+                            cleanerLibrary.Add("khun");
+                            foreach (var name in honorifics.Names) cleanerLibrary.Add(name);
                         }
-                        foreach (var (spoken, written) in seedNotesWin)
+                        foreach (var (spoken, written) in seedNotes)
                             DiagLog.Log($"inflection: phrase seed \"{spoken}\" -> \"{written}\" — automatic; raw kept verbatim in History");
-                        // The local function reads corpusWin, which is assigned on the next line;
+                        // The local function reads corpus, which is assigned on the next line;
                         // it is only published through PersonalUseCount after that assignment, so
                         // the null-forgiving read never sees null.
-                        PersonalCorpus? corpusWin = null; int CorpusUses(string word) => FuzzyDictionary.PhraseUseCount(word, corpusWin!.Unigram, corpusWin.Bigram);
-                        corpusWin = PersonalCorpus.Build(History.Load().Take(2000).Select(h => h.Text), CylaTix.Core.HomophoneMap.SegmentationPhrases);
-                        var establishedWin = new Dictionary<string, string>(StringComparer.Ordinal);
+                        PersonalCorpus? corpus = null; int CorpusUses(string word) => FuzzyDictionary.PhraseUseCount(word, corpus!.Unigram, corpus.Bigram);
+                        corpus = PersonalCorpus.Build(History.Load().Take(2000).Select(h => h.Text), CylaTix.Core.HomophoneMap.SegmentationPhrases);
+                        var established = new Dictionary<string, string>(StringComparer.Ordinal);
                         foreach (var e in libraryForClean)
-                            if (e.Enabled && !e.Replacement.Contains(' ') && e.Replacement.All(char.IsLetter) && e.Replacement.Length >= 5) establishedWin[e.Replacement.ToLowerInvariant()] = e.Replacement;   // single-word library entries
-                        var ledgerCountsWin = new Dictionary<string, int>(StringComparer.Ordinal);
-                        foreach (var pairWin in VoiceProfileStoreWin.Pairs)
+                            if (e.Enabled && !e.Replacement.Contains(' ') && e.Replacement.All(char.IsLetter) && e.Replacement.Length >= 5) established[e.Replacement.ToLowerInvariant()] = e.Replacement;   // single-word library entries
+                        var ledgerCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+                        foreach (var pair in VoiceProfileStoreWin.Pairs)
                         {
-                            var correctedKey = pairWin.Corrected.ToLowerInvariant();
+                            var correctedKey = pair.Corrected.ToLowerInvariant();
                             // Keeps the highest evidence count seen for each corrected word rather
                             // than summing across pairs.
-                            ledgerCountsWin[correctedKey] = Math.Max(ledgerCountsWin.TryGetValue(correctedKey, out var n) ? n : 0, pairWin.EvidenceCount);
+                            ledgerCounts[correctedKey] = Math.Max(ledgerCounts.TryGetValue(correctedKey, out var n) ? n : 0, pair.EvidenceCount);
                             // only learned pairs earn the established role
-                            if (VoiceProfileLedger.LearnedTokenPair(pairWin.Heard, pairWin.Corrected) && !establishedWin.ContainsKey(correctedKey)) establishedWin[correctedKey] = pairWin.Corrected;
+                            if (VoiceProfileLedger.LearnedTokenPair(pair.Heard, pair.Corrected) && !established.ContainsKey(correctedKey)) established[correctedKey] = pair.Corrected;
                         }
-                        InflectionAdjudicator.LedgerUseCount = ledgerCountsWin;
-                        InflectionAdjudicator.EstablishedTargets = establishedWin;
+                        InflectionAdjudicator.LedgerUseCount = ledgerCounts;
+                        InflectionAdjudicator.EstablishedTargets = established;
                         InflectionAdjudicator.KnownToChecker = TextCleaner.LivingVocabulary;
                         FuzzyDictionary.PersonalUseCount = CorpusUses;
-                        var (adjudicatedWin, verdictsWin) = InflectionAdjudicator.Adjudicate(text, corpusWin, seedsWin, cleanerLibraryWin);
-                        text = adjudicatedWin;
-                        foreach (var verdict in verdictsWin)
+                        var (adjudicated, verdicts) = InflectionAdjudicator.Adjudicate(text, corpus, seeds, cleanerLibrary);
+                        text = adjudicated;
+                        foreach (var verdict in verdicts)
                             DiagLog.Log($"inflection: {verdict.Lane} \"{verdict.From}\" -> \"{verdict.To}\" ({verdict.Reason}) — automatic; raw kept verbatim in History");
                     }
                     catch (Exception e) { DiagLog.Log($"inflection: phrase seeds skipped ({e.Message})"); }
