@@ -4,7 +4,7 @@ using TimedWord = CylaTix.Core.Windowing.TimedWord;
 namespace CylaTix.App;
 
 /// <summary>
-/// The rolling decode session (Core item 197): windows decode DURING capture — a background
+/// The rolling decode session: windows decode DURING capture — a background
 /// task closes windows behind live as audio appends, pauses and the 20-minute hard
 /// freeze-cadence ceiling close whole segments, and frozen audio leaves RAM once the
 /// journal's flushed PCM file covers it. The release path then consumes the cached window
@@ -44,7 +44,7 @@ public sealed class RollingSession
     private readonly HashSet<int> _consumedBreaks = new();
     private readonly List<FrozenSegment> _frozen = new();
     private readonly Task _loop;
-    // Item 200: per-window language votes keyed by their segment's start — a window saves
+    // Per-window language votes keyed by their segment's start — a window saves
     // WITH the segment it resolves to.
     private readonly Dictionary<int, List<LanguageMixing.Family?>> _mixVotes = new();
     public bool MixingActive => _mixing;
@@ -135,7 +135,7 @@ public sealed class RollingSession
     private int _frozenWords;
     private double _droppedSumAbs;
     private int _droppedCount;
-    public int LiveWordCount { get { lock (_liveLock) return _liveWordCount; } }   // item 232: the HUD total
+    public int LiveWordCount { get { lock (_liveLock) return _liveWordCount; } }   // the HUD total
 
     private async Task Loop()
     {
@@ -143,7 +143,7 @@ public sealed class RollingSession
         {
             try { await Task.Delay(400); } catch { return; }
             if (_ended) return;
-            // ONE SESSION OWNS THE MICROPHONE (item 215): a session the controller no longer
+            // ONE SESSION OWNS THE MICROPHONE: a session the controller no longer
             // HOLDS stands down instead of decoding the next dictation's live capture.
             if (RollingCadence.SessionSuperseded(_holder?.Invoke(), this))
             {
@@ -151,7 +151,7 @@ public sealed class RollingSession
                 DiagLog.Log("rolling decode: SUPERSEDED SESSION STOOD DOWN — the controller "
                           + "holds a newer dictation's session; this one was never ended and "
                           + "stops here before it can decode another dictation's audio (the "
-                          + "one-session law, the Mac's ROW 1740)");
+                          + "one-session law)");
                 return;
             }
             // A failed pass is logged and the loop carries on at the next 400 ms tick.
@@ -169,7 +169,7 @@ public sealed class RollingSession
             if (live / 16000.0 < 10) return;
             Activated = true;
             FreezeHead(live);
-            DiagLog.Log($"rolling decode: activated at {live / 16000.0:0.0}s — windows decode in the background from here (item 197)");
+            DiagLog.Log($"rolling decode: activated at {live / 16000.0:0.0}s — windows decode in the background from here");
         }
 
         // Honored pauses close the open segment (more than 1.2 s of audio behind them,
@@ -272,7 +272,7 @@ public sealed class RollingSession
             string? votedLabel = null;
             if (_mixing)
             {
-                // Item 201: the same 16 kHz samples go to the Chinese witness when its
+                // The same 16 kHz samples go to the Chinese witness when its
                 // model is warm.
                 string? chText = null;
                 var warm = WarmEar.Shared;
@@ -377,7 +377,7 @@ public sealed class RollingSession
 
         // RAM release: the journal's PCM file is the short-term ledger; frozen audio
         // leaves the process once it is on disk and flushed. Always on, behind a 480 s
-        // floor (item 220).
+        // floor.
         if (Live / 16000.0 >= 480 && _journal is not null)
         {
             // RELEASE THE RAM ONLY ONCE THE JOURNAL'S FILE COVERS THE CUT: trimming before
@@ -466,7 +466,7 @@ public sealed class RollingSession
         return _loop;
     }
 
-    /// <summary>Item 222 (the rolling gate's fast empty tail): stop the background
+    /// <summary>The rolling gate's fast empty tail: stop the background
     /// loop WITHOUT awaiting the in-flight decode pass.</summary>
     public void Cancel() => _ended = true;
 
