@@ -166,7 +166,7 @@ public sealed class RollingSession
         if (!Activated)
         {
             // Nothing decodes until 10 s have been captured.
-            if (live / 16000.0 < 10) return;
+            if (live / 16000.0 < RollingCadence.ActivateAfterSeconds) return;
             Activated = true;
             FreezeHead(live);
             DiagLog.Log($"rolling decode: activated at {live / 16000.0:0.0}s — windows decode in the background from here");
@@ -195,7 +195,7 @@ public sealed class RollingSession
         // on its own whenever no pause arrives.
         double openSeconds = (live - _segStart) / 16000.0;
         // 1200 s is the 20-minute ceiling, measured from the open segment's start.
-        if (openSeconds >= 1200)
+        if (openSeconds >= RollingCadence.ForcedFreezeSeconds)
         {
             // Without a quiet run, the cut falls 2 s (32000 samples) before live.
             int cut = QuietestRecentCut(live) ?? (live - 32000);
@@ -378,7 +378,7 @@ public sealed class RollingSession
         // RAM release: the journal's PCM file is the short-term ledger; frozen audio
         // leaves the process once it is on disk and flushed. Always on, behind a 480 s
         // floor.
-        if (Live / 16000.0 >= 480 && _journal is not null)
+        if (Live / 16000.0 >= RollingCadence.TrimAfterSeconds && _journal is not null)
         {
             // RELEASE THE RAM ONLY ONCE THE JOURNAL'S FILE COVERS THE CUT: trimming before
             // the segment's PCM is flushed loses the frozen span's audio. Trimming advances
