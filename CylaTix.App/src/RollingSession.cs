@@ -39,7 +39,7 @@ public sealed class RollingSession
     /// </summary>
     private readonly Dictionary<int, List<(int Start, int End)>> _planWindows = new();
     private readonly Dictionary<(int Start, int End), (string Text, List<TimedWord> Units)> _decodeCache = new();
-    private readonly Dictionary<ValueTuple<int, int>, List<TimedWord>> _witnessCache = new();
+    private readonly Dictionary<(int Start, int End), List<TimedWord>> _witnessCache = new();
     private readonly List<int> _witnessBacklog = new();   // pending seam witnesses
     private readonly HashSet<int> _consumedBreaks = new();
     private readonly List<FrozenSegment> _frozen = new();
@@ -472,7 +472,7 @@ public sealed class RollingSession
 
     public int OpenSegmentStart => _segStart;
     public float[] OpenSegmentSamples() => Slice(_segStart, Live) ?? Array.Empty<float>();
-    public List<(int Start, int End)> OpenPlan()
+    public List<(int Start, int End)>? OpenPlan()
     {
         int live = Live;
         var w = _planWindows.TryGetValue(_segStart, out var p) ? p : new List<(int, int)>();
