@@ -123,13 +123,13 @@ public sealed class WarmEar : IDisposable
             {
                 // release the wrong ear immediately, no waiting out the idle window
                 _second.Dispose(); _second = null;
-                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(need)} instead (item 227)");
+                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(need)} instead");
             }
         }
         // Runs outside the lock because LoadSecondInBackground takes it. If a load is already in
         // flight, even one for the old model, this request is dropped.
         if (ParakeetEngine.SpecFor(need).IsPresent)
-            LoadSecondInBackground(need, "second ear swapped and resident (item 227)");
+            LoadSecondInBackground(need, "second ear swapped and resident");
     }
 
     /// <summary>True when the held second engine is resident and is the given
