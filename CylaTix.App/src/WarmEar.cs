@@ -83,7 +83,7 @@ public sealed class WarmEar : IDisposable
             // means on.
             var key = WarmEarPolicy.FleetFlagKey(memory);
             // An absent key counts as on, so with no cache and no network the ear is held.
-            Apply(flags.TryGetValue(key, out var beat) ? beat : true);
+            Apply(flags.TryGetValue(key, out var enabled) ? enabled : true);
         });
     }
 
