@@ -14,11 +14,11 @@ namespace CylaTix.App;
 /// at the next capture start (<see cref="CaptureStarted"/>).</summary>
 public sealed class WarmEar : IDisposable
 {
-    public static WarmEar Shared;
+    public static WarmEar? Shared;
 
     /// <summary>The held second engine; <see cref="_secondModel"/> records
     /// which model it is.</summary>
-    private SherpaOnnx.OfflineRecognizer _second;
+    private OfflineRecognizer? _second;
     /// <summary>
     /// Meaningful only while _second is non-null.
     /// </summary>
@@ -139,7 +139,7 @@ public sealed class WarmEar : IDisposable
     /// <summary>Decode these samples through the warm engine (already
     /// resident — one decode, not a model load). Null when the warm ear is
     /// cold or the model differs.</summary>
-    public string WitnessDecode(float[] samples16k, DictationLanguage ear)
+    public string? WitnessDecode(float[] samples16k, DictationLanguage ear)
     {
         lock (_lock)
         {
