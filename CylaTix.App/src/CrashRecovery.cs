@@ -137,7 +137,7 @@ public static class CrashRecovery
         }
         // The journal is the caller's to remove once its entry is filed.
         try { Directory.Delete(journal.Dir, recursive: true); } catch { /* ignore */ }
-        Core.DiagLog.Log($"crash recovery: RECOVERED {verified.Length} chars from {Path.GetFileName(journal.Dir)} → History ({"recovered — the recording ended unexpectedly"})");
+        Core.DiagLog.Log($"crash recovery: RECOVERED {verified.Length} chars from {Path.GetFileName(journal.Dir)} → History (recovered — the recording ended unexpectedly)");
         return true;
     }
 }
