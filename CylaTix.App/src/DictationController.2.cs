@@ -477,7 +477,7 @@ public sealed class DictationController : IDisposable
                 // whole text is cleaned instead.
                 if (isMixedCapture && ParagraphJoiner.Join(labeledSegments.Select(p => p.Text).ToList()) == raw)
                 {
-                    var report = $"mixed-language clean: {labeledSegments.Count} segments, each under its own rules ({string.Join(", ", labeledSegments.Select(p => p.Code))}) — item 227";
+                    var report = $"mixed-language clean: {labeledSegments.Count} segments, each under its own rules ({string.Join(", ", labeledSegments.Select(p => p.Code))})";
                     DiagLog.Log(report);
                     text = TextCleaner.CleanMixed(labeledSegments.Select(p => (p.Text, MixedLanguageRouting.CleaningLocaleID(p.Code, sessionCode, localeId))).ToList(), WinSettings.RemoveFillers, dictionary,
                         removeRepeats: WinSettings.RemoveRepeats, removeStutters: WinSettings.RemoveStutters);
@@ -485,7 +485,7 @@ public sealed class DictationController : IDisposable
                 else
                 {
                     if (isMixedCapture)
-                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback, item 227)");
+                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback)");
                     text = TextCleaner.Clean(raw, WinSettings.RemoveFillers, Languages.CleanerCode(localeId), dictionary,
                         removeRepeats: WinSettings.RemoveRepeats, removeStutters: WinSettings.RemoveStutters);
                 }
@@ -600,7 +600,7 @@ public sealed class DictationController : IDisposable
             }
         }
         if (rolling.Frozen.Count > 0)
-            DiagLog.Log($"rolling decode: release assembled {parts.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release (item 197)");
+            DiagLog.Log($"rolling decode: release assembled {parts.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release");
         return parts.Count > 0 ? ParagraphJoiner.Join(parts) : "";
     }
 

@@ -151,7 +151,7 @@ public sealed class RollingSession
             if (live / 16000.0 < 10) return;
             Activated = true;
             FreezeHead(live);
-            DiagLog.Log($"rolling decode: activated at {live / 16000.0:0.0}s — windows decode in the background from here (item 197)");
+            DiagLog.Log($"rolling decode: activated at {live / 16000.0:0.0}s — windows decode in the background from here");
         }
 
         // (1) Freeze completed segments at pause breaks.

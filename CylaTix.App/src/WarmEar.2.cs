@@ -113,12 +113,12 @@ public sealed class WarmEar : IDisposable
             {
                 _second.Dispose();
                 _second = null;
-                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(model)} instead (item 227)");
+                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(model)} instead");
             }
         }
         // The load runs outside the lock because building a recognizer is slow.
         if (ParakeetEngine.SpecFor(model).IsPresent)
-            LoadSecondInBackground(model, "second ear swapped and resident (item 227)");
+            LoadSecondInBackground(model, "second ear swapped and resident");
     }
 
     public bool IsWarm(DictationLanguage model) { lock (_lock) return _second is not null && _secondModel == model; }
