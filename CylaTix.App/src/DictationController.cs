@@ -78,14 +78,14 @@ public sealed class DictationController : IDisposable
                     // about 14.7 GB of 16 GB.
                     if (memory.TotalAvailableMemoryBytes > 0 && memory.MemoryLoadBytes > memory.TotalAvailableMemoryBytes * 0.92)
                     {
-                        DiagLog.Log("warm ear: resident keeper skipped — memory load near the limit (ROW 1638)");
+                        DiagLog.Log("warm ear: resident keeper skipped — memory load near the limit");
                         return;
                     }
                     var t = DateTime.UtcNow;
                     // Five seconds of silence at 16 kHz, decoded only to keep the model's pages
                     // resident.
                     _engine.Transcribe(new float[16000 * 5]);
-                    DiagLog.Log($"warm ear: pages primed after resident keeper (ROW 1638) in {(DateTime.UtcNow - t).TotalMilliseconds:0} ms");
+                    DiagLog.Log($"warm ear: pages primed after resident keeper in {(DateTime.UtcNow - t).TotalMilliseconds:0} ms");
                 }
                 catch (Exception e) { DiagLog.Log($"warm ear: resident keeper failed ({e.Message})"); }
             }, null, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(5));
@@ -169,22 +169,22 @@ public sealed class DictationController : IDisposable
         DateTime firstCard;
         lock (_cardLock)
         {
-            var _now = DateTime.UtcNow; firstCard = _recentRecoveryCards.Count > 0 ? _recentRecoveryCards[0] : _now;
+            var now = DateTime.UtcNow; firstCard = _recentRecoveryCards.Count > 0 ? _recentRecoveryCards[0] : now;
             // 600 is the window handed to the second-card check; the repaste reason below calls it
             // ten minutes.
-            secondWithinWindow = PasteLogic.IsSecondCardWithinWindow(_recentRecoveryCards, _now, 600);
+            secondWithinWindow = PasteLogic.IsSecondCardWithinWindow(_recentRecoveryCards, now, 600);
         }
         // A second card inside the window triggers the focus-wake repaste at most once per allowed
         // interval; a repeat within that interval shows the card without the wake.
         if (secondWithinWindow && !PasteLogic.SecondCardWakeAllowed(_lastSecondCardWake, DateTime.UtcNow))
         {
-            DiagLog.Log($"recovery card: the second card again inside a minute — the wake is NOT repeated (ROW 1728)");
+            DiagLog.Log("recovery card: the second card again inside a minute — the wake is NOT repeated");
             secondWithinWindow = false;
         }
         if (secondWithinWindow)
         {
             _lastSecondCardWake = DateTime.UtcNow;
-            DiagLog.Log($"recovery card: the SECOND card in {(int)(DateTime.UtcNow - firstCard).TotalSeconds} s — BROKEN by his rule; typing a character, deleting it, re-posting the paste (ROW 1634/1688)");
+            DiagLog.Log($"recovery card: the SECOND card in {(int)(DateTime.UtcNow - firstCard).TotalSeconds} s — BROKEN by his rule; typing a character, deleting it, re-posting the paste");
             Task.Run(() => TextInserter.RepasteAfterFocusWake(text, "the second recovery card in ten minutes"));
         }
         // The timeout hides only the card it was started for: a newer card or a dismissal changes
@@ -211,7 +211,7 @@ public sealed class DictationController : IDisposable
         DiagLog.Log("recovery card: paste clicked");
         // Using the card resets the gentle-card streak for that app's process.
         if (OperatingSystem.IsWindows() && target != IntPtr.Zero) _streak.CardUsed(Win32.PidOf(target));
-        int _generationAtClick = _cardGeneration;
+        int generationAtClick = _cardGeneration;
         Task.Run(() =>
         {
             // A recovery-card paste also invalidates any verdict still owed to the original
@@ -221,20 +221,20 @@ public sealed class DictationController : IDisposable
                 DiagLog.Log($"recovery card re-paste verdict: {verdict} — card path complete"));
             // The card may have been replaced while the paste ran; a stale click then stays silent
             // instead of posting a notice over the new card or dismissing it.
-            bool _cardReplaced = _cardGeneration != _generationAtClick;
+            bool cardReplaced = _cardGeneration != generationAtClick;
             switch (delivery)
             {
                 case TextInserter.Delivery.Posted:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     DismissRecoveryCard("paste clicked — Ctrl+V out");
                     break;
                 case TextInserter.Delivery.WrongWindow:
                 case TextInserter.Delivery.NowhereToGo:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     _pill.Notice("Click into the text box first, then click the card", 2.8);
                     break;
                 case TextInserter.Delivery.ClipboardFailed:
-                    if (_cardReplaced) break;
+                    if (cardReplaced) break;
                     _pill.Notice("Couldn't reach the clipboard — the text is in History", 3.5);
                     break;
             }
@@ -257,7 +257,7 @@ public sealed class DictationController : IDisposable
         if (cardClass is null)
         {
             if (verdict == PasteVerdict.Unverifiable)
-                DiagLog.Log("paste verdict: unverifiable — no card on Windows (win-v5.4, ROW 1834); the text is in History");
+                DiagLog.Log("paste verdict: unverifiable — no card on Windows; the text is in History");
             return;
         }
         // Typing dismisses a gentle card, and typing after the paste went out means the user
@@ -378,7 +378,7 @@ public sealed class DictationController : IDisposable
             // Only one rolling session may exist; a leftover one is cancelled before the new one
             // replaces it.
             var stale = _rolling;
-            if (stale is not null) { stale.Cancel(); DiagLog.Log("rolling decode: A STALE SESSION WAS STILL SET at the dictation start door — ended before the new one is created (the one-session law, the Mac's ROW 1740)"); }
+            if (stale is not null) { stale.Cancel(); DiagLog.Log("rolling decode: A STALE SESSION WAS STILL SET at the dictation start door — ended before the new one is created (the one-session law)"); }
             _rolling = new RollingSession(_engine, _audio, _pauseTracker, CrashJournal.Current, _audio.SourceRate,
                 Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)), () => _rolling);
             _pill.SetState(PillState.Recording);
@@ -485,22 +485,22 @@ public sealed class DictationController : IDisposable
                 // dictation switched language mid-stream; then every segment is
                 // cleaned under its own locale, so filler rules can't delete real
                 // words of the other language
-                int mixedLangCountWin = segsForClean.Select(p => p.Lang).Distinct().Count();
-                bool mixedByTextWin = mixedLangCountWin > 1
+                int mixedLangCount = segsForClean.Select(p => p.Lang).Distinct().Count();
+                bool mixedByText = mixedLangCount > 1
                     && ParagraphJoiner.Join(segsForClean.Select(p => p.Text).ToList()) == raw;
                 string text;
-                if (mixedByTextWin)
+                if (mixedByText)
                 {
                     DiagLog.Log($"mixed-language clean: {segsForClean.Count} segments, each under its own rules " +
-                        $"({string.Join(", ", segsForClean.Select(p => p.Lang))}) — item 227");
+                        $"({string.Join(", ", segsForClean.Select(p => p.Lang))})");
                     text = TextCleaner.CleanMixed(segsForClean.Select(p =>
                         (p.Text, MixedLanguageRouting.CleaningLocaleID(p.Lang, sessionCode, localeForClean))).ToList(),
                         WinSettings.RemoveFillers, libraryForClean, WinSettings.RemoveRepeats, WinSettings.RemoveStutters);
                 }
                 else
                 {
-                    if (mixedLangCountWin > 1)
-                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback, item 227)");
+                    if (mixedLangCount > 1)
+                        DiagLog.Log("mixed-language clean: segments no longer reconstruct the raw (a decode lane amended it) — whole-text cleaning under the session language (honest fallback)");
                     text = raw;
                     // phrase seeds and inflection adjudication; fail-open: any
                     // error skips, the raw path stays intact
@@ -508,47 +508,47 @@ public sealed class DictationController : IDisposable
                     {
                         // Lowercased spoken forms, matched ordinally, make up the library set for
                         // seeding and adjudication.
-                        var cleanerLibraryWin = new HashSet<string>(libraryForClean.Select(e => e.Spoken.ToLowerInvariant()), StringComparer.Ordinal);
-                        var seedsWin = VoiceProfileStoreWin.Seeds;
-                        var (seededByCleanWin, seedNotesWin) = PersonalCorpusStore.ApplyPhraseSeeds(raw, seedsWin, cleanerLibraryWin);
-                        text = seededByCleanWin;
+                        var cleanerLibrary = new HashSet<string>(libraryForClean.Select(e => e.Spoken.ToLowerInvariant()), StringComparer.Ordinal);
+                        var seeds = VoiceProfileStoreWin.Seeds;
+                        var (seeded, seedNotes) = PersonalCorpusStore.ApplyPhraseSeeds(raw, seeds, cleanerLibrary);
+                        text = seeded;
                         // For the Thai pack, "khun" and the names found by the honorific pass join
                         // that set before adjudication.
                         if (WinSettings.CountryPack == "TH")
                         {
-                            var honorificsWin = ThaiHonorifics.Apply(text);
-                            foreach (var note in honorificsWin.Notes) DiagLog.Log(note);
-                            text = honorificsWin.Text;
-                            cleanerLibraryWin.Add("khun");
-                            foreach (var name in honorificsWin.Names) cleanerLibraryWin.Add(name);
+                            var honorifics = ThaiHonorifics.Apply(text);
+                            foreach (var note in honorifics.Notes) DiagLog.Log(note);
+                            text = honorifics.Text;
+                            cleanerLibrary.Add("khun");
+                            foreach (var name in honorifics.Names) cleanerLibrary.Add(name);
                         }
-                        foreach (var (spoken, written) in seedNotesWin)
+                        foreach (var (spoken, written) in seedNotes)
                             DiagLog.Log($"inflection: phrase seed \"{spoken}\" -> \"{written}\" — automatic; raw kept verbatim in History");
-                        // The local function reads corpusWin, which is assigned on the next line;
+                        // The local function reads corpus, which is assigned on the next line;
                         // it is only published through PersonalUseCount after that assignment, so
                         // the null-forgiving read never sees null.
-                        PersonalCorpus? corpusWin = null; int CorpusUses(string word) => FuzzyDictionary.PhraseUseCount(word, corpusWin!.Unigram, corpusWin.Bigram);
-                        corpusWin = PersonalCorpus.Build(History.Load().Take(2000).Select(h => h.Text), CylaTix.Core.HomophoneMap.SegmentationPhrases);
-                        var establishedWin = new Dictionary<string, string>(StringComparer.Ordinal);
+                        PersonalCorpus? corpus = null; int CorpusUses(string word) => FuzzyDictionary.PhraseUseCount(word, corpus!.Unigram, corpus.Bigram);
+                        corpus = PersonalCorpus.Build(History.Load().Take(2000).Select(h => h.Text), CylaTix.Core.HomophoneMap.SegmentationPhrases);
+                        var established = new Dictionary<string, string>(StringComparer.Ordinal);
                         foreach (var e in libraryForClean)
-                            if (e.Enabled && !e.Replacement.Contains(' ') && e.Replacement.All(char.IsLetter) && e.Replacement.Length >= 5) establishedWin[e.Replacement.ToLowerInvariant()] = e.Replacement;   // single-word library entries
-                        var ledgerCountsWin = new Dictionary<string, int>(StringComparer.Ordinal);
-                        foreach (var pairWin in VoiceProfileStoreWin.Pairs)
+                            if (e.Enabled && !e.Replacement.Contains(' ') && e.Replacement.All(char.IsLetter) && e.Replacement.Length >= 5) established[e.Replacement.ToLowerInvariant()] = e.Replacement;   // single-word library entries
+                        var ledgerCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+                        foreach (var pair in VoiceProfileStoreWin.Pairs)
                         {
-                            var correctedKey = pairWin.Corrected.ToLowerInvariant();
+                            var correctedKey = pair.Corrected.ToLowerInvariant();
                             // Keeps the highest evidence count seen for each corrected word rather
                             // than summing across pairs.
-                            ledgerCountsWin[correctedKey] = Math.Max(ledgerCountsWin.TryGetValue(correctedKey, out var n) ? n : 0, pairWin.EvidenceCount);
+                            ledgerCounts[correctedKey] = Math.Max(ledgerCounts.TryGetValue(correctedKey, out var n) ? n : 0, pair.EvidenceCount);
                             // only learned pairs earn the established role
-                            if (VoiceProfileLedger.LearnedTokenPair(pairWin.Heard, pairWin.Corrected) && !establishedWin.ContainsKey(correctedKey)) establishedWin[correctedKey] = pairWin.Corrected;
+                            if (VoiceProfileLedger.LearnedTokenPair(pair.Heard, pair.Corrected) && !established.ContainsKey(correctedKey)) established[correctedKey] = pair.Corrected;
                         }
-                        InflectionAdjudicator.LedgerUseCount = ledgerCountsWin;
-                        InflectionAdjudicator.EstablishedTargets = establishedWin;
+                        InflectionAdjudicator.LedgerUseCount = ledgerCounts;
+                        InflectionAdjudicator.EstablishedTargets = established;
                         InflectionAdjudicator.KnownToChecker = TextCleaner.LivingVocabulary;
                         FuzzyDictionary.PersonalUseCount = CorpusUses;
-                        var (adjudicatedWin, verdictsWin) = InflectionAdjudicator.Adjudicate(text, corpusWin, seedsWin, cleanerLibraryWin);
-                        text = adjudicatedWin;
-                        foreach (var verdict in verdictsWin)
+                        var (adjudicated, verdicts) = InflectionAdjudicator.Adjudicate(text, corpus, seeds, cleanerLibrary);
+                        text = adjudicated;
+                        foreach (var verdict in verdicts)
                             DiagLog.Log($"inflection: {verdict.Lane} \"{verdict.From}\" -> \"{verdict.To}\" ({verdict.Reason}) — automatic; raw kept verbatim in History");
                     }
                     catch (Exception e) { DiagLog.Log($"inflection: phrase seeds skipped ({e.Message})"); }
@@ -674,7 +674,7 @@ public sealed class DictationController : IDisposable
         }
         // the still-running tail, decoded at release
         int openSegStart = rolling.OpenSegmentStart;
-        int liveEndEnd = rolling.LiveEnd;
+        int liveEnd = rolling.LiveEnd;
         var openSamples = rolling.OpenSegmentSamples();
         string journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID));
         // An open tail under 2400 samples (0.15 s) is not decoded.
@@ -692,7 +692,7 @@ public sealed class DictationController : IDisposable
             }
             journal?.Append(new CrashJournal.Line
             {
-                Kind = "segment", Start = openSegStart, End = liveEndEnd, Text = tailDecoded, Conf = 1f,
+                Kind = "segment", Start = openSegStart, End = liveEnd, Text = tailDecoded, Conf = 1f,
                 Lang = tailDecoded.Length > 0 ? MixedLanguageRouting.LanguageLabel(tailDecoded, journalCode) : null
             });
             if (tailDecoded.Length > 0)
@@ -702,7 +702,7 @@ public sealed class DictationController : IDisposable
             }
         }
         if (rolling.Frozen.Count > 0)
-            DiagLog.Log($"rolling decode: release assembled {raw.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release (item 197)");
+            DiagLog.Log($"rolling decode: release assembled {raw.Count} part(s) — {rolling.Frozen.Count} segment(s) were frozen complete during capture; only the open tail decoded at release");
 
         // With no parts the result is an empty string, which the caller treats as an empty
         // dictation.

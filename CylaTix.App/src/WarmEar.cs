@@ -14,11 +14,11 @@ namespace CylaTix.App;
 /// at the next capture start (<see cref="CaptureStarted"/>).</summary>
 public sealed class WarmEar : IDisposable
 {
-    public static WarmEar Shared;
+    public static WarmEar? Shared;
 
     /// <summary>The held second engine; <see cref="_secondModel"/> records
     /// which model it is.</summary>
-    private SherpaOnnx.OfflineRecognizer _second;
+    private OfflineRecognizer? _second;
     /// <summary>
     /// Meaningful only while _second is non-null.
     /// </summary>
@@ -83,7 +83,7 @@ public sealed class WarmEar : IDisposable
             // means on.
             var key = WarmEarPolicy.FleetFlagKey(memory);
             // An absent key counts as on, so with no cache and no network the ear is held.
-            Apply(flags.TryGetValue(key, out var beat) ? beat : true);
+            Apply(flags.TryGetValue(key, out var enabled) ? enabled : true);
         });
     }
 
@@ -123,13 +123,13 @@ public sealed class WarmEar : IDisposable
             {
                 // release the wrong ear immediately, no waiting out the idle window
                 _second.Dispose(); _second = null;
-                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(need)} instead (item 227)");
+                DiagLog.Log($"warm ear: session language changed — released the {ModelName(_secondModel)} ear to hold {ModelName(need)} instead");
             }
         }
         // Runs outside the lock because LoadSecondInBackground takes it. If a load is already in
         // flight, even one for the old model, this request is dropped.
         if (ParakeetEngine.SpecFor(need).IsPresent)
-            LoadSecondInBackground(need, "second ear swapped and resident (item 227)");
+            LoadSecondInBackground(need, "second ear swapped and resident");
     }
 
     /// <summary>True when the held second engine is resident and is the given
@@ -139,7 +139,7 @@ public sealed class WarmEar : IDisposable
     /// <summary>Decode these samples through the warm engine (already
     /// resident — one decode, not a model load). Null when the warm ear is
     /// cold or the model differs.</summary>
-    public string WitnessDecode(float[] samples16k, DictationLanguage ear)
+    public string? WitnessDecode(float[] samples16k, DictationLanguage ear)
     {
         lock (_lock)
         {
