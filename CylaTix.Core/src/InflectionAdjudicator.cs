@@ -33,7 +33,7 @@ public static class InflectionAdjudicator
     public const int SwapMargin = 4;
     public const int OovMinFrequency = 3;
     public const int AcronymMinFrequency = 3;
-    /// <summary>MarkovLexicon.KnownToChecker, injected so the Relevance lane can refuse checker-KNOWN heard tokens without a Core→App dependency.</summary>
+    /// <summary>The host's spell checker (DictationController sets it to <see cref="TextCleaner.LivingVocabulary"/>), injected so the Relevance lane can refuse checker-KNOWN heard tokens without a Core→App dependency.</summary>
     public static System.Func<string, bool>? KnownToChecker;
     /// <summary>
     /// While empty, the relevance lane has nothing to match. Keys are compared against lowercased
