@@ -374,7 +374,7 @@ public static class InflectionAdjudicator
             if (rel.Count > 1 && rel[1].Cnt * 2 > rel[0].Cnt) continue;
             string corrected = rel[0].Cand;
             edits.Add((i, i, corrected, new(original, corrected, "relevance",
-                $"not a word you use and not one the checker knows — \"{corrected}\" is a name you use ({rel[0].Cnt}x) with the same consonant shape (ROW 1636)")));
+                $"not a word you use and not one the checker knows — \"{corrected}\" is a name you use ({rel[0].Cnt}x) with the same consonant shape")));
             claimed.Add(i);
         }
 

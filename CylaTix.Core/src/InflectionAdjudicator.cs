@@ -494,7 +494,7 @@ public static class InflectionAdjudicator
                     // The same half-of-best dominance rule as the other lanes.
                     if (matches.Count > 1 && matches[1].F * 2 > matches[0].F) continue;
                     var proposal = matches[0].W;
-                    edits.Add((i, i, proposal, new Verdict(heard, proposal, "relevance", $"not a word you use and not one the checker knows — \"{proposal}\" is a name you use ({matches[0].F}x) with the same consonant shape (ROW 1636)")));
+                    edits.Add((i, i, proposal, new Verdict(heard, proposal, "relevance", $"not a word you use and not one the checker knows — \"{proposal}\" is a name you use ({matches[0].F}x) with the same consonant shape")));
                     claimed.Add(i);
                 }
             }
@@ -731,7 +731,7 @@ public static class InflectionAdjudicator
                 // Only the first token of the run is checked against exclusions.
                 if (excluded.Contains(tokens[start].Text.ToLowerInvariant()) || DigitWalled(start, end)) continue;
                 string replacement = pair.Reverse + suffix;
-                edits.Add((start, end, replacement, new Verdict(heard + suffix, replacement, "token-seed", "seeded by your repeated correction (ROW 1647)")));
+                edits.Add((start, end, replacement, new Verdict(heard + suffix, replacement, "token-seed", "seeded by your repeated correction")));
                 foreach (int t in Enumerable.Range(start, span)) claimed.Add(t);
             }
         }
