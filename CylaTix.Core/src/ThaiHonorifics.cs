@@ -3,7 +3,7 @@ using System.Text;
 namespace CylaTix.Core;
 
 /// The Thailand pack's typography pass — writes Thai titles heard in a transcript
-/// in house style, noting each rule applied with its ROW.
+/// in house style, noting each rule applied.
 public static class ThaiHonorifics
 {
     /// Spellings under which the title Khun is heard.
@@ -11,7 +11,7 @@ public static class ThaiHonorifics
         new(StringComparer.Ordinal) { "khun", "kun", "koon", "khoon", "kuhn" };
 
     /// P'-before-name requires a slight pause (in seconds) between the "P" and
-    /// the name (ROW 1835).
+    /// the name.
     public const double SlightPause = 0.08;
 
     /// Letter words with their [start, end) spans, apostrophes included
@@ -96,7 +96,7 @@ public static class ThaiHonorifics
                 if (w.Word != "Khun" || suffix != "Khun")
                 {
                     edits.Add((w.Start, w.End, "Khun"));
-                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{suffix}\" (ROW 1835)");
+                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{suffix}\"");
                 }
                 // The name word is skipped so it is not re-examined as a title.
                 i += suffix == "Khun" ? 1 : 2;
@@ -121,7 +121,7 @@ public static class ThaiHonorifics
                     {
                         pP = gap >= SlightPause;
                         if (!pP) notes.Add(
-                            $"Thailand pack: \"P {name}\" stands — no slight pause between the P and the word ({(int)Math.Round(gap * 1000)} ms; ROW 1835)");
+                            $"Thailand pack: \"P {name}\" stands — no slight pause between the P and the word ({(int)Math.Round(gap * 1000)} ms)");
                     }
                     else pP = firstIsCapital;
                 }
@@ -130,7 +130,7 @@ public static class ThaiHonorifics
                     var cap = Capitalised(name);
                     edits.Add((w.Start, words[i + 1].End, "P'" + cap));
                     names.Add(cap.ToLowerInvariant());
-                    notes.Add($"Thailand pack: \"P {name}\" is the title before a name — written \"P'{cap}\" (ROW 1835)");
+                    notes.Add($"Thailand pack: \"P {name}\" is the title before a name — written \"P'{cap}\"");
                     i += 2;
                     continue;
                 }
