@@ -439,7 +439,7 @@ public static class InflectionAdjudicator
                     int tlF = corpus.Unigram(tl);
                     var tOk = new List<(string W, int F)>();
                     foreach (var kv in corpus.Unigrams) {
-                        if (kv.Value < 3 || System.Math.Abs(kv.Key.Length - tl.Length) > 1 || kv.Key.Length == 0 || kv.Key[0] != tl[0] || kv.Key == tl) continue;
+                        if (kv.Value < OovMinFrequency || System.Math.Abs(kv.Key.Length - tl.Length) > 1 || kv.Key.Length == 0 || kv.Key[0] != tl[0] || kv.Key == tl) continue;
                         if (!kv.Key.All(char.IsLetter) || EditDistanceCapped(tl, kv.Key, 1) > 1) continue;
                         tOk.Add((kv.Key, kv.Value));
                     }
@@ -640,7 +640,7 @@ public static class InflectionAdjudicator
                     if (!Seeded(cand, key) && candCtx >= (best?.Ctx ?? -1)) best = (cand, lane, candCtx, $"seeded by your correction (context {candCtx} vs {heardPenalty})");
                     continue;
                 }
-                if (candCtx >= ContextFloor(lane) && candCtx >= 2 * Math.Max(1, heardPenalty))
+                if (candCtx >= ContextFloor(lane) && candCtx >= WeldMargin * Math.Max(1, heardPenalty))
                 {
                     if (candCtx > (best?.Ctx ?? -1)) best = (cand, lane, candCtx, $"context {candCtx} vs {heardPenalty} in your own dictations");
                 }
