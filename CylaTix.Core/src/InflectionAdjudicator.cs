@@ -276,9 +276,9 @@ public static class InflectionAdjudicator
         // gives the shorter, e.g. "prts" and "pts".
         if (System.Math.Abs(sh.Length - st.Length) == 1)
         {
-            var (longer, s2) = sh.Length >= st.Length ? (sh, st) : (st, sh);
+            var (longer, shorter) = sh.Length >= st.Length ? (sh, st) : (st, sh);
             for (int i = 0; i < longer.Length; i++)
-                if (longer.Remove(i, 1) == s2) return true;
+                if (longer.Remove(i, 1) == shorter) return true;
             return false;
         }
         if (sh.Length != st.Length) return false;
@@ -399,7 +399,7 @@ public static class InflectionAdjudicator
                 // A heard token already used more than once needs a candidate eight times as
                 // frequent; heard 2x needs 16x.
                 if (hf > 1 && best.R < 8 * hf) continue;
-                var cap = CapitalizedLikeSource(corpus.DisplayForm(best.Item1), heard);
+                var cap = CapitalizedLikeSource(corpus.DisplayForm(best.RightWord), heard);
                 edits.Add((i, i, cap, new Verdict(heard, cap, "oov", $"not a word you use — \"{cap}\" appears {best.R}x in your dictations, one edit away")));
                 claimed.Add(i);
             }
@@ -542,13 +542,13 @@ public static class InflectionAdjudicator
         var contrastWords = new HashSet<string>(new[] { "or", "vs", "versus", "and", "not" }, System.StringComparer.Ordinal);
         bool HeardSpanContrasts((int From, int To, string Replacement, Verdict Verdict) edit) {
             if (!PersonalCorpusStore.LetterRunPair(edit.Verdict.From, edit.Verdict.To)) return false;
-            string src = edit.Verdict.To;
+            string replacement = edit.Verdict.To;
             for (int j = 0; j < tokens.Count; j++)
             {
                 // Example: in "B or D", if the pair passes the letter-run check, an edit turning
                 // "D" into "B" is dropped, because "B" occurs elsewhere with "or" strictly between
                 // it and the edited span.
-                if (tokens[j].Text != src || (j >= edit.From && j <= edit.To)) continue;
+                if (tokens[j].Text != replacement || (j >= edit.From && j <= edit.To)) continue;
                 var (lo, hi) = j < edit.From ? (j + 1, edit.From) : (edit.To + 1, j);
                 for (int k = lo; k < hi; k++)
                     if (contrastWords.Contains(tokens[k].Text.ToLowerInvariant()))
