@@ -170,9 +170,8 @@ namespace CylaTix.Core
 
             var (latin, cjk) = ScriptCounts(text);
 
-            // Despite the name, ja and ko sessions also count here, so Latin text in them is
-            // labelled "en".
-            bool sessionIsChinese = sessionLanguageCode is "zh" or "yue" or "ja" or "ko";
+            // ja and ko sessions also count here, so Latin text in them is labelled "en".
+            bool sessionIsCjk = sessionLanguageCode is "zh" or "yue" or "ja" or "ko";
             // A tie between Hangul and kana or Hanzi resolves to Korean, because this test runs
             // first.
             if (hangul > 0 && hangul >= kana && hangul >= hanzi) return "ko";
@@ -183,7 +182,7 @@ namespace CylaTix.Core
                 return sessionLanguageCode is "zh" or "yue"
                     ? sessionLanguageCode
                     : "zh";
-            return sessionIsChinese ? "en" : sessionLanguageCode;
+            return sessionIsCjk ? "en" : sessionLanguageCode;
         }
 
         /// <summary>Map a <see cref="LanguageLabel"/> result back to a
