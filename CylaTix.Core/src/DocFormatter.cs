@@ -144,36 +144,34 @@ public static class DocFormatter
         }
         if (head == null || tail == null) return null;
 
-        var head2 = head;
-        var tail2 = tail;
         var prefix = "";
-        var priorEnd = head2.LastIndexOf(". ", StringComparison.Ordinal);
+        var priorEnd = head.LastIndexOf(". ", StringComparison.Ordinal);
         // Text before the last ". " in the head is an earlier sentence; it is kept as a prefix
         // paragraph above the list.
         if (priorEnd >= 0)
         {
-            prefix = head2[..(priorEnd + 2)].Trim();
-            head2 = head2[(priorEnd + 2)..].Trim();
-            if (head2.Length == 0) return null;
+            prefix = head[..(priorEnd + 2)].Trim();
+            head = head[(priorEnd + 2)..].Trim();
+            if (head.Length == 0) return null;
         }
 
-        bool strongCue = StrongCueCheck.IsMatch(head2);
-        bool midCue = strongCue || MidStrengthCueCheck.IsMatch(head2);
+        bool strongCue = StrongCueCheck.IsMatch(head);
+        bool midCue = strongCue || MidStrengthCueCheck.IsMatch(head);
         var closing = "";
         // Only strong cues may end the list at the first sentence mark; the rest becomes a closing
         // paragraph.
         if (strongCue)
         {
-            var sentenceEnd = tail2.IndexOfAny(new[] { '.', '!', '?' });
-            if (sentenceEnd >= 0 && sentenceEnd + 1 < tail2.Length)
+            var sentenceEnd = tail.IndexOfAny(new[] { '.', '!', '?' });
+            if (sentenceEnd >= 0 && sentenceEnd + 1 < tail.Length)
             {
-                closing = tail2[(sentenceEnd + 1)..].Trim();
-                tail2 = tail2[..sentenceEnd];
+                closing = tail[(sentenceEnd + 1)..].Trim();
+                tail = tail[..sentenceEnd];
             }
         }
 
-        if (tail2.EndsWith(".")) tail2 = tail2[..^1];
-        var items = tail2.Split(',').Select(i => i.Trim()).ToList();
+        if (tail.EndsWith(".")) tail = tail[..^1];
+        var items = tail.Split(',').Select(i => i.Trim()).ToList();
 
         if (items.Count > 0)
         {
@@ -215,8 +213,8 @@ public static class DocFormatter
             if (ClauseStarters.Contains(fw)) return null;
         }
 
-        if (!head2.EndsWith(":")) head2 += ":";
-        var list = head2 + "\n\n" + string.Join("\n", items.Select(i => "• " + CapitalizedItem(i)));
+        if (!head.EndsWith(":")) head += ":";
+        var list = head + "\n\n" + string.Join("\n", items.Select(i => "• " + CapitalizedItem(i)));
         if (demoted.Count > 0) list += "\n\n" + CapitalizedItem(string.Join(", ", demoted)) + ".";
         if (closing.Length > 0) list += "\n\n" + CapitalizedItem(closing);
         if (prefix.Length > 0) list = prefix + "\n\n" + list;
