@@ -243,13 +243,13 @@ public static class DocFormatter
         // the first item.
         if (tailMatch.Success)
         {
-            var powered = head[(tailMatch.Index + tailMatch.Length)..];
-            if (powered.EndsWith(".")) powered = powered[..^1];
-            var poweredWords = WordCount(powered);
-            if (poweredWords >= 1 && poweredWords <= 4)
+            var tailPhrase = head[(tailMatch.Index + tailMatch.Length)..];
+            if (tailPhrase.EndsWith(".")) tailPhrase = tailPhrase[..^1];
+            var tailWords = WordCount(tailPhrase);
+            if (tailWords >= 1 && tailWords <= 4)
             {
                 head = head[..(tailMatch.Index + tailMatch.Length)].Trim();
-                fragments.Insert(0, powered);
+                fragments.Insert(0, tailPhrase);
             }
         }
 
