@@ -237,8 +237,8 @@ public static class FuzzyDictionary
         var candidates = new List<(int start, int length, string replacement)>();
         var entryUses = new int[entries.Count];
         // The counter spans the whole text given to this call.
-        const int maxUsesPerEntryPerSentence = 20;
-        var tokensByFirstAlnum = new Dictionary<char, List<int>>();
+        const int maxUsesPerEntry = 20;
+        var entriesByFirstAlnum = new Dictionary<char, List<int>>();
         var resultsByFirstAlnum = new Dictionary<char, List<int>>();
         // Both maps hold entry indices. The first map keys an entry under the first character of
         // its spoken form and of its replacement, once per distinct character.
@@ -249,8 +249,8 @@ public static class FuzzyDictionary
             if (FirstAlnum(entries[entryIndex].Replacement) is { } replacementStart) starts.Add(replacementStart);
             foreach (char start in starts)
             {
-                if (!tokensByFirstAlnum.TryGetValue(start, out var indices))
-                    tokensByFirstAlnum[start] = indices = new List<int>();
+                if (!entriesByFirstAlnum.TryGetValue(start, out var indices))
+                    entriesByFirstAlnum[start] = indices = new List<int>();
                 indices.Add(entryIndex);
             }
 
@@ -271,7 +271,7 @@ public static class FuzzyDictionary
             char? firstAlnum = FirstAlnum(tokens[i].text);
             var candidateSources = firstAlnum.HasValue && resultsByFirstAlnum.TryGetValue(firstAlnum.Value, out var atResult)
                 ? atResult : noEntries;
-            var bySpoken = firstAlnum.HasValue && tokensByFirstAlnum.TryGetValue(firstAlnum.Value, out var at)
+            var bySpoken = firstAlnum.HasValue && entriesByFirstAlnum.TryGetValue(firstAlnum.Value, out var at)
                 ? at : noEntries;
             bool continuation = false;
             foreach (int entryIndex in candidateSources)
@@ -296,7 +296,7 @@ public static class FuzzyDictionary
                 foreach (int entryIndex in bySpoken)
                 {
                     // An entry stops matching after 20 rewrites in one call.
-                    if (entryUses[entryIndex] >= maxUsesPerEntryPerSentence) continue;
+                    if (entryUses[entryIndex] >= maxUsesPerEntry) continue;
                     var window = BestFuzzyWindow(entries[entryIndex], tokens, i, preferred[entryIndex]);
                     if (window == null) continue;
                     var (count, score) = window.Value;
@@ -344,11 +344,11 @@ public static class FuzzyDictionary
 
                     // Inside a host or address the replacement is lowercased and reduced to
                     // letters, digits and hyphens.
-                    int sentenceStart = span[0].start;
-                    int sentenceEnd = span[^1].start + span[^1].length;
+                    int spanStart = span[0].start;
+                    int spanEnd = span[^1].start + span[^1].length;
                     string replacement = span.Any(t => t.hasEmbeddedDot) ? new string(entries[fuzzy].Replacement.ToLowerInvariant()
                         .Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray()) : entries[fuzzy].Replacement;
-                    candidates.Add((sentenceStart, sentenceEnd - sentenceStart, replacement + punct));
+                    candidates.Add((spanStart, spanEnd - spanStart, replacement + punct));
                     entryUses[fuzzy] += 1;
                     i += fuzzyCount;
                 }
@@ -467,7 +467,7 @@ public static class FuzzyDictionary
                     ((cleanTokens.Count > 0 && IsProtectedCommonWord(cleanTokens[0].text)) ||
                      (cleanTokens.Count > 0 && IsProtectedCommonWord(cleanTokens[^1].text)));
                 // Only the spoken form's first character counts here, not the replacement's.
-                bool prefixReplacement = tokenNorm.Length > 0 && normSpoken.Length > 0 && tokenNorm[0] == normSpoken[0];
+                bool prefixSpoken = tokenNorm.Length > 0 && normSpoken.Length > 0 && tokenNorm[0] == normSpoken[0];
                 bool tokenMatchesLeadingWords = false;
                 // "pack" against the spoken "pack rail" is within one edit of its leading word, so
                 // the window is treated as a partial echo and rejected.
@@ -478,7 +478,7 @@ public static class FuzzyDictionary
                 if (tokenCleanTexts.Count < resultTexts.Count &&
                     EditDistance(tokenNorm, string.Concat(resultTexts.Take(tokenCleanTexts.Count)), 1) <= 1)
                     tokenMatchesLeadingWords = true;
-                if (!allProtected && !protectedConjunction && !tokenMatchesLeadingWords && prefixReplacement)
+                if (!allProtected && !protectedConjunction && !tokenMatchesLeadingWords && prefixSpoken)
                 {
                     // These limits leave out the preferred entry's extra edit.
                     int limit = Math.Max(1, normSpoken.Length / 3);
