@@ -79,15 +79,15 @@ public static class FuzzyDictionary
             resultCounts[k] = resultCounts.GetValueOrDefault(k) + 1;
         }
         // Gates apply only to the exact pass, so gated entries take no part in fuzzy matching.
-        var kv = dictionary.Where(e => e.Enabled && e.Gate == null && Normalized(e.Spoken).Length >= 6).ToList();
-        // These lists are indexed in step with kv. "preferred" marks self-mapping entries: spoken
+        var fuzzyEntries = dictionary.Where(e => e.Enabled && e.Gate == null && Normalized(e.Spoken).Length >= 6).ToList();
+        // These lists are indexed in step with fuzzyEntries. "preferred" marks self-mapping entries: spoken
         // equals replacement ignoring case, and the replacement is one lowercase all-letter word.
-        var preferred = kv.Select(e => string.Equals(e.Spoken, e.Replacement, StringComparison.OrdinalIgnoreCase)
+        var preferred = fuzzyEntries.Select(e => string.Equals(e.Spoken, e.Replacement, StringComparison.OrdinalIgnoreCase)
                                        && !e.Replacement.Contains(' ') && e.Replacement == e.Replacement.ToLowerInvariant()
                                        && e.Replacement.All(char.IsLetter)).ToList();
-        var addressOnly = kv.Select(e => resultCounts.GetValueOrDefault(Normalized(e.Replacement)) >= 2).ToList();
-        var extensionGates = kv.Select(e => ExtensionTail(e.Replacement)).ToList();
-        text = FuzzySweep(kv, preferred, extensionGates, addressOnly, text);
+        var addressOnly = fuzzyEntries.Select(e => resultCounts.GetValueOrDefault(Normalized(e.Replacement)) >= 2).ToList();
+        var extensionGates = fuzzyEntries.Select(e => ExtensionTail(e.Replacement)).ToList();
+        text = FuzzySweep(fuzzyEntries, preferred, extensionGates, addressOnly, text);
 
         // Collapse an extension tail repeated after a replacement that already ends in it
         // ("site.com com" becomes "site.com").
