@@ -207,9 +207,9 @@ public static class FuzzyDictionary
             string raw = text[p..e];
             // A known top-level domain not followed by a letter or digit ends the token:
             // "navigate.com" yields the token "navigate", marked as a host.
-            var host = System.Text.RegularExpressions.Regex.Match(raw,
+            var host = Regex.Match(raw,
                 @"\.(?:com|net|org|io|co|ai|app|dev|edu|gov|me|us|uk)(?![A-Za-z0-9])",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             if (host.Success)
             {
                 int before = host.Index;
