@@ -254,9 +254,9 @@ public static class AcronymLexicon
                         var word2 = WordTableRenders(id.ToUpperInvariant());
                         if (word2 != null) { word = word2; break; }
                     }
-                    string deduped = (a + string.Concat(segs)).ToLowerInvariant();
-                    if (word == null && deduped.Length >= 3 && CommonWords.Set.Contains(deduped))
-                        word = deduped.ToUpperInvariant();
+                    string joined = (a + string.Concat(segs)).ToLowerInvariant();
+                    if (word == null && joined.Length >= 3 && CommonWords.Set.Contains(joined))
+                        word = joined.ToUpperInvariant();
                     if (word != null)
                     {
                         edits.Add((s, e, word + bp));
