@@ -85,7 +85,7 @@ public static class ThaiHonorifics
             {
                 var suffix = "Khun";
                 if (contiguous && PlainName(words[i + 1].Word)
-                    && !isCommon!(words[i + 1].Word.ToLowerInvariant()))
+                    && !isCommon(words[i + 1].Word.ToLowerInvariant()))
                 {
                     var second = Capitalised(words[i + 1].Word);
                     edits.Add((words[i + 1].Start, words[i + 1].End, second));
