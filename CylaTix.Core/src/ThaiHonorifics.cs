@@ -83,23 +83,23 @@ public static class ThaiHonorifics
             // it is taken as the name and capitalised.
             if (KhunHearings.Contains(key))
             {
-                var suffix = "Khun";
+                var written = "Khun";
                 if (contiguous && PlainName(words[i + 1].Word)
                     && !isCommon(words[i + 1].Word.ToLowerInvariant()))
                 {
                     var second = Capitalised(words[i + 1].Word);
                     edits.Add((words[i + 1].Start, words[i + 1].End, second));
                     names.Add(second.ToLowerInvariant());
-                    suffix += " " + second;
+                    written += " " + second;
                 }
                 // A lone "Khun" already spelled that way gets neither an edit nor a note.
-                if (w.Word != "Khun" || suffix != "Khun")
+                if (w.Word != "Khun" || written != "Khun")
                 {
                     edits.Add((w.Start, w.End, "Khun"));
-                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{suffix}\"");
+                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{written}\"");
                 }
                 // The name word is skipped so it is not re-examined as a title.
-                i += suffix == "Khun" ? 1 : 2;
+                i += written == "Khun" ? 1 : 2;
                 continue;
             }
             // An upper-case "P" followed by a name becomes P'Name when the speaker
