@@ -434,8 +434,8 @@ public static class FuzzyDictionary
                     int tokenLimit = Math.Max(resultTolerance, spokenTolerance);
                     int distance = EditDistance(tokenCleanTexts[k], spokenCleanTexts[k], tokenLimit);
                     // A protected word in a one-token window must match its spoken word exactly.
-                    int prefixLimit = tokenCleanTexts.Count == 1 ? 0 : 2;
-                    if (IsProtectedCommonWord(cleanTokens[k].text) && distance > prefixLimit) { commonWordGuard = true; break; }
+                    int protectedAllowance = tokenCleanTexts.Count == 1 ? 0 : 2;
+                    if (IsProtectedCommonWord(cleanTokens[k].text) && distance > protectedAllowance) { commonWordGuard = true; break; }
                     // A strong slip is at most one edit on a word where either side has four or
                     // more characters.
                     if (Math.Max(cleanTokens[k].clean.Length, spokenCleanTexts[k].Length) >= 4 && distance <= 1)
