@@ -112,20 +112,20 @@ public static class ThaiHonorifics
                     && char.IsUpper(words[i - 1].Word[0]);
                 var firstIsCapital = char.IsUpper(name[0]);
                 var common = isCommon(name.ToLowerInvariant());
-                var pP = false;
+                var writeTitle = false;
                 // A common lowercase word never becomes a name. With timings, the pause decides;
                 // without a matching timing, a capital first letter decides.
                 if (!standsAlone && (!common || firstIsCapital))
                 {
                     if ((timings is not null ? PauseAfterP(name, timings) : null) is { } gap)
                     {
-                        pP = gap >= SlightPause;
-                        if (!pP) notes.Add(
+                        writeTitle = gap >= SlightPause;
+                        if (!writeTitle) notes.Add(
                             $"Thailand pack: \"P {name}\" stands — no slight pause between the P and the word ({(int)Math.Round(gap * 1000)} ms)");
                     }
-                    else pP = firstIsCapital;
+                    else writeTitle = firstIsCapital;
                 }
-                if (pP)
+                if (writeTitle)
                 {
                     var cap = Capitalised(name);
                     edits.Add((w.Start, words[i + 1].End, "P'" + cap));
