@@ -33,7 +33,7 @@ public static class InflectionAdjudicator
     public const int SwapMargin = 4;
     public const int OovMinFrequency = 3;
     public const int AcronymMinFrequency = 3;
-    /// <summary>MarkovLexicon.KnownToChecker, injected so the Relevance lane can refuse checker-KNOWN heard tokens without a Core→App dependency.</summary>
+    /// <summary>The host's spell checker (DictationController sets it to <see cref="TextCleaner.LivingVocabulary"/>), injected so the Relevance lane can refuse checker-KNOWN heard tokens without a Core→App dependency.</summary>
     public static System.Func<string, bool>? KnownToChecker;
     /// <summary>
     /// While empty, the relevance lane has nothing to match. Keys are compared against lowercased
@@ -276,9 +276,9 @@ public static class InflectionAdjudicator
         // gives the shorter, e.g. "prts" and "pts".
         if (System.Math.Abs(sh.Length - st.Length) == 1)
         {
-            var (longer, s2) = sh.Length >= st.Length ? (sh, st) : (st, sh);
+            var (longer, shorter) = sh.Length >= st.Length ? (sh, st) : (st, sh);
             for (int i = 0; i < longer.Length; i++)
-                if (longer.Remove(i, 1) == s2) return true;
+                if (longer.Remove(i, 1) == shorter) return true;
             return false;
         }
         if (sh.Length != st.Length) return false;
@@ -399,7 +399,7 @@ public static class InflectionAdjudicator
                 // A heard token already used more than once needs a candidate eight times as
                 // frequent; heard 2x needs 16x.
                 if (hf > 1 && best.R < 8 * hf) continue;
-                var cap = CapitalizedLikeSource(corpus.DisplayForm(best.Item1), heard);
+                var cap = CapitalizedLikeSource(corpus.DisplayForm(best.RightWord), heard);
                 edits.Add((i, i, cap, new Verdict(heard, cap, "oov", $"not a word you use — \"{cap}\" appears {best.R}x in your dictations, one edit away")));
                 claimed.Add(i);
             }
@@ -439,7 +439,7 @@ public static class InflectionAdjudicator
                     int tlF = corpus.Unigram(tl);
                     var tOk = new List<(string W, int F)>();
                     foreach (var kv in corpus.Unigrams) {
-                        if (kv.Value < 3 || System.Math.Abs(kv.Key.Length - tl.Length) > 1 || kv.Key.Length == 0 || kv.Key[0] != tl[0] || kv.Key == tl) continue;
+                        if (kv.Value < OovMinFrequency || System.Math.Abs(kv.Key.Length - tl.Length) > 1 || kv.Key.Length == 0 || kv.Key[0] != tl[0] || kv.Key == tl) continue;
                         if (!kv.Key.All(char.IsLetter) || EditDistanceCapped(tl, kv.Key, 1) > 1) continue;
                         tOk.Add((kv.Key, kv.Value));
                     }
@@ -494,7 +494,7 @@ public static class InflectionAdjudicator
                     // The same half-of-best dominance rule as the other lanes.
                     if (matches.Count > 1 && matches[1].F * 2 > matches[0].F) continue;
                     var proposal = matches[0].W;
-                    edits.Add((i, i, proposal, new Verdict(heard, proposal, "relevance", $"not a word you use and not one the checker knows — \"{proposal}\" is a name you use ({matches[0].F}x) with the same consonant shape (ROW 1636)")));
+                    edits.Add((i, i, proposal, new Verdict(heard, proposal, "relevance", $"not a word you use and not one the checker knows — \"{proposal}\" is a name you use ({matches[0].F}x) with the same consonant shape")));
                     claimed.Add(i);
                 }
             }
@@ -542,13 +542,13 @@ public static class InflectionAdjudicator
         var contrastWords = new HashSet<string>(new[] { "or", "vs", "versus", "and", "not" }, System.StringComparer.Ordinal);
         bool HeardSpanContrasts((int From, int To, string Replacement, Verdict Verdict) edit) {
             if (!PersonalCorpusStore.LetterRunPair(edit.Verdict.From, edit.Verdict.To)) return false;
-            string src = edit.Verdict.To;
+            string replacement = edit.Verdict.To;
             for (int j = 0; j < tokens.Count; j++)
             {
                 // Example: in "B or D", if the pair passes the letter-run check, an edit turning
                 // "D" into "B" is dropped, because "B" occurs elsewhere with "or" strictly between
                 // it and the edited span.
-                if (tokens[j].Text != src || (j >= edit.From && j <= edit.To)) continue;
+                if (tokens[j].Text != replacement || (j >= edit.From && j <= edit.To)) continue;
                 var (lo, hi) = j < edit.From ? (j + 1, edit.From) : (edit.To + 1, j);
                 for (int k = lo; k < hi; k++)
                     if (contrastWords.Contains(tokens[k].Text.ToLowerInvariant()))
@@ -640,7 +640,7 @@ public static class InflectionAdjudicator
                     if (!Seeded(cand, key) && candCtx >= (best?.Ctx ?? -1)) best = (cand, lane, candCtx, $"seeded by your correction (context {candCtx} vs {heardPenalty})");
                     continue;
                 }
-                if (candCtx >= ContextFloor(lane) && candCtx >= 2 * Math.Max(1, heardPenalty))
+                if (candCtx >= ContextFloor(lane) && candCtx >= WeldMargin * Math.Max(1, heardPenalty))
                 {
                     if (candCtx > (best?.Ctx ?? -1)) best = (cand, lane, candCtx, $"context {candCtx} vs {heardPenalty} in your own dictations");
                 }
@@ -731,7 +731,7 @@ public static class InflectionAdjudicator
                 // Only the first token of the run is checked against exclusions.
                 if (excluded.Contains(tokens[start].Text.ToLowerInvariant()) || DigitWalled(start, end)) continue;
                 string replacement = pair.Reverse + suffix;
-                edits.Add((start, end, replacement, new Verdict(heard + suffix, replacement, "token-seed", "seeded by your repeated correction (ROW 1647)")));
+                edits.Add((start, end, replacement, new Verdict(heard + suffix, replacement, "token-seed", "seeded by your repeated correction")));
                 foreach (int t in Enumerable.Range(start, span)) claimed.Add(t);
             }
         }

@@ -3,7 +3,7 @@ using System.Text;
 namespace CylaTix.Core;
 
 /// The Thailand pack's typography pass — writes Thai titles heard in a transcript
-/// in house style, noting each rule applied with its ROW.
+/// in house style, noting each rule applied.
 public static class ThaiHonorifics
 {
     /// Spellings under which the title Khun is heard.
@@ -11,7 +11,7 @@ public static class ThaiHonorifics
         new(StringComparer.Ordinal) { "khun", "kun", "koon", "khoon", "kuhn" };
 
     /// P'-before-name requires a slight pause (in seconds) between the "P" and
-    /// the name (ROW 1835).
+    /// the name.
     public const double SlightPause = 0.08;
 
     /// Letter words with their [start, end) spans, apostrophes included
@@ -83,23 +83,23 @@ public static class ThaiHonorifics
             // it is taken as the name and capitalised.
             if (KhunHearings.Contains(key))
             {
-                var suffix = "Khun";
+                var written = "Khun";
                 if (contiguous && PlainName(words[i + 1].Word)
-                    && !isCommon!(words[i + 1].Word.ToLowerInvariant()))
+                    && !isCommon(words[i + 1].Word.ToLowerInvariant()))
                 {
                     var second = Capitalised(words[i + 1].Word);
                     edits.Add((words[i + 1].Start, words[i + 1].End, second));
                     names.Add(second.ToLowerInvariant());
-                    suffix += " " + second;
+                    written += " " + second;
                 }
                 // A lone "Khun" already spelled that way gets neither an edit nor a note.
-                if (w.Word != "Khun" || suffix != "Khun")
+                if (w.Word != "Khun" || written != "Khun")
                 {
                     edits.Add((w.Start, w.End, "Khun"));
-                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{suffix}\" (ROW 1835)");
+                    notes.Add($"Thailand pack: \"{w.Word}\" is the title — written \"{written}\"");
                 }
                 // The name word is skipped so it is not re-examined as a title.
-                i += suffix == "Khun" ? 1 : 2;
+                i += written == "Khun" ? 1 : 2;
                 continue;
             }
             // An upper-case "P" followed by a name becomes P'Name when the speaker
@@ -112,25 +112,25 @@ public static class ThaiHonorifics
                     && char.IsUpper(words[i - 1].Word[0]);
                 var firstIsCapital = char.IsUpper(name[0]);
                 var common = isCommon(name.ToLowerInvariant());
-                var pP = false;
+                var writeTitle = false;
                 // A common lowercase word never becomes a name. With timings, the pause decides;
                 // without a matching timing, a capital first letter decides.
                 if (!standsAlone && (!common || firstIsCapital))
                 {
                     if ((timings is not null ? PauseAfterP(name, timings) : null) is { } gap)
                     {
-                        pP = gap >= SlightPause;
-                        if (!pP) notes.Add(
-                            $"Thailand pack: \"P {name}\" stands — no slight pause between the P and the word ({(int)Math.Round(gap * 1000)} ms; ROW 1835)");
+                        writeTitle = gap >= SlightPause;
+                        if (!writeTitle) notes.Add(
+                            $"Thailand pack: \"P {name}\" stands — no slight pause between the P and the word ({(int)Math.Round(gap * 1000)} ms)");
                     }
-                    else pP = firstIsCapital;
+                    else writeTitle = firstIsCapital;
                 }
-                if (pP)
+                if (writeTitle)
                 {
                     var cap = Capitalised(name);
                     edits.Add((w.Start, words[i + 1].End, "P'" + cap));
                     names.Add(cap.ToLowerInvariant());
-                    notes.Add($"Thailand pack: \"P {name}\" is the title before a name — written \"P'{cap}\" (ROW 1835)");
+                    notes.Add($"Thailand pack: \"P {name}\" is the title before a name — written \"P'{cap}\"");
                     i += 2;
                     continue;
                 }
