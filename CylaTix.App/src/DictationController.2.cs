@@ -25,7 +25,7 @@ public sealed class DictationController : IDisposable
     private volatile bool _handsFree;
     private bool _disabledByAdmin; // set by the startup check-in
     private IntPtr _targetWindow;
-    private volatile bool _tailPending; // HR7: the buffered recording is NEVER discarded while a tail capture is pending
+    private volatile bool _tailPending; // the buffered recording is NEVER discarded while a tail capture is pending
     private volatile RollingSession? _rolling; // item-197: live only while a dictation is in flight
     private readonly System.Threading.Timer _liveLineTimer;
     /// <summary>The recovery card — text the paste could not confirm. The text also lives on in History.</summary>
@@ -33,7 +33,7 @@ public sealed class DictationController : IDisposable
     private string? _recoveryText;
     private IntPtr _recoveryTarget;
     private int _cardGeneration; // the next dictation or a click supersedes a pending card
-    private RecoveryCardClass _recoveryClass = RecoveryCardClass.SameWindowUnconfirmed; // how THIS card behaves (item 165)
+    private RecoveryCardClass _recoveryClass = RecoveryCardClass.SameWindowUnconfirmed; // how THIS card behaves
     private readonly GentleCardStreak _streak = new(); // strict-shown vs. not-clicked-through streak per app, one hour
     private DateTime _lastRealTyping = DateTime.MinValue; // real keyboard input — the gentle card yields to a writer mid-word
     private DateTime _lastPastePostedAt = DateTime.MaxValue; // when the most recent paste was posted — a write afterwards means the paste landed
@@ -71,7 +71,7 @@ public sealed class DictationController : IDisposable
         _pill = pill;
 
         _audio.LevelChanged += level => _pill.SetLevel(level);
-        // Item 197 — pause segmentation runs on every capture (recorder thread).
+        // Pause segmentation runs on every capture (recorder thread).
         _audio.Chunk += (rms, frames) =>
         {
             // Pauses are counted only while recording, so audio after release cannot add breaks to
@@ -80,8 +80,8 @@ public sealed class DictationController : IDisposable
         };
         _audio.MonoSamples += mono =>
         {
-            CrashJournal.Current?.Ingest(mono); // in the crash-journal archive regardless (HR1)
-            _rolling?.Ingest(mono); // item 197: the rolling session's only audio path
+            CrashJournal.Current?.Ingest(mono); // in the crash-journal archive regardless
+            _rolling?.Ingest(mono); // the rolling session's only audio path
         };
 
         _liveLineTimer = new System.Threading.Timer(_ =>
@@ -114,9 +114,9 @@ public sealed class DictationController : IDisposable
                 DismissRecoveryCard("Escape");
                 // Swallowing Escape only while a card is up or a hands-free capture runs keeps
                 // Escape usable in the editor during hold-to-talk.
-                return true;                      // swallowed: the editor behind never sees it (HR4)
+                return true;                      // swallowed: the editor behind never sees it
             }
-            if (_recording && _handsFree)             // hold-to-talk: Escape stays FREE (HR4)
+            if (_recording && _handsFree)             // hold-to-talk: Escape stays FREE
             {
                 DiagLog.Log("hands-free: stopped by Escape");
                 FinishCapture();
@@ -149,7 +149,7 @@ public sealed class DictationController : IDisposable
         _lastRealTyping = DateTime.UtcNow;
         lock (_cardLock)
         {
-            // Item 165: only GENTLE cards dismiss on typing — the writer is clearly working, and the
+            // Only GENTLE cards dismiss on typing — the writer is clearly working, and the
             // text is in History. Strict and coached cards stay; they exist to be acted on.
             if (_recoveryText is null || !PasteLogic.DismissesOnTyping(_recoveryClass)) return;
             _recoveryText = null;
@@ -210,7 +210,7 @@ public sealed class DictationController : IDisposable
         if (text is null) return;
         DiagLog.Log("recovery card: paste clicked");
         if (OperatingSystem.IsWindows() && target != IntPtr.Zero)
-            _streak.CardUsed(Win32.PidOf(target)); // item 165: a click establishes trust — the gentle streak resets
+            _streak.CardUsed(Win32.PidOf(target)); // a click establishes trust — the gentle streak resets
         // Read outside the lock; a dismissal or a new card after this point makes stillCurrent
         // false and silences the notices and the dismissal below.
         var generationAtClick = _cardGeneration;
@@ -218,7 +218,7 @@ public sealed class DictationController : IDisposable
         {
             // A card-paste that is posted dismisses the card — the text is in the destination.
             // A refusal leaves the card in place with a nudge instead.
-            _verdictGeneration++; // the card click is the newest word — any earlier delayed verdict retires (item 191)
+            _verdictGeneration++; // the card click is the newest word — any earlier delayed verdict retires
             var cardResult = TextInserter.Paste(text, target, revealSuppressedSuccess: true,
                 onVerdict: (verdict, _) => DiagLog.Log($"recovery card re-paste verdict: {verdict} — card path complete"));
             var stillCurrent = _cardGeneration == generationAtClick;
@@ -246,7 +246,7 @@ public sealed class DictationController : IDisposable
 
     private void OnPasteVerdict(int generation, PasteVerdict verdict, int pid, string text, IntPtr target, bool unclearEnding)
     {
-        // Monotonic verdict guard (item 191): only the LATEST paste's verdict may act. A newer dictation —
+        // Monotonic verdict guard: only the LATEST paste's verdict may act. A newer dictation —
         // active capture, a fresh result, or another paste attempt — retires earlier delayed verdicts.
         if (generation != _verdictGeneration)
         {
@@ -349,7 +349,7 @@ public sealed class DictationController : IDisposable
             if (!_engine.IsReady && !_recording) _pill.Notice("Speech model still preparing…", 2);
             return;
         }
-        // HR7: refuse while the previous capture's tail drain is still pending — at most one audio
+        // Refuse while the previous capture's tail drain is still pending — at most one audio
         // capture is pending at a time.
         if (_tailPending) return;
         // A new dictation retires any pending paste verdict.
@@ -368,7 +368,7 @@ public sealed class DictationController : IDisposable
             CrashJournal.Begin(Languages.Normalize(WinSettings.LocaleID), _audio.SourceRate);
             // The tracker must reset before the rolling session is built, because the session
             // reads the same tracker.
-            _pauseTracker.Reset(_audio.SourceRate, WinSettings.ParagraphPauseSeconds); // item 127: per-capture reset — a held capture never accumulates pauses into a burst at release
+            _pauseTracker.Reset(_audio.SourceRate, WinSettings.ParagraphPauseSeconds); // per-capture reset — a held capture never accumulates pauses into a burst at release
             _rolling = new RollingSession(_engine, _audio, _pauseTracker, CrashJournal.Current, _audio.SourceRate,
                 Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)));
             _pill.SetState(PillState.Recording);
@@ -396,7 +396,7 @@ public sealed class DictationController : IDisposable
         if (!_recording) return;
         _recording = false;
         _handsFree = false;
-        var journal = CrashJournal.Current;     // null when the crash-journal archive could not be created (HR1)
+        var journal = CrashJournal.Current;     // null when the crash-journal archive could not be created
         var rollingSession = _rolling;
         _rolling = null;
         var heldFor = DateTime.UtcNow - _pressStarted;
@@ -415,7 +415,7 @@ public sealed class DictationController : IDisposable
         var target = _targetWindow;
         // Set before the background task starts, so a key press arriving during the 250 ms flush
         // is already refused by BeginCapture.
-        _tailPending = true;    // HR7: see BeginCapture's guard
+        _tailPending = true;    // see BeginCapture's guard
         _ = Task.Run(async () =>
         {
             // The 250 ms wait must come before Stop so the device buffer drains into the returned
@@ -457,7 +457,7 @@ public sealed class DictationController : IDisposable
                 if (raw.Length == 0)
                 {
                     journal?.Complete("honestly empty");           // an empty transcribe is a legitimate completion
-                    // Item 186: a near-zero mean level over at least 1.5 s means the microphone delivered silence.
+                    // A near-zero mean level over at least 1.5 s means the microphone delivered silence.
                     if ((rolling?.WholeCaptureMeanLevel() ?? _engine.LastMeanLevel) < 0.0005f && capturedSeconds >= 1.5)
                         _pill.Notice("Your microphone delivered silence — check Windows sound settings (input device and its level)", 6);
                     else
@@ -469,7 +469,7 @@ public sealed class DictationController : IDisposable
                 var sessionCode = Languages.CleanerCode(localeId);
                 var labeledSegments = segmentTexts.Select(t => (Text: t, Code: MixedLanguageRouting.LanguageLabel(t, sessionCode))).ToList();
                 var isMixedCapture = labeledSegments.Select(p => p.Code).Distinct().Count() > 1;
-                // Item 227 — a mixed-language capture cleans each segment under its own rules, but only while
+                // A mixed-language capture cleans each segment under its own rules, but only while
                 // the segments still reconstruct the raw text; otherwise whole-text cleaning under the session language.
                 string text;
                 // Per-segment cleaning is used only when the joined segments equal raw exactly; if
@@ -515,7 +515,7 @@ public sealed class DictationController : IDisposable
                 var endingUnclear = _engine.EndingUnclear; // captured with the result it belongs to, before a later decode can overwrite it
                 // Incrementing before the paste and copying into a local means a verdict from an
                 // earlier paste compares unequal in OnPasteVerdict and is dropped.
-                _verdictGeneration++; // a new dictation begins delivery — any earlier still-waiting verdict retires (item 191)
+                _verdictGeneration++; // a new dictation begins delivery — any earlier still-waiting verdict retires
                 var generation = _verdictGeneration;
                 // Reset to MaxValue before pasting so that, until this paste is posted, no typing
                 // time can count as "after the paste" in the gentle silence rule.
@@ -556,7 +556,7 @@ public sealed class DictationController : IDisposable
         });
     }
 
-    /// <summary>Item 197 release: frozen contributions joined with one open-segment decode.</summary>
+    /// <summary>Rolling release: frozen contributions joined with one open-segment decode.</summary>
     private string TranscribeRollingCapture(RollingSession rolling, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal)
     {
         var parts = new List<string>();
@@ -571,7 +571,7 @@ public sealed class DictationController : IDisposable
         var openStart = rolling.OpenSegmentStart;
         var bearingEnd = rolling.LiveEnd;
         var open = rolling.OpenSegmentSamples();
-        var assemblyCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)); // item 227: journal lines route by segment
+        var assemblyCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)); // journal lines route by segment
         // 2400 samples is 0.15 s; a shorter open tail is neither decoded nor journaled, and the
         // frozen parts alone form the result.
         if (open.Length >= 2400)
@@ -605,14 +605,14 @@ public sealed class DictationController : IDisposable
     }
 
     /// <summary>
-    /// Transcribes the capture paragraph by paragraph (item 123) when pause paragraphs are on and the writer paused at least once;
+    /// Transcribes the capture paragraph by paragraph when pause paragraphs are on and the writer paused at least once;
     /// the parts are joined as paragraphs. Falls back to a whole-capture decode when no segment yields text.
     /// </summary>
     /// <param name="breaks">The pause offsets taken from the tracker at release.</param>
     /// <param name="clipStems">Receives the clip stem each decode kept.</param>
     private string TranscribeWithParagraphs(float[] samples, IReadOnlyList<double> breaks, List<string> clipStems, List<string> segmentTexts, CrashJournal? journal = null)
     {
-        var journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)); // item 227: journal lines route by segment
+        var journalCode = Languages.CleanerCode(Languages.Normalize(WinSettings.LocaleID)); // journal lines route by segment
         void NoteClip()
         {
             if (_engine.LastKeptClipStem is { } stem) clipStems.Add(stem);
@@ -690,7 +690,7 @@ public sealed class DictationController : IDisposable
         CrashJournal.Current?.RescueOnExit("app exit with work in flight");
         _hotkey.Dispose();
         _engine.Dispose();
-        // item 143: release the spotter's native handles as well.
+        // release the spotter's native handles as well.
         WarmEar.Shared?.Dispose();
     }
 }
