@@ -87,7 +87,7 @@ public static class VoiceProfileStoreWin
         }
     }
 
-    // --- Accent Enrollment A: voice-enrolment bookkeeping -----------------
+    // --- Accent enrollment: voice-enrolment bookkeeping -----------------
     private static string ReadHistoryPath => System.IO.Path.Combine(AppPaths.Root, "accent-read-history.json");
     // Set by ReadHistory, on the calling thread, when an existing file failed to read; the finish
     // pass then leaves that file as it is instead of writing over it.
@@ -106,7 +106,7 @@ public static class VoiceProfileStoreWin
         catch (Exception ex)
         {
             // A corrupt file never blocks reading: start empty and leave the bytes on disk.
-            DiagLog.Log("accent A: read history load failed (" + ex.Message + ") — starting empty");
+            DiagLog.Log("accent: read history load failed (" + ex.Message + ") — starting empty");
             _readHistoryFailed = true;
             return new();
         }
@@ -155,7 +155,7 @@ public static class VoiceProfileStoreWin
                     File.WriteAllText(ReadHistoryPath,
                         JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true }));
             }
-            catch (Exception ex) { DiagLog.Log("accent A: read history save failed (" + ex.Message + ")"); }
+            catch (Exception ex) { DiagLog.Log("accent: read history save failed (" + ex.Message + ")"); }
             return record;
         }
     }

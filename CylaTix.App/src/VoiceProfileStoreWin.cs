@@ -128,7 +128,7 @@ public static class VoiceProfileStoreWin
         }
         catch (Exception ex)
         {
-            DiagLog.Log("accent A: read history load failed (" + ex.Message + ") — starting empty, the file is left untouched");
+            DiagLog.Log("accent: read history load failed (" + ex.Message + ") — starting empty, the file is left untouched");
             _readHistoryFailed = true;
             return new List<AccentReadRecord>();
         }
@@ -186,7 +186,7 @@ public static class VoiceProfileStoreWin
             }
             catch (Exception ex)
             {
-                DiagLog.Log("accent A: read history save failed (" + ex.Message + ")");
+                DiagLog.Log("accent: read history save failed (" + ex.Message + ")");
             }
             return rec;
         }

@@ -118,7 +118,7 @@ public static class VoiceProfileLedger
                 {
                     pair.EnrollmentWithdrawn = true;  // the swap rewrote what the engine had right
                     withdrawn++;
-                    DiagLog.Log($"accent A: withdrawn \"{pair.Heard}\" -> \"{pair.Corrected}\" — the swap rewrote a word the engine heard right on {(verifying ? "verification" : "setup")} read {readsSoFar + 1}");
+                    DiagLog.Log($"accent: withdrawn \"{pair.Heard}\" -> \"{pair.Corrected}\" — the swap rewrote a word the engine heard right on {(verifying ? "verification" : "setup")} read {readsSoFar + 1}");
                 }
                 else if (swappedAgain.Contains(id))
                 {
@@ -167,7 +167,7 @@ public static class VoiceProfileLedger
             Kind = verifying ? "verify" : "setup", KnownText = verifying ? knownText : null,
         };
         // Accuracy is logged as a whole percentage, so 0.876 shows as 88%.
-        DiagLog.Log($"accent A: {(verifying ? "verification" : "setup")} read {readNumber} — {(int)Math.Round(accuracy * 100)}% matched, {swaps.Count} swap(s) seen, {armNow} armed, {confirmed} confirmed, {withdrawn} withdrawn");
+        DiagLog.Log($"accent: {(verifying ? "verification" : "setup")} read {readNumber} — {(int)Math.Round(accuracy * 100)}% matched, {swaps.Count} swap(s) seen, {armNow} armed, {confirmed} confirmed, {withdrawn} withdrawn");
         return (pairs, summary);
     }
 
