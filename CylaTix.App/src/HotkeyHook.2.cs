@@ -37,7 +37,7 @@ namespace CylaTix.App
         /// <summary>
         /// Volatile because the hook thread reads it while other threads may change it.
         /// </summary>
-        public volatile int HotkeyVirtualKey = 0xA3;
+        public volatile int HotkeyVirtualKey = Win32.VK_RCONTROL;
 
         private Win32.LowLevelKeyboardProc? _proc;
         private IntPtr _hook = IntPtr.Zero;
@@ -66,12 +66,12 @@ namespace CylaTix.App
                 // Offset 8 skips vkCode and scanCode (one DWORD each) to reach flags.
                 var flags = Marshal.ReadInt32(lParam, 8);
                 var msg = wParam.ToInt32();
-                bool isDown = msg == 0x100 /* WM_KEYDOWN */ || msg == 0x104 /* WM_SYSKEYDOWN */;
-                bool isUp = msg == 0x101 /* WM_KEYUP */ || msg == 0x105 /* WM_SYSKEYUP */;
+                bool isDown = msg == Win32.WM_KEYDOWN || msg == Win32.WM_SYSKEYDOWN;
+                bool isUp = msg == Win32.WM_KEYUP || msg == Win32.WM_SYSKEYUP;
                 bool isInjected = (flags & LLKHF_INJECTED) != 0;
 
                 // Space pressed while the hotkey is held = hands-free toggle chord. Suppress the Space so it
-                // doesn't type into the focused app, then notify AppController.
+                // doesn't type into the focused app, then notify DictationController.
                 if (!isInjected && _isDown && vkCode == VK_SPACE && isDown)
                 {
                     HandsFreeChord?.Invoke();
