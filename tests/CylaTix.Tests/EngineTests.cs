@@ -71,16 +71,8 @@ public class EngineTests
     public void CrashRecovery_decodes_the_tail_and_files_a_cleaned_recovered_entry()
     {
         PlaceholderModel();
-        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
-            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
         // The journal holds the first second's segment; the speech after it is the tail to decode.
-        var pcm = new float[16000].Concat(Speech()).ToArray();
-        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"),
-            pcm.SelectMany(s => BitConverter.GetBytes((short)(s * 32767f))).ToArray());
-        File.WriteAllText(Path.Combine(dir, "lines.jsonl"), JsonSerializer.Serialize(
-            new CrashJournal.Line { Kind = "segment", Start = 0, End = 16000, Text = "Um, hello team." }) + "\n");
+        var dir = Journal(new float[16000].Concat(Speech()).ToArray(), "Um, hello team.");
         var pill = HeadlessUi.Run(() => new PillWindow());
 
         CrashRecovery.Run(pill);
@@ -98,11 +90,7 @@ public class EngineTests
     {
         var spec = PlaceholderModel();
         File.Delete(spec.PathOf("encoder.int8.onnx"));   // marked present, yet the load throws
-        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
-            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
-        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"), Speech().SelectMany(s => BitConverter.GetBytes((short)(s * 32767f))).ToArray());
+        var dir = Journal(Speech());
 
         CrashRecovery.Run(HeadlessUi.Run(() => new PillWindow()));
 
@@ -113,18 +101,27 @@ public class EngineTests
     [Fact]
     public void CrashRecovery_keeps_the_journal_while_history_does_not_load()
     {
-        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
-            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
-        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"), new byte[32000]);
-        File.WriteAllText(Path.Combine(dir, "lines.jsonl"), JsonSerializer.Serialize(
-            new CrashJournal.Line { Kind = "segment", Start = 0, End = 16000, Text = "Hello team." }) + "\n");
+        var dir = Journal(new float[16000], "Hello team.");
         File.WriteAllText(Path.Combine(AppPaths.Root, "history.json"), "[{\"id\":");   // caught half-written
 
         CrashRecovery.Run(HeadlessUi.Run(() => new PillWindow()));
 
         Assert.True(File.Exists(Path.Combine(dir, "lines.jsonl")));   // filed at a launch whose History loads
+    }
+
+    /// <summary>An unclean journal as a crash leaves it: its meta, its audio and, when given, one
+    /// journaled segment over the first second.</summary>
+    private static string Journal(float[] audio, string? segmentText = null)
+    {
+        var dir = Path.Combine(CrashJournal.Folder, "inflight-2026-01-01T00-00-00.000");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "meta.json"), JsonSerializer.Serialize(
+            new CrashJournal.Meta { LocaleID = "en-US", StartedAt = "2026-01-01T00:00:00Z", SourceRate = 16000 }));
+        File.WriteAllBytes(Path.Combine(dir, "audio.pcm"), audio.SelectMany(s => BitConverter.GetBytes((short)(s * 32767f))).ToArray());
+        if (segmentText is not null)
+            File.WriteAllText(Path.Combine(dir, "lines.jsonl"), JsonSerializer.Serialize(
+                new CrashJournal.Line { Kind = "segment", Start = 0, End = 16000, Text = segmentText }) + "\n");
+        return dir;
     }
 
     /// <summary>A loopback stand-in for the model server: every file is <paramref name="body"/>,
