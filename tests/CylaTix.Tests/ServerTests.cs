@@ -52,15 +52,21 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
         Directory.Delete(_home, true);
     }
 
-    [Fact]
-    public async Task Sign_in_with_the_printed_code_saves_the_session_and_lists_this_device()
+    /// <summary>Asks for a sign-in code and reads it off the console, where the stand-in server prints it.</summary>
+    private static async Task<string> PrintedCode(string email)
     {
         var console = new StringWriter();
         var stdout = Console.Out;
         Console.SetOut(console);
-        try { Assert.Null(await AccountClient.RequestCodeAsync("ann@example.com")); }
+        try { Assert.Null(await AccountClient.RequestCodeAsync(email)); }
         finally { Console.SetOut(stdout); }
-        var code = Regex.Match(console.ToString(), @"ann@example\.com: (\d{6})").Groups[1].Value;
+        return Regex.Match(console.ToString(), Regex.Escape(email) + @": (\d{6})").Groups[1].Value;
+    }
+
+    [Fact]
+    public async Task Sign_in_with_the_printed_code_saves_the_session_and_lists_this_device()
+    {
+        var code = await PrintedCode("ann@example.com");
 
         var wrong = ((int.Parse(code) + 1) % 1_000_000).ToString("D6");
         Assert.Equal("That code didn't match — check it and try again.", await AccountClient.VerifyAsync("ann@example.com", wrong));
@@ -73,15 +79,7 @@ public sealed class ServerTests : IClassFixture<StandInServer>, IDisposable
     [Fact]
     public async Task Sign_out_after_the_access_token_expired_still_frees_the_devices_slot()
     {
-        async Task SignIn()
-        {
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            try { Assert.Null(await AccountClient.RequestCodeAsync("bo@example.com")); }
-            finally { Console.SetOut(stdout); }
-            Assert.Null(await AccountClient.VerifyAsync("bo@example.com", Regex.Match(console.ToString(), @"bo@example\.com: (\d{6})").Groups[1].Value));
-        }
+        async Task SignIn() => Assert.Null(await AccountClient.VerifyAsync("bo@example.com", await PrintedCode("bo@example.com")));
         await SignIn();
         var device = Telemetry.DeviceId;
         // An hour idle: the saved access token has expired, so the server no longer takes it.
